@@ -12,7 +12,8 @@ namespace JalreNex
         public enum FileType : int
         {
             Equals = 0,         // Uses = in it, this is the root index.
-            CommasOnly = 1      // Standard.
+            CommasOnly = 1,     // Standard.
+            EasyDatareaderConfig = 2    // Tab separated: the tag, then its values.
         }
 
         private FileType m_nFt;
@@ -43,11 +44,13 @@ namespace JalreNex
 
             // ReadLine returns null at end of stream, so callers must check Peek first.
             string strRest = this.ReadLine();
-            if (m_nFt == FileType.Equals)
+            char cSeparator = (m_nFt == FileType.EasyDatareaderConfig) ? '\t' : ',';
+            if (m_nFt != FileType.CommasOnly)
             {
-                // Only the first '=' separates key from value; e.g. "a=b=c" gives key "a", value
+                // Only the first '=' (tab in EasyDatareaderConfig, whose values are also tab
+                // separated) separates key from value; e.g. "a=b=c" gives key "a", value
                 // "b=c".
-                nFind = strRest.IndexOf('=');
+                nFind = strRest.IndexOf((m_nFt == FileType.Equals) ? '=' : '\t');
                 if (nFind < 0)
                 {
                     return;
@@ -80,7 +83,7 @@ namespace JalreNex
 
                 // Commas are split literally; escaped commas ("\c") stay joined until
                 // StringConvertFromEscape is applied to a field.
-                nFind = strRest.IndexOf(',');
+                nFind = strRest.IndexOf(cSeparator);
                 if (nFind >= 0)
                 {
                     strP[a] = strRest.Substring(0, nFind);

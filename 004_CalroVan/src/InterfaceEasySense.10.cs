@@ -187,7 +187,7 @@ namespace CalroVan
 				return SerialUSBHID2(hSer, buf, nWriteLen, nReadLen);
 			}
 			if (nWriteLen != 0 || m_nModel == Model.VisionPCUSB || GetInternalCapabilities (InterfaceEasySense.IntCapabilities.OverPICHID) == 1)
-				if (m_nPortType == InterfaceHandler.PortType.Native || m_nPortType == InterfaceHandler.PortType.Flash)
+				if (m_nPortType == InterfaceHandler.PortType.ComPort || m_nPortType == InterfaceHandler.PortType.Flash)
 					fixed (byte* vp = &buf [0])
 						Win32.WriteFile (hSer, vp, (uint) nWriteLen, ref _dwResult, IntPtr.Zero); 
 				else
@@ -209,7 +209,7 @@ namespace CalroVan
 			if (m_nModel == Model.Flash)
 				_CommsRetry = HID_COMMS_RETRY;
 			while (true) {
-				if (m_nPortType == InterfaceHandler.PortType.Native || m_nPortType == InterfaceHandler.PortType.Flash)
+				if (m_nPortType == InterfaceHandler.PortType.ComPort || m_nPortType == InterfaceHandler.PortType.Flash)
 					fixed (byte* vp = &buf [0]) {
 						Win32.ReadFile (hSer, vp + _dwOffset, _dwStillToRead, ref _dwResult, IntPtr.Zero);
 					}
@@ -314,7 +314,7 @@ namespace CalroVan
 			if (m_buf [0] == 'S' && m_buf [1] == 'V' && CheckCS (4))
 				return true;
 			int nSpinDelay;
-			if (m_nPortType == InterfaceHandler.PortType.Native && m_nModel == Model.QAdvanced)
+			if (m_nPortType == InterfaceHandler.PortType.ComPort && m_nModel == Model.QAdvanced)
 				nSpinDelay = 100;
 			else
 				nSpinDelay = 20;
@@ -326,7 +326,7 @@ namespace CalroVan
 				m_buf [0] = 0;
 				Serial (m_ahSerial [0], m_buf, 1, 0);
 				Thread.Sleep (nSpinDelay);
-				if (m_nPortType == InterfaceHandler.PortType.Native) {
+				if (m_nPortType == InterfaceHandler.PortType.ComPort) {
 					Win32.ClearCommError (m_ahSerial [0], ref uDummy, ref nsComStat);
 					nCommsQueueBytes = (int)nsComStat.cbInQue;
 				}

@@ -70,7 +70,7 @@ namespace CalroVan
                         if (!bShowEnhancedDialogue)
                         {
                             string text;
-                            if (nOpenChoice == InterfaceEasySense.OpenChoice.DHTWizard)
+                            if (nOpenChoice == InterfaceEasySense.OpenChoice.LoggingProducts)
                             {
                                 text = JalreNex.MT.LU("IES_E5_B") + "\n\r\n\r" + JalreNex.MT.LU("IES_E5_B2");
                             }
@@ -343,7 +343,7 @@ namespace CalroVan
                 {
                     return false;
                 }
-                if (nOpenChoice == InterfaceEasySense.OpenChoice.DHTWizard)
+                if (nOpenChoice == InterfaceEasySense.OpenChoice.LoggingProducts)
                 {
                     if ((((lpdwID == 0x403fe5b) || (lpdwID == 0x403fe5c)) || ((lpdwID == 0x403fe5d) || (lpdwID == 0x403fe5e))) || (((lpdwID == 0x403ba88) || (lpdwID == 0x403ba8a)) || (lpdwID == 0x403ba8b)))
                     {
@@ -379,7 +379,7 @@ namespace CalroVan
                 alUSBLocIDs.Add(list2[0]);
                 list5.Add(list4[0]);
             }
-            if (nOpenChoice == InterfaceEasySense.OpenChoice.DHTWizard)
+            if (nOpenChoice == InterfaceEasySense.OpenChoice.LoggingProducts)
             {
                 alUSBLocIDs = list;
                 // list5 and list3 are the same list here, so adding to list5 below also changes
@@ -676,9 +676,9 @@ namespace CalroVan
             {
                 if (this.m_ahSerial != null)
                 {
-                    // Normal and Flash ports own one plain Win32 handle; every other port type
+                    // COM and Flash ports own one plain Win32 handle; every other port type
                     // uses FTDI handles and the open-session counter.
-                    if ((this.m_nPortType == InterfaceHandler.PortType.Normal) || (this.m_nPortType == InterfaceHandler.PortType.Flash))
+                    if ((this.m_nPortType == InterfaceHandler.PortType.ComPort) || (this.m_nPortType == InterfaceHandler.PortType.Flash))
                     {
                         JalreNex.Win32.CloseHandle(this.m_ahSerial[0]);
                     }

@@ -267,7 +267,7 @@ namespace CalroVan
 
 				// Byte 9 of the setup frame carries the scan comms action: 0x00 for none, 0x05 for
 				// abort, 0x03 for anything else.
-				if (nScanCommsAction == ScanCommsAction.NoAction)
+				if (nScanCommsAction == ScanCommsAction.None)
 				{
 					cByte9 = 0x00;
 				}

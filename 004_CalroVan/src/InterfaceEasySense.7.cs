@@ -267,7 +267,7 @@ namespace CalroVan
 					float fP1, fP2, fP3;
 					int nP4, nP5, nP6;
 					if(!RetrieveDataSetInternalGetTimingHeader(i, out tra, out retMode, out strMode, out fP1, out fP2, out fP3, out nP4, out nP5, out nP6)) return false;
-					if(tra != TimingRetrieveAction.Action_NotSupported) strType = strMode;
+					if(tra != TimingRetrieveAction.NoDataAndWizard) strType = strMode;
 				}
 				else
 				{
@@ -280,7 +280,7 @@ namespace CalroVan
 					float fP1, fP2, fP3;
 					int nP4, nP5, nP6;
 					if(!RetrieveDataSetInternalGetTimingHeader(i, out tra, out retMode, out strMode, out fP1, out fP2, out fP3, out nP4, out nP5, out nP6)) return false;
-					if(tra != TimingRetrieveAction.Action_NotSupported) strType = strMode;
+					if(tra != TimingRetrieveAction.NoDataAndWizard) strType = strMode;
 				}
 
 				string strFriendlyDescription;
@@ -614,7 +614,7 @@ namespace CalroVan
 			nDataAction = (TimingRetrieveAction)GetInternalCapabilities(IntCapabilities.TimingExtendedHeaderAction);
 			// When extended timing headers are unsupported, the out values keep their defaults and
 			// the call reports success.
-			if(nDataAction == TimingRetrieveAction.Action_NotSupported) return true;
+			if(nDataAction == TimingRetrieveAction.NoDataAndWizard) return true;
 
 			//See if the data set contains any extended header data
 			m_buf[0] = 0x42;	//'B';

@@ -49,7 +49,7 @@ namespace CalroVan
 			{
 				uint dwErrors = 0;
 				uint dwComStat = 0;
-				if (m_nPortType == InterfaceHandler.PortType.StandardPort)
+				if (m_nPortType == InterfaceHandler.PortType.ComPort)
 				{
 					JalreNex.Win32.COMSTAT stat = new JalreNex.Win32.COMSTAT();
 					JalreNex.Win32.ClearCommError(m_ahSerial[0], ref dwErrors, ref stat);
@@ -529,7 +529,7 @@ namespace CalroVan
 			//Test the Sensor Override to see if it wants something different.
 			EasySenseSensorOverride.ResultType retval;
 			m_eso.RIOS_GetGeneralString( out strGenStr, out retval );
-			if( retval != EasySenseSensorOverride.ResultType.Continue )
+			if( retval == EasySenseSensorOverride.ResultType.AllTranslated )
 			{
 				return true;
 			}
@@ -641,7 +641,7 @@ namespace CalroVan
 			//Test the Sensor Override to see if it wants something different.
 			EasySenseSensorOverride.ResultType retval;
 			m_eso.RIOS_GetRangeString( nIndex, out strRangeStr, out retval );
-			if( retval != EasySenseSensorOverride.ResultType.Continue )
+			if( retval == EasySenseSensorOverride.ResultType.AllTranslated )
 			{
 				return true;
 			}
@@ -1104,12 +1104,6 @@ namespace CalroVan
 
 			return true;
 		}
-
-		private struct SensorCalInfoWithHandle
-		{
-			public SensorCalInfo sci;
-			public int nHandle;
-		};
 
 		private static readonly Random m_rndHandle = new Random();
 

@@ -232,23 +232,23 @@ namespace CalroVan
          // The array length matches the 17 entries exactly. The last entry gives a 60-minute
          // interval as 60 in the minutes field, which TimeSpan carries over into one hour.
          aAii = new AdvancedII[17];
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S13"), new TimeSpan(0, 0, 0,  0,  50), 8);
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S14"), new TimeSpan(0, 0, 0,  0, 100), 8); 
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S15"), new TimeSpan(0, 0, 0,  0, 200), 8);
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S16"), new TimeSpan(0, 0, 0,  0, 500), 8);
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S17"), new TimeSpan(0, 0, 0,  1,   0), 8);
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S18"), new TimeSpan(0, 0, 0,  2,   0), 8);
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S19"), new TimeSpan(0, 0, 0,  5,   0), 8);
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S20"), new TimeSpan(0, 0, 0, 10,   0), 8);
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S21"), new TimeSpan(0, 0, 0, 20,   0), 8);
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S22"), new TimeSpan(0, 0, 0, 30,   0), 8);
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S23"), new TimeSpan(0, 0, 1,  0,   0), 8);
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S24"), new TimeSpan(0, 0, 2,  0,   0), 8);
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S25"), new TimeSpan(0, 0, 5,  0,   0), 8);
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S26"), new TimeSpan(0, 0, 10, 0,   0), 8);
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S27"), new TimeSpan(0, 0, 20, 0,   0), 8);
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S28"), new TimeSpan(0, 0, 30, 0,   0), 8);
-         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S29"), new TimeSpan(0, 0, 60, 0,   0), 8);
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S14"), new TimeSpan(0, 0, 0,  0,  50), 8);
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S15"), new TimeSpan(0, 0, 0,  0, 100), 8); 
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S16"), new TimeSpan(0, 0, 0,  0, 200), 8);
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S17"), new TimeSpan(0, 0, 0,  0, 500), 8);
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S18"), new TimeSpan(0, 0, 0,  1,   0), 8);
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S19"), new TimeSpan(0, 0, 0,  2,   0), 8);
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S20"), new TimeSpan(0, 0, 0,  5,   0), 8);
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S21"), new TimeSpan(0, 0, 0, 10,   0), 8);
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S22"), new TimeSpan(0, 0, 0, 20,   0), 8);
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S23"), new TimeSpan(0, 0, 0, 30,   0), 8);
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S24"), new TimeSpan(0, 0, 1,  0,   0), 8);
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S25"), new TimeSpan(0, 0, 2,  0,   0), 8);
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S26"), new TimeSpan(0, 0, 5,  0,   0), 8);
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S27"), new TimeSpan(0, 0, 10, 0,   0), 8);
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S28"), new TimeSpan(0, 0, 20, 0,   0), 8);
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S29"), new TimeSpan(0, 0, 30, 0,   0), 8);
+         aAii[i++] = new AdvancedII(MT.LU("IG_INT_S30"), new TimeSpan(0, 0, 60, 0,   0), 8);
       }
       public override void GetScopeIntersamples(out ScopeInfo[] aSi)
       {
@@ -308,7 +308,7 @@ namespace CalroVan
          byte cByte9;
          // Chooses the control byte sent to SetupRemoteLog: 0 for a read without logging, 5 for an
          // abort and 3 for anything else.
-         if (nScanCommsAction == ScanCommsAction.Read_NoLog)
+         if (nScanCommsAction == ScanCommsAction.None)
             cByte9 = 0;       // LOGGING_SET_FLAG
          else if (nScanCommsAction == ScanCommsAction.Abort)
             cByte9 = 5;       // SCI_LOGGING_READ_ABORT_RESET;
@@ -619,6 +619,11 @@ namespace CalroVan
             m_nRawData[i] = 0x8000;
 
          return true;
+      }
+
+      public override bool HidReadAllChannels(InterfaceEasySenseHidStream HidStream)
+      {
+         throw new ApplicationException("Not expected to be called");
       }
 
       public override bool GetAnalogueChannelInfo(int nChannel, out string strName, out string strUnits,

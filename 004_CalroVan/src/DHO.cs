@@ -1,0 +1,13 @@
+namespace CalroVan
+{
+    /// <summary>
+    /// Number of timing channels a logger offers, passed to the Capabilities constructor.
+    /// ExternalTrigger: one timing input (the E1L, as GetCapabilities passes 1 for a chain of
+    /// them). Continuous: the two digital inputs A and B, as the other drivers pass 2.
+    /// </summary>
+    public static class DHO
+    {
+        public const int ExternalTrigger = 1;
+        public const int Continuous = 2;
+    }
+}
