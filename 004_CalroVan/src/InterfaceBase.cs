@@ -552,6 +552,10 @@ namespace CalroVan
       sci.strName = sb.ToString();
       nIndex++;
       sb.Length = 0;
+      if (nIndex > nLast)
+      {
+        return false;
+      }
 
       while (buf[nIndex] != 13)
       {
