@@ -533,7 +533,7 @@ namespace CalroVan
                 {
                     // The device path starts 4 bytes into the detail block, just after its size
                     // field; the string is read from there up to its terminator.
-                    IntPtr ptr4 = (IntPtr) (((int) ptr3) + 4);
+                    IntPtr ptr4 = (IntPtr) (((long) ptr3) + 4);
                     string devicePath = Marshal.PtrToStringAuto(ptr4);
                     ptr2 = JalreNex.Win32.CreateFile(devicePath, 0xC0000000, 0, 0, 3, 0, 0);
                     if (ptr2 == ((IntPtr) (-1)))

@@ -506,6 +506,8 @@ namespace CalroVan
 		public override bool RetrieveDataSet_Open(out RetrieveDataType nRetrieveType)
 		{
 			nRetrieveType = RetrieveDataType.Continuous;
+			// A set chosen here is a stored one, whatever the last scan streamed.
+			m_nCurrentFastMode = FastMode.Standard;
             // Only the Vision PC models are browsed over HID; every other model takes the normal
             // retrieve path.
             if ((m_nModel == Model.VisionPCUSB) || (m_nModel == Model.VisionPCWiFi))

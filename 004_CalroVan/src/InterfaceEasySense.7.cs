@@ -304,8 +304,8 @@ namespace CalroVan
 			m_nRetrieveSetNumber = nDataSets-1-dr.Selection;
 			m_bDeleteAfterDownload = dr.EraseAfterDownLoad;
 
-			// A selection of nDataSets gives -1 here, which is treated as no set being chosen.
-			if(m_nRetrieveSetNumber == -1)
+			// The dialog's Selection is -1 when no row is chosen (or none was listed).
+			if(dr.Selection < 0)
 			{
 				RTLHelp.RTLMessageBoxShow(MT.LU("DLG_I_RET_S8"));
 				return false;

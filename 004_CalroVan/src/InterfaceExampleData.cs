@@ -378,10 +378,10 @@ namespace CalroVan
 
          // The dialogue lists its entries with the newest first, and this turns the selection back
          // into a set number. With 3 sets, selecting 0 gives 2 and selecting 2 gives 0. A
-         // Selection of 3 would give -1, which is rejected below.
+         // Selection of -1 (no row chosen) is rejected below.
          m_nRetrieveSetNumber = nMaxNumberOfDataSets - 1 - dr.Selection;   // -1 = most recent
          m_bDeleteAfterDownload = dr.EraseAfterDownLoad;
-         if (m_nRetrieveSetNumber == -1)
+         if (dr.Selection < 0)
          {
             RTLHelp.RTLMessageBoxShow(MT.LU("DLG_I_RET_S8"));
             return false;
