@@ -1305,19 +1305,9 @@ namespace CalroVan
             // EasySense E24/E3 over WiFi
             if (m_nTransportType == Transports.WiFi)
             {
-                m_buf[0] = (byte)'A'; 
-                m_buf[1] = (byte)'Q';
-                m_buf[2] = 0; 
-                m_buf[3] = 0;
-                m_buf[4] = 0;
-                m_buf[5] = 0;
-                m_buf[6] = 0;
-                m_buf[7] = 0; // Calc checksum
-
-                for (int i = 0 ; i < 7 ; i++)
-                    m_buf[7] += m_buf[i];
-
-                if (!Serial(m_ahSerial[0], m_buf, 8, 5))
+                // The same 'A','Q',0 as the stream's stop: edges still on their way and the
+                // reply are drained with it, so they cannot be taken for later replies.
+                if (!RealTimeStreamStop())
                     return false;
             }
             else if (m_nModel == Model.VisionPCUSB)

@@ -13,11 +13,11 @@ framings, chosen by the settings key "hid" (or --framing):
           timing ? A G frame (reply 'S', edges collected until polled with ? R, ? C stops); HID
           stream ? A W mask tbHi tbLo (4 readings low byte first per interval, S T O P ends).
           Folders and files come from the folder named by the settings key "files".
-  hid2    reports carry the frame itself in [1..64]; replies and the logger's own messages come
-          as fragments [1..2] data left including this fragment (big-endian), [3] length (at
-          most 60), [4..] data.
+  hid2    reports carry the frame itself in [1..64]; replies and the end-of-log SACK come as
+          fragments [1..2] data left including this fragment (big-endian), [3] length (at most
+          60), [4..] data; timing edges as [1] count, [2..] data.
 
-Run: python3 hid.py [--config FILE] [--port N] [--framing bridge|hid2] [--files DIR]
+Run: python3 hid.py [--config FILE] [--port N] [--framing bridge|hid2] [--files DIR] [--model N]
 It prints "hid 127.0.0.1:PORT" (port 0 picks a free one).
 """
 import argparse, json, os, socket, socketserver, shutil, struct, sys, threading
@@ -54,7 +54,14 @@ class HidLink:
 class Hid2Link(HidLink):
     def __init__(self, core, sock, files):
         super().__init__(core, sock, files)
-        self.sess = Session('hid2', self.send_reply)
+        self.sess = Session('hid2', self.device_msg)
+
+    def device_msg(self, msg):
+        """A message the logger sends on its own: timing edges come as [1] count, [2..] data."""
+        if self.core.timing:
+            self.report(bytes([len(msg)]) + msg)
+        else:
+            self.send_reply(msg)
 
     def send_reply(self, msg):
         left = len(msg)
@@ -66,7 +73,7 @@ class Hid2Link(HidLink):
     def feed(self, r):
         frame = r[1:24] if self.core.expect_setup is self.sess else r[1:9]
         for reply in self.core.handle(self.sess, frame):
-            self.sess.send_msg(reply)
+            self.send_reply(reply)
 
 
 class BridgeLink(HidLink):
@@ -220,9 +227,11 @@ def main():
     ap.add_argument('--port', type=int, help='HID report TCP port, 0 = any free port')
     ap.add_argument('--framing', choices=('bridge', 'hid2'))
     ap.add_argument('--files', help='folder served to Vision file retrieval')
+    ap.add_argument('--model', type=int, help='model byte, e.g. 22 (Vision) on the bridge, 28 (VLog4 USB) on HID2')
     a = ap.parse_args()
     with open(a.config) as f:
         cfg = json.load(f)
+    cfg['model'] = cfg.get('model') if a.model is None else a.model
     files = a.files or cfg.get('files')
     if files:
         files = os.path.join(os.path.dirname(os.path.abspath(a.config)), files)

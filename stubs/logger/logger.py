@@ -7,16 +7,23 @@ firmware), stored data sets, timing inputs that change at a steady rate.
 
 The device core (class Logger) is transport independent: a complete frame in, reply byte strings
 out; replies that the device sends on its own (stream samples, timing edges, end of a log) go to
-the session's send(). Transports are adapters around it:
+the session's send_msg(). Transports are adapters around it:
   network  loopback TCP, every frame both ways led by an 8-byte little-endian length
   serial   loopback TCP carrying the plain byte stream of a serial line (stubs/win32 ports); the
            FrameSplitter finds the frame boundaries itself
 More adapters (HID report framings) make a Session of their own kind and call Logger.handle.
 
+Settings: model, firmware, serial, clock (ISO time the device clock starts at), port, serial_port,
+timing {period_ms of the input edges, tick_s, count_tick_s}, channels (up to 8: id, class, name,
+units, dp, first, last, first_adc, steps, step_bytes, type, settle_ms, reading {base, amp,
+period_s, step, step_s}, general, ranges, range, configurable, internal, internal_enabled,
+user_cal, firmware, eeprom hex), sets (stored from stand-alone use: kind timing, counting,
+snapshot or continuous, start, count, ...), corrupt_checksum (commands whose reply checksum is
+spoilt, to try the host's checks).
 Run: python3 logger.py [--config FILE] [--port N] [--serial-port N]   (port 0 picks a free one)
 It prints one line per listener, "network 127.0.0.1:PORT" and "serial 127.0.0.1:PORT".
 """
-import argparse, datetime, json, math, os, socket, socketserver, struct, sys, threading, time, zlib
+import argparse, datetime, json, math, os, socket, socketserver, struct, threading, time, zlib
 
 SACK, SWDN, SNAK, SCKS, SINV = (b'SACK"', b'SWDN<', b'SNAK-', b'SCKS4', b'SINVA')
 PRE_FRACTION = {3: .25, 5: .5, 7: .75, 9: 1.0}
@@ -177,7 +184,7 @@ class Logger:
 
     def inputs(self, t):
         """Timing inputs: A changes every edge period, B every second one."""
-        n = int(t / self.edge_period)
+        n = int(t / self.edge_period + 1e-6)
         return (n & 1) | ((n >> 1) & 1) << 1
 
     def stored_set(self, s):
@@ -238,11 +245,9 @@ class Logger:
         return [SACK]
 
     def cmd_AT(self, sess, pm, *p):
-        self.program_mode = pm
         return [with_cs(b'ST' + bytes([pm, 0]))]
 
     def cmd_EA(self, sess, off, *p):
-        self.discovery = not off
         return [SACK]
 
     def cmd_AL(self, sess, fmt, *p):
@@ -315,21 +320,22 @@ class Logger:
         iv = max(time_base_seconds(hi << 8 | lo), 0.005)
         if self.stream:
             self.stream[1].set()
-        stop = threading.Event()
+        stop, t_start = threading.Event(), time.time()
 
         def run():
             k = 1
-            while not stop.wait(max(0, self.t_stream + k * iv - time.time())):
+            while not stop.wait(max(0, t_start + k * iv - time.time())):
                 vals = self.raw_all()
                 sess.send_msg(b''.join(struct.pack('>H', v if mask >> i & 1 else 0) for i, v in enumerate(vals)))
                 k += 1
-        self.t_stream = time.time()
         self.stream = (threading.Thread(target=run, daemon=True), stop)
         self.stream[0].start()
         return []
 
     # timing: edge records [inputs, ticks big-endian] at a steady rate
     def cmd_AG(self, sess, *p):
+        if self.timing:
+            self.timing[1].set()
         stop = threading.Event()
         t_start = time.time()
 
@@ -341,9 +347,9 @@ class Logger:
                 k += 1
         self.timing = (threading.Thread(target=run, daemon=True), stop)
         self.timing[0].start()
-        # Over a plain serial line the start is answered with one byte; otherwise with SACK.
+        # Off the network, models without the PIC HID link answer the start with one byte.
         pic_hid = self.model in (25, 28, 30, 33, 34, 35, 38)
-        return [b'S'] if sess.kind == 'serial' and not pic_hid else [SACK]
+        return [b'S'] if sess.kind != 'network' and not pic_hid else [SACK]
 
     # remote logging and fast/scope scans
     def cmd_BD(self, sess, ram, *p):
@@ -363,7 +369,9 @@ class Logger:
         iv = time_base_seconds(fr[15] << 8 | fr[16])
         n, mask, trig = fr[20] << 8 | fr[21], fr[19], fr[6]
         kind = trig & 0xF0
-        if kind == 0x10:  # start at the clock time in the frame
+        # Trigger byte 6: 0x00 none and 0x20 Enter (taken as pressed at once) start now, 0x10 at the
+        # clock time in bytes 0-5, 0x40-0x70 on a channel's level or edge (0x08: input A or B).
+        if kind == 0x10:
             try:
                 at = datetime.datetime(2000 + from_bcd(fr[0]), from_bcd(fr[1]), from_bcd(fr[2]), from_bcd(fr[3]), from_bcd(fr[4]), from_bcd(fr[5]))
             except ValueError:

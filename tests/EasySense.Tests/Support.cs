@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using CalroVan;
+using JalreNex;
+using Microsoft.Win32;
+using Xunit;
+
+// MT, AppDataStore and the sensor override are process-wide.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// The logger stand-in (stubs/logger/logger.py) on a free loopback port, with the settings given.
+/// Channel 0: temperature sensor 1 with a 5-point table and a steady raw 20000 (36.0 C); channel
+/// 1: voltage sensor 18 with two ranges, its raw rising by 100 every 20 ms; channels 2 and 3
+/// empty. Stored: a timing set, a counting set and a snapshot set.
+/// </summary>
+sealed class LoggerStandIn : IDisposable
+{
+	readonly Process m_p;
+	readonly string m_strConf = Path.Combine(Path.GetTempPath(), "logger-" + Guid.NewGuid().ToString("N") + ".json");
+	public readonly int Port;
+
+	public LoggerStandIn(int nModel = 29, string strExtra = "")
+	{
+		File.WriteAllText(m_strConf, @"{""model"": " + nModel + @", ""firmware"": 34, ""serial"": ""40123456"",
+ ""clock"": ""2001-01-01T00:00:00"", ""timing"": {""period_ms"": 50, ""tick_s"": 5.33333333e-06, ""count_tick_s"": 2.1333333333e-05},
+ ""channels"": [
+  {""id"": 1, ""class"": 1, ""name"": ""Temperature"", ""units"": ""C"", ""dp"": 1, ""first"": -10.0, ""last"": 110.0,
+   ""first_adc"": 2000, ""steps"": [10000, 15000, 15000, 10000], ""type"": 1, ""settle_ms"": 500, ""reading"": {""base"": 20000},
+   ""general"": ""Temperature sensor"", ""eeprom"": ""0001020304050607""},
+  {""id"": 18, ""class"": 18, ""name"": ""Voltage"", ""units"": ""V"", ""dp"": 2, ""first"": -10.0, ""last"": 10.0, ""steps"": [65535],
+   ""reading"": {""base"": 30000, ""step"": 100, ""step_s"": 0.02}, ""general"": ""Voltage sensor"", ""ranges"": [""+/-1 V"", ""+/-10 V""],
+   ""range"": 1, ""configurable"": 1, ""user_cal"": [1, 2], ""firmware"": 7}],
+ ""sets"": [
+  {""kind"": ""timing"", ""start"": ""2026-03-01T10:00:00"", ""count"": 12, ""period_ms"": 100, ""mode"": 16},
+  {""kind"": ""counting"", ""start"": ""2026-03-01T11:00:00"", ""count"": 6, ""period_ms"": 1000, ""mode"": 240},
+  {""kind"": ""snapshot"", ""start"": ""2026-03-01T12:00:00"", ""count"": 3, ""mask"": 1, ""time_base"": 8202, ""comments"": [""beaker A"", """", ""beaker C""]}]" + strExtra + "}");
+		string strDir = AppDomain.CurrentDomain.BaseDirectory;
+		while (!File.Exists(Path.Combine(strDir, "stubs", "logger", "logger.py")))
+			strDir = Path.GetDirectoryName(strDir.TrimEnd(Path.DirectorySeparatorChar));
+		m_p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(strDir, "stubs", "logger", "logger.py") + "\" --port 0 --config \"" + m_strConf + "\"")
+			{ UseShellExecute = false, RedirectStandardOutput = true });
+		string strLine = m_p.StandardOutput.ReadLine();
+		Port = int.Parse(strLine.Substring(strLine.LastIndexOf(':') + 1));
+	}
+
+	public void Dispose()
+	{
+		try { m_p.Kill(); } catch (InvalidOperationException) { }
+		m_p.Dispose();
+		File.Delete(m_strConf);
+	}
+}
+
+/// <summary>
+/// The host's part as the 004 example does it: the shipped text file, a settings location saying
+/// the logger is on the network, the sensor override file, InterfaceHandler.NewInterface, and a
+/// TcpClient handed over with GiveValidIp.
+/// </summary>
+public abstract class EasySenseTestBase : IDisposable
+{
+	static readonly Lazy<bool> s_init = new Lazy<bool>(() =>
+	{
+		string strObjects = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "objects", "objects.txt");
+		string[] astrIds = File.ReadAllLines(strObjects).Select(s => s.Trim()).Where(s => s.Length > 0 && s[0] != ';').Select(s => s.Split(' ')[0]).ToArray();
+		Assert.Empty(Ui.WithModals(() => MT.InitialiseMessageStrings(astrIds, strObjects)));
+		return true;
+	});
+
+	readonly string m_strRegPath = @"Software\EasySenseTests\" + Guid.NewGuid().ToString("N");
+	protected readonly string OverrideFile = Path.Combine(Path.GetTempPath(), "override-" + Guid.NewGuid().ToString("N") + ".txt");
+	readonly List<IDisposable> m_alOwned = new List<IDisposable>();
+
+	protected EasySenseTestBase()
+	{
+		Assert.True(s_init.Value);
+		AppDataStore.SetLocation(@"HKEY_CURRENT_USER\" + m_strRegPath);
+		AppDataStore.Set("Connection", "Network");
+		File.WriteAllText(OverrideFile, "NewSensor\tT1\t1\nCaltable\t1\tAir temperature\tdegC\n" +
+			"NewSensor\tV18\t2\nCaltable\t18\tVoltage 1 V\tV\nCaltable\t18\tVoltage 10 V\tV\nGeneralString\tVoltage, two ranges\nRange\tlow\nRange\thigh\n");
+		Assert.Empty(Ui.WithModals(() => InterfaceEasySense.ReadInOverrideStrings(OverrideFile)));
+	}
+
+	/// <summary>Starts a stand-in and opens the logger on it over the network.</summary>
+	protected InterfaceEasySense Open(int nModel = 29, string strExtra = "")
+	{
+		InterfaceEasySense ies = Connect(nModel, strExtra);
+		Assert.True(ies.Open());
+		return ies;
+	}
+
+	protected InterfaceEasySense Connect(int nModel = 29, string strExtra = "")
+	{
+		var standIn = new LoggerStandIn(nModel, strExtra);
+		m_alOwned.Add(standIn);
+		InterfaceBase ifc = new InterfaceHandler("", AppDomain.CurrentDomain.BaseDirectory,
+			new[] { InterfaceHandler.InterfaceTypes.EasySense }).NewInterface();
+		var tcp = new TcpClient("127.0.0.1", standIn.Port);
+		m_alOwned.Add(tcp);
+		Ui.WithModals(() => ifc.GiveValidIp(tcp));
+		return (InterfaceEasySense)ifc;
+	}
+
+	/// <summary>Asks the logger for its number of stored data sets ('B','H').</summary>
+	protected static int DataSetCount(InterfaceEasySense ies)
+	{
+		byte[] buf = new byte[8] { (byte)'B', (byte)'H', 0, 0, 0, 0, 0, (byte)('B' + 'H') };
+		Assert.True(ies.RAW_Serial(buf, 8, 5));
+		return buf[2];
+	}
+
+	/// <summary>Retrieve through the dialog, choosing row (newest first; -1 none) and erase.</summary>
+	protected static bool RetrieveOpen(InterfaceEasySense ies, int nRow, bool bErase, out InterfaceBase.RetrieveDataType rdt, List<Form> seen = null)
+	{
+		InterfaceBase.RetrieveDataType r = InterfaceBase.RetrieveDataType.Continuous;
+		bool bOk = false;
+		var forms = Ui.WithModals(() => bOk = ies.RetrieveDataSet_Open(out r), f =>
+		{
+			if (f is DialogRetrieve)
+			{
+				ListView lv = Ui.Find<ListView>(f).Single();
+				foreach (ListViewItem it in lv.Items)
+					it.Selected = it.Index == nRow;
+				Ui.Find<CheckBox>(f).Single().Checked = bErase;
+			}
+			f.DialogResult = DialogResult.OK;
+		});
+		seen?.AddRange(forms);
+		rdt = r;
+		return bOk;
+	}
+
+	public void Dispose()
+	{
+		foreach (IDisposable d in m_alOwned)
+			d.Dispose();
+		Registry.CurrentUser.DeleteSubKeyTree(m_strRegPath, false);
+		File.Delete(OverrideFile);
+	}
+}
+
+static class Ui
+{
+	/// <summary>
+	/// Runs show (which opens modal forms on this thread) while a timer hands each modal form to
+	/// handle (default: OK). Forms still open after about 10 s are closed, so no test can hang.
+	/// </summary>
+	public static List<Form> WithModals(Action show, Action<Form> handle = null)
+	{
+		var seen = new List<Form>();
+		int nTicks = 0;
+		using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+		{
+			timer.Tick += (s, e) =>
+			{
+				nTicks++;
+				foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToArray())
+				{
+					if (nTicks > 100)
+						f.Close();
+					else if (!seen.Contains(f))
+					{
+						seen.Add(f);
+						(handle ?? (x => x.DialogResult = DialogResult.OK))(f);
+					}
+				}
+			};
+			timer.Start();
+			show();
+		}
+		return seen;
+	}
+
+	public static IEnumerable<T> Find<T>(Control c) where T : Control =>
+		c.Controls.Cast<Control>().SelectMany(x => (x is T t ? new[] { t } : new T[0]).Concat(Find<T>(x)));
+
+	/// <summary>Polls until done or about 10 s have passed.</summary>
+	public static bool WaitFor(Func<bool> done)
+	{
+		DateTime end = DateTime.Now.AddSeconds(10);
+		while (!done())
+		{
+			if (DateTime.Now > end)
+				return false;
+			Thread.Sleep(20);
+		}
+		return true;
+	}
+}
