@@ -987,8 +987,7 @@ namespace CalroVan
 			}
 
 			/// <summary>
-			/// When the read index reaches the end, that call only wraps it and still returns true
-			/// with a zeroed sample.
+			/// When the read index reaches the end, it wraps and the sample at the start is read.
 			/// </summary>
 			public bool GetSample(out byte[] RawSample)
 			{
@@ -999,9 +998,8 @@ namespace CalroVan
 
 				if (_NextSample == _NextFree)
 					return false;
-				else if (_NextSample >= _RawSamples.Length)
+				if (_NextSample >= _RawSamples.Length)
 					_NextSample = 0;
-				else
 				{
 					for (Offset = 0; Offset < _SampleSize; Offset++)
 					{

@@ -14,7 +14,8 @@
 #define MAX_SETTINGS 128
 static char keys[MAX_SETTINGS][64], vals[MAX_SETTINGS][256];
 static int count;
-static time_t loaded_mtime;
+static struct timespec loaded_mtime;
+static char loaded_path[512];
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 
 static void reload(void)
@@ -22,7 +23,8 @@ static void reload(void)
     const char *path = getenv("WIN32STUB_CONF");
     struct stat st;
     if (!path || stat(path, &st) != 0) { count = 0; return; }
-    if (count && st.st_mtime == loaded_mtime) return;
+    if (count && st.st_mtim.tv_sec == loaded_mtime.tv_sec && st.st_mtim.tv_nsec == loaded_mtime.tv_nsec
+        && strcmp(path, loaded_path) == 0) return;
     FILE *f = fopen(path, "r");
     if (!f) return;
     char line[400];
@@ -38,7 +40,8 @@ static void reload(void)
         count++;
     }
     fclose(f);
-    loaded_mtime = st.st_mtime;
+    loaded_mtime = st.st_mtim;
+    snprintf(loaded_path, sizeof loaded_path, "%s", path);
 }
 
 const char *stub_get(const char *key)

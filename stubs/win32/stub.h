@@ -7,7 +7,7 @@
 #include <stddef.h>
 
 /* Value of `key` in the settings file named by the environment variable WIN32STUB_CONF
-   (lines of key=value, # starts a comment), or NULL. The file is read again when it changes. */
+   (lines of key=value, # starts a comment), or NULL. The file is read again when it or the variable changes. */
 const char *stub_get(const char *key);
 /* Integer setting, or `def` when absent. */
 long stub_get_int(const char *key, long def);
