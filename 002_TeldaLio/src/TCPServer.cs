@@ -57,6 +57,7 @@ namespace TeldaLio
             if (_Listening == false)
             {
                 _ClientConnected = false;
+                _Listening = true;
                 _ListenThread = new Thread(new ThreadStart(ListenThreadProc));
                 _ListenThread.Start();
             }
@@ -133,7 +134,6 @@ namespace TeldaLio
             this._Listener = new TcpListener(LocalAddress, LISTEN_PORT);
             _Listener.Start();
             MakeDetails();            
-            _Listening = true;
             while (_Listening)
             {
                 if (_Listener.Pending() == true)
