@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace TeldaLio.Tests
+{
+	/// <summary>
+	/// The proxy as its start runs it, over the dongle stand-in (stubs/dongle), with the test as
+	/// the phone (UDP and TCP to this host's own address, which the proxy binds) and as the logger
+	/// behind the peripheral. The proxy's ports are fixed, so all its tests are in this one class
+	/// and run one at a time.
+	/// </summary>
+	public class ProxyServerTests : IDisposable
+	{
+		const int WAIT = 10000;
+		static readonly IPAddress Host = Dns.GetHostAddresses(Dns.GetHostName()).First(a => a.AddressFamily == AddressFamily.InterNetwork);
+		readonly TcpListener Logger = new TcpListener(IPAddress.Loopback, 0);
+		readonly UdpClient Phone = new UdpClient(new IPEndPoint(Host, 0));
+		Process Dongle;
+		ProxyServer Proxy;
+
+		/// <summary>
+		/// Two loggers with complete names and one advertising only a shortened name.
+		/// </summary>
+		void Start()
+		{
+			Logger.Start();
+			string Settings = Path.GetTempFileName();
+			File.WriteAllText(Settings, "names=MIRORIA-01,MIRORIA-02\nshort_names=MIRORIA-03\nforward=127.0.0.1:" + ((IPEndPoint)Logger.LocalEndpoint).Port + "\n");
+			string Script = Path.Combine(Root(), "stubs", "dongle", "dongle.py");
+			Dongle = Process.Start(new ProcessStartInfo("python3", "\"" + Script + "\" \"" + Settings + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+			Task<string> PortName = Dongle.StandardOutput.ReadLineAsync();
+			Assert.True(PortName.Wait(WAIT));
+			Environment.SetEnvironmentVariable("TELDALIO_PORT", PortName.Result);
+			Proxy = new ProxyServer();
+			Assert.True(Proxy.StartService());
+		}
+
+		public void Dispose()
+		{
+			if (Proxy != null && Proxy.ServiceRunning)
+				Proxy.StopService();
+			if (Dongle != null)
+				Dongle.Kill();
+			Logger.Stop();
+			Phone.Close();
+		}
+
+		static string Root()
+		{
+			string Dir = AppDomain.CurrentDomain.BaseDirectory;
+			while (!File.Exists(Path.Combine(Dir, "stubs", "dongle", "dongle.py")))
+				Dir = Path.GetDirectoryName(Dir.TrimEnd(Path.DirectorySeparatorChar));
+			return Dir;
+		}
+
+		void Send(string Request)
+		{
+			byte[] Bytes = Encoding.UTF8.GetBytes(Request);
+			Phone.Send(Bytes, Bytes.Length, new IPEndPoint(Host, 8888));
+		}
+
+		/// <summary>
+		/// Sends a request to the proxy's UDP port and collects the replies until none comes for 250 ms.
+		/// </summary>
+		List<string> Ask(string Request)
+		{
+			Send(Request);
+			List<string> Replies = new List<string>();
+			Phone.Client.ReceiveTimeout = 250;
+			try
+			{
+				while (true)
+				{
+					IPEndPoint From = null;
+					Replies.Add(Encoding.UTF8.GetString(Phone.Receive(ref From)));
+				}
+			}
+			catch (SocketException) { }
+			return Replies;
+		}
+
+		/// <summary>
+		/// Repeats the request (the proxy learns of loggers from their adverts) until Count replies come.
+		/// </summary>
+		List<string> AskUntil(string Request, int Count)
+		{
+			List<string> Replies = new List<string>();
+			for (int Tries = 0; Tries < 40 && Replies.Count < Count; Tries++)
+				Replies = Ask(Request);
+			return Replies;
+		}
+
+		static void WriteFrame(Stream Stream, byte[] Payload)
+		{
+			Stream.Write(BitConverter.GetBytes((long)Payload.Length), 0, 8);
+			Stream.Write(Payload, 0, Payload.Length);
+		}
+
+		static byte[] ReadBytes(Stream Stream, int Count)
+		{
+			byte[] Bytes = new byte[Count];
+			for (int Done = 0, Read; Done < Count; Done += Read)
+				Assert.NotEqual(0, Read = Stream.Read(Bytes, Done, Count - Done));
+			return Bytes;
+		}
+
+		static byte[] ReadFrame(Stream Stream)
+		{
+			return ReadBytes(Stream, (int)BitConverter.ToInt64(ReadBytes(Stream, 8), 0));
+		}
+
+		static byte[] Payload(int Length, int Seed)
+		{
+			return Enumerable.Range(Seed, Length).Select(i => (byte)(i * 7)).ToArray();
+		}
+
+		string Details { get { return "DHG3\0" + Host + "\08000\01"; } }
+
+		[Fact]
+		public void DiscoveryListsLoggersWithACompleteNameAndSelectsOneByName()
+		{
+			Start();
+			List<string> Loggers = AskUntil("DHG0", 2);
+			Assert.Equal(new[] { "DHG1\00\00.0.0.0\0MIRORIA-01\0\0\n", "DHG1\00\00.0.0.0\0MIRORIA-02\0\0\n" }, Loggers.OrderBy(s => s));
+
+			// An unknown name gets no reply, so the first reply is the one to the known name.
+			Send("DHG4\0NOSUCH");
+			Assert.Equal(new[] { Details }, AskUntil("DHG4\0MIRORIA-02", 1));
+		}
+
+		[Fact]
+		public void RelaysBothWaysAndServesTheNextPhoneAfterOneLeaves()
+		{
+			Start();
+			// After a phone leaves, the proxy answers again once it has scanned the logger again.
+			for (int Session = 0; Session < 2; Session++)
+			{
+				Assert.Equal(new[] { Details }, AskUntil("DHG4\0MIRORIA-01", 1));
+				TcpClient Tcp = new TcpClient();
+				Tcp.Connect(Host, 8000);
+				NetworkStream ToPhone = Tcp.GetStream();
+				ToPhone.ReadTimeout = WAIT;
+				byte[] Request = Payload(100, Session);
+				WriteFrame(ToPhone, Request);
+
+				Task<TcpClient> Accept = Logger.AcceptTcpClientAsync();
+				Assert.True(Accept.Wait(WAIT));
+				NetworkStream ToLogger = Accept.Result.GetStream();
+				ToLogger.ReadTimeout = WAIT;
+				Assert.Equal(Request, ReadFrame(ToLogger));
+				byte[] Reply = Payload(1500, Session + 1);
+				WriteFrame(ToLogger, Reply);
+				Assert.Equal(Reply, ReadFrame(ToPhone));
+
+				// The phone leaving drops the BLE link, which ends the peripheral's connection.
+				Tcp.Close();
+				Assert.Equal(0, ToLogger.Read(new byte[1], 0, 1));
+				Accept.Result.Close();
+			}
+			Assert.Equal(new[] { Details }, AskUntil("DHG4\0MIRORIA-01", 1));
+		}
+
+		[Fact]
+		public void StopClosesTheProxyPorts()
+		{
+			Start();
+			Assert.Equal(2, AskUntil("DHG0", 2).Count);
+			Proxy.StopService();
+			Assert.Throws<SocketException>(() => new TcpClient().Connect(Host, 8000));
+			new UdpClient(8888).Close();
+		}
+
+		[Fact]
+		public void StartReportsADongleThatCannotBeOpened()
+		{
+			Task<object> Run = Task.Run(() => typeof(ProxyServer).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "/nonexistent/dongle" } }));
+			Assert.True(Run.Wait(WAIT));
+			Assert.Equal(1, Run.Result);
+		}
+	}
+}
