@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using CalroVan;
+using TestShared;
 using Xunit;
 
 [Collection("CalroVan statics")]

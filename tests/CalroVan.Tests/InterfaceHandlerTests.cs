@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using CalroVan;
 using JalreNex;
+using TestShared;
 using Xunit;
 
 [Collection("CalroVan statics")]

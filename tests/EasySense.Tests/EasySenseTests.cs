@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using CalroVan;
+using TestShared;
 using Xunit;
 
 /// <summary>
@@ -29,17 +30,23 @@ public class EasySenseTests : EasySenseTestBase
 
 		// The stand-in's clock starts in 2001; a log started now carries the clock the open set.
 		Assert.True(ies.SetupRemote(InterfaceBase.TriggerOnType.None, DateTime.Now, 0, 0, 0, 0, 0, TimeSpan.FromMilliseconds(10), 1, 1));
+		int nCh, nSamples, nPre;
+		DateTime dt;
+		OpenNewLog(ies, out nCh, out nSamples, out nPre, out dt);
+		Assert.InRange((DateTime.Now - dt).TotalSeconds, -5, 60);
+		ies.Close();
+	}
+
+	/// <summary>Waits for the log just set up to end, then opens it (deleted on close) and reads its header.</summary>
+	static void OpenNewLog(InterfaceEasySense ies, out int nCh, out int nSamples, out int nPre, out DateTime dt)
+	{
 		Assert.True(Ui.WaitFor(() => DataSetCount(ies) == 4));
 		InterfaceBase.RetrieveDataType rdt;
 		Assert.True(ies.RetrieveLastDataSetWithDelete_Open(out rdt));
-		int nCh, nSamples, nPre;
 		bool bPre;
 		TimeSpan ts;
-		DateTime dt;
 		string strDesc;
 		Assert.True(ies.RetrieveDataSet_GetAnalogueInfo(out nCh, out nSamples, out bPre, out nPre, out ts, out dt, out strDesc));
-		Assert.InRange((DateTime.Now - dt).TotalSeconds, -5, 60);
-		ies.Close();
 	}
 
 	[Fact]
@@ -127,6 +134,18 @@ public class EasySenseTests : EasySenseTestBase
 		}
 	}
 
+	/// <summary>Opens the newest set (deleted on close) and reads its samples.</summary>
+	static List<float[]> ReadLastSet(InterfaceEasySense ies, int nChannels)
+	{
+		InterfaceBase.RetrieveDataType rdt;
+		Assert.True(ies.RetrieveLastDataSetWithDelete_Open(out rdt));
+		int nSamples;
+		TimeSpan ts;
+		List<float[]> samples;
+		ReadAnalogueSet(ies, nChannels, out nSamples, out ts, out samples);
+		return samples;
+	}
+
 	[Fact]
 	public void RemoteLog_RetrieveReadsItBack_AndDeletesOnClose()
 	{
@@ -169,15 +188,9 @@ public class EasySenseTests : EasySenseTestBase
 		float fLevel = ies.Calibrate(nRaw + 1550, ref ies.m_aSensorCalInfo[1]);
 		Assert.True(ies.SetupRemote(InterfaceBase.TriggerOnType.Analogue, DateTime.Now, InterfaceBase.TriggerComparisonType.RisingEdge, 1, fLevel,
 			0, InterfaceBase.TriggerPrePositionType.N_50PC, TimeSpan.FromMilliseconds(20), 2, 10));
-		Assert.True(Ui.WaitFor(() => DataSetCount(ies) == 4));
-		InterfaceBase.RetrieveDataType rdt;
-		Assert.True(ies.RetrieveLastDataSetWithDelete_Open(out rdt));
 		int nCh, nSamples, nPre;
-		bool bPre;
-		TimeSpan ts;
 		DateTime dt;
-		string strDesc;
-		Assert.True(ies.RetrieveDataSet_GetAnalogueInfo(out nCh, out nSamples, out bPre, out nPre, out ts, out dt, out strDesc));
+		OpenNewLog(ies, out nCh, out nSamples, out nPre, out dt);
 		Assert.Equal(new[] { 1, 10, 5 }, new[] { nCh, nSamples, nPre });
 		var af = new float[1];
 		for (int i = 0; i < nSamples; i++)
@@ -194,13 +207,8 @@ public class EasySenseTests : EasySenseTestBase
 		bool bDone = false;
 		Assert.True(ies.SetupFastScopeScan(InterfaceBase.TriggerOnType.None, DateTime.Now, 0, 0, 0, 0, 0, TimeSpan.FromMilliseconds(1), 1, 50, InterfaceBase.ScanCommsAction.Scan, null));
 		Assert.True(Ui.WaitFor(() => ies.FastAndScopeIsScanFinished(out bDone) && bDone));
-		InterfaceBase.RetrieveDataType rdt;
-		Assert.True(ies.RetrieveLastDataSetWithDelete_Open(out rdt));
-		int nSamples;
-		TimeSpan ts;
-		List<float[]> samples;
-		ReadAnalogueSet(ies, 1, out nSamples, out ts, out samples);
-		Assert.Equal(50, nSamples);
+		List<float[]> samples = ReadLastSet(ies, 1);
+		Assert.Equal(50, samples.Count);
 		Assert.All(samples, af => Assert.Equal(TEMP, af[0], 3));
 		Assert.True(ies.RetrieveDataSet_Close());
 		Assert.Equal(3, DataSetCount(ies));
@@ -210,9 +218,7 @@ public class EasySenseTests : EasySenseTestBase
 		Thread.Sleep(200);
 		Assert.True(ies.FastAndScopeAbortScan());
 		Assert.True(Ui.WaitFor(() => ies.FastAndScopeIsScanFinished(out bDone) && bDone));
-		Assert.True(ies.RetrieveLastDataSetWithDelete_Open(out rdt));
-		ReadAnalogueSet(ies, 1, out nSamples, out ts, out samples);
-		Assert.InRange(nSamples, 1, 999);
+		Assert.InRange(ReadLastSet(ies, 1).Count, 1, 999);
 	}
 
 	[Fact]
@@ -226,19 +232,17 @@ public class EasySenseTests : EasySenseTestBase
 		Assert.True(are.WaitOne(10000));
 		bool bDone;
 		Assert.True(ies.FastAndScopeIsScanFinished(out bDone) && bDone);
-		InterfaceBase.RetrieveDataType rdt;
-		Assert.True(ies.RetrieveLastDataSetWithDelete_Open(out rdt));
-		int nSamples;
-		TimeSpan ts;
-		List<float[]> samples;
-		ReadAnalogueSet(ies, 2, out nSamples, out ts, out samples);
-		Assert.Equal(8, nSamples);
+		List<float[]> samples = ReadLastSet(ies, 2);
+		Assert.Equal(8, samples.Count);
 		Assert.All(samples, af => Assert.Equal(TEMP, af[0], 3));
 		Assert.True(samples[7][1] > samples[0][1]);
 		Assert.True(ies.RetrieveDataSet_Close());
 
 		// A stored set retrieved afterwards is the device's, not the streamed one.
+		InterfaceBase.RetrieveDataType rdt;
 		Assert.True(RetrieveOpen(ies, 0, false, out rdt));
+		int nSamples;
+		TimeSpan ts;
 		ReadAnalogueSet(ies, 1, out nSamples, out ts, out samples);
 		Assert.Equal(3, nSamples);
 	}

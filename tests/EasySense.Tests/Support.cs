@@ -4,11 +4,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Threading;
 using System.Windows.Forms;
 using CalroVan;
 using JalreNex;
 using Microsoft.Win32;
+using TestShared;
 using Xunit;
 
 // MT, AppDataStore and the sensor override are process-wide.
@@ -23,7 +23,7 @@ using Xunit;
 sealed class LoggerStandIn : IDisposable
 {
 	readonly Process m_p;
-	readonly string m_strConf = Path.Combine(Path.GetTempPath(), "logger-" + Guid.NewGuid().ToString("N") + ".json");
+	readonly string m_strConf = Host.Temp("logger-", ".json");
 	public readonly int Port;
 
 	public LoggerStandIn(int nModel = 29, string strExtra = "")
@@ -41,19 +41,13 @@ sealed class LoggerStandIn : IDisposable
   {""kind"": ""timing"", ""start"": ""2026-03-01T10:00:00"", ""count"": 12, ""period_ms"": 100, ""mode"": 16},
   {""kind"": ""counting"", ""start"": ""2026-03-01T11:00:00"", ""count"": 6, ""period_ms"": 1000, ""mode"": 240},
   {""kind"": ""snapshot"", ""start"": ""2026-03-01T12:00:00"", ""count"": 3, ""mask"": 1, ""time_base"": 8202, ""comments"": [""beaker A"", """", ""beaker C""]}]" + strExtra + "}");
-		string strDir = AppDomain.CurrentDomain.BaseDirectory;
-		while (!File.Exists(Path.Combine(strDir, "stubs", "logger", "logger.py")))
-			strDir = Path.GetDirectoryName(strDir.TrimEnd(Path.DirectorySeparatorChar));
-		m_p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(strDir, "stubs", "logger", "logger.py") + "\" --port 0 --config \"" + m_strConf + "\"")
-			{ UseShellExecute = false, RedirectStandardOutput = true });
-		string strLine = m_p.StandardOutput.ReadLine();
+		string strLine = Host.Start("logger/logger.py", "--port 0 --config \"" + m_strConf + "\"", out m_p)[0];
 		Port = int.Parse(strLine.Substring(strLine.LastIndexOf(':') + 1));
 	}
 
 	public void Dispose()
 	{
-		try { m_p.Kill(); } catch (InvalidOperationException) { }
-		m_p.Dispose();
+		Host.Stop(m_p);
 		File.Delete(m_strConf);
 	}
 }
@@ -67,14 +61,13 @@ public abstract class EasySenseTestBase : IDisposable
 {
 	static readonly Lazy<bool> s_init = new Lazy<bool>(() =>
 	{
-		string strObjects = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "objects", "objects.txt");
-		string[] astrIds = File.ReadAllLines(strObjects).Select(s => s.Trim()).Where(s => s.Length > 0 && s[0] != ';').Select(s => s.Split(' ')[0]).ToArray();
-		Assert.Empty(Ui.WithModals(() => MT.InitialiseMessageStrings(astrIds, strObjects)));
+		string[] astrIds = Host.ObjectIds();
+		Assert.Empty(Ui.WithModals(() => MT.InitialiseMessageStrings(astrIds, Host.Objects)));
 		return true;
 	});
 
-	readonly string m_strRegPath = @"Software\EasySenseTests\" + Guid.NewGuid().ToString("N");
-	protected readonly string OverrideFile = Path.Combine(Path.GetTempPath(), "override-" + Guid.NewGuid().ToString("N") + ".txt");
+	readonly string m_strRegPath = Host.RegPath("EasySenseTests");
+	protected readonly string OverrideFile = Host.Temp("override-", ".txt");
 	readonly List<IDisposable> m_alOwned = new List<IDisposable>();
 
 	protected EasySenseTestBase()
@@ -99,7 +92,7 @@ public abstract class EasySenseTestBase : IDisposable
 	{
 		var standIn = new LoggerStandIn(nModel, strExtra);
 		m_alOwned.Add(standIn);
-		InterfaceBase ifc = new InterfaceHandler("", AppDomain.CurrentDomain.BaseDirectory,
+		InterfaceBase ifc = new InterfaceHandler("", Host.App,
 			new[] { InterfaceHandler.InterfaceTypes.EasySense }).NewInterface();
 		var tcp = new TcpClient("127.0.0.1", standIn.Port);
 		m_alOwned.Add(tcp);
@@ -142,54 +135,5 @@ public abstract class EasySenseTestBase : IDisposable
 			d.Dispose();
 		Registry.CurrentUser.DeleteSubKeyTree(m_strRegPath, false);
 		File.Delete(OverrideFile);
-	}
-}
-
-static class Ui
-{
-	/// <summary>
-	/// Runs show (which opens modal forms on this thread) while a timer hands each modal form to
-	/// handle (default: OK). Forms still open after about 10 s are closed, so no test can hang.
-	/// </summary>
-	public static List<Form> WithModals(Action show, Action<Form> handle = null)
-	{
-		var seen = new List<Form>();
-		int nTicks = 0;
-		using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
-		{
-			timer.Tick += (s, e) =>
-			{
-				nTicks++;
-				foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToArray())
-				{
-					if (nTicks > 100)
-						f.Close();
-					else if (!seen.Contains(f))
-					{
-						seen.Add(f);
-						(handle ?? (x => x.DialogResult = DialogResult.OK))(f);
-					}
-				}
-			};
-			timer.Start();
-			show();
-		}
-		return seen;
-	}
-
-	public static IEnumerable<T> Find<T>(Control c) where T : Control =>
-		c.Controls.Cast<Control>().SelectMany(x => (x is T t ? new[] { t } : new T[0]).Concat(Find<T>(x)));
-
-	/// <summary>Polls until done or about 10 s have passed.</summary>
-	public static bool WaitFor(Func<bool> done)
-	{
-		DateTime end = DateTime.Now.AddSeconds(10);
-		while (!done())
-		{
-			if (DateTime.Now > end)
-				return false;
-			Thread.Sleep(20);
-		}
-		return true;
 	}
 }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using CalroVan;
+using TestShared;
 using Xunit;
 
 /// <summary>
@@ -17,11 +18,9 @@ public class HidTests : HidTestBase
 	const float TEMP = 36.0f, LIGHT = 750f;
 	const int BRIDGE_VID = 0x04D8, BRIDGE_PID = 0x000C, HID2_VID = 0x04D8, HID2_PID = 0xF538;
 
-	[Fact]
-	public void Open_OverBridge_VisionReadsChannels()
+	static void ReadsChannels(InterfaceEasySense ies, InterfaceEasySense.Model model)
 	{
-		InterfaceEasySense ies = Open(22, "bridge", BRIDGE_VID, BRIDGE_PID);
-		Assert.Equal((int)InterfaceEasySense.Model.VisionPCUSB, ies.GetUnitType());
+		Assert.Equal((int)model, ies.GetUnitType());
 		ChannelInfo(ies, 0);
 		ChannelInfo(ies, 1);
 		Assert.True(ies.ReadAllChannels());
@@ -31,16 +30,15 @@ public class HidTests : HidTestBase
 	}
 
 	[Fact]
+	public void Open_OverBridge_VisionReadsChannels()
+	{
+		ReadsChannels(Open(22, "bridge", BRIDGE_VID, BRIDGE_PID), InterfaceEasySense.Model.VisionPCUSB);
+	}
+
+	[Fact]
 	public void Open_OverHid2_ReadsChannels()
 	{
-		InterfaceEasySense ies = Open(28, "hid2", HID2_VID, HID2_PID);
-		Assert.Equal((int)InterfaceEasySense.Model.VLog4USB, ies.GetUnitType());
-		ChannelInfo(ies, 0);
-		ChannelInfo(ies, 1);
-		Assert.True(ies.ReadAllChannels());
-		Assert.Equal(TEMP, Value(ies, 0), 3);
-		Assert.Equal(LIGHT, Value(ies, 1), 3);
-		ies.Close();
+		ReadsChannels(Open(28, "hid2", HID2_VID, HID2_PID), InterfaceEasySense.Model.VLog4USB);
 	}
 
 	[Fact]

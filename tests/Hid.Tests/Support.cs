@@ -1,13 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Threading;
-using System.Windows.Forms;
 using CalroVan;
 using JalreNex;
 using Microsoft.Win32;
+using TestShared;
 using Xunit;
 
 // MT, AppDataStore, the sensor override and the stand-in settings are process-wide.
@@ -23,22 +20,19 @@ using Xunit;
 /// </summary>
 public abstract class HidTestBase : IDisposable
 {
-	static readonly string s_strApp = AppDomain.CurrentDomain.BaseDirectory;
-	static readonly string s_strConf = Path.Combine(Path.GetTempPath(), "hid-tests-" + Guid.NewGuid().ToString("N") + ".conf");
+	static readonly string s_strConf = Host.Temp("hid-tests-", ".conf");
 	static readonly Lazy<bool> s_init = new Lazy<bool>(() =>
 	{
-		string strObjects = Path.Combine(s_strApp, "objects", "objects.txt");
-		MT.InitialiseMessageStrings(File.ReadAllLines(strObjects).Select(s => s.Trim())
-			.Where(s => s.Length > 0 && s[0] != ';').Select(s => s.Split(' ')[0]).ToArray(), strObjects);
-		InterfaceEasySense.ReadInOverrideStrings(Path.Combine(s_strApp, "NoSensorOverride.txt"));
+		MT.InitialiseMessageStrings(Host.ObjectIds(), Host.Objects);
+		InterfaceEasySense.ReadInOverrideStrings(Path.Combine(Host.App, "NoSensorOverride.txt"));
 		Environment.SetEnvironmentVariable("WIN32STUB_CONF", s_strConf);
 		return true;
 	});
 	static int s_nConf;
 
-	readonly string m_strReg = @"Software\HidTests\" + Guid.NewGuid().ToString("N");
-	protected readonly string Files = Path.Combine(Path.GetTempPath(), "hid-files-" + Guid.NewGuid().ToString("N"));
-	readonly string m_strJson = Path.Combine(Path.GetTempPath(), "hid-logger-" + Guid.NewGuid().ToString("N") + ".json");
+	readonly string m_strReg = Host.RegPath("HidTests");
+	protected readonly string Files = Host.Temp("hid-files-");
+	readonly string m_strJson = Host.Temp("hid-logger-", ".json");
 	Process m_p;
 
 	protected HidTestBase()
@@ -64,16 +58,11 @@ public abstract class HidTestBase : IDisposable
    ""first_adc"": 2000, ""steps"": [10000, 15000, 15000, 10000], ""type"": 1, ""reading"": {""base"": 20000}},
   {""id"": 2, ""class"": 2, ""name"": ""Light"", ""units"": ""lux"", ""dp"": 0, ""first"": 0.0, ""last"": 1000.0,
    ""steps"": [20000, 20000], ""reading"": {""base"": 30000}}]}");
-		string strDir = s_strApp;
-		while (!File.Exists(Path.Combine(strDir, "stubs", "logger", "hid.py")))
-			strDir = Path.GetDirectoryName(strDir.TrimEnd(Path.DirectorySeparatorChar));
-		m_p = Process.Start(new ProcessStartInfo("python3", "-u \"" + Path.Combine(strDir, "stubs", "logger", "hid.py") + "\" --port 0 --config \"" + m_strJson + "\"")
-			{ UseShellExecute = false, RedirectStandardOutput = true });
-		string strHostPort = m_p.StandardOutput.ReadLine().Split(' ')[1];
+		string strHostPort = Host.Start("logger/hid.py", "--port 0 --config \"" + m_strJson + "\"", out m_p)[0].Split(' ')[1];
 		File.WriteAllText(s_strConf, string.Format("hid=0x{0:X4},0x{1:X4},{2}\n", nVid, nPid, strHostPort));
 		// The stand-in reads its settings again when the file's time changes: a new time each test.
 		File.SetLastWriteTimeUtc(s_strConf, new DateTime(2020, 1, 1).AddMinutes(++s_nConf));
-		return (InterfaceEasySense)new InterfaceHandler("", s_strApp, new[] { InterfaceHandler.InterfaceTypes.EasySense }).NewInterface();
+		return (InterfaceEasySense)new InterfaceHandler("", Host.App, new[] { InterfaceHandler.InterfaceTypes.EasySense }).NewInterface();
 	}
 
 	protected InterfaceEasySense Open(int nModel, string strFraming, int nVid, int nPid, double fTick = 5.33333333e-06, int nEdgeMs = 50)
@@ -103,60 +92,9 @@ public abstract class HidTestBase : IDisposable
 	public void Dispose()
 	{
 		if (m_p != null)
-		{
-			try { m_p.Kill(); } catch (InvalidOperationException) { }
-			m_p.Dispose();
-		}
+			Host.Stop(m_p);
 		File.Delete(m_strJson);
 		Directory.Delete(Files, true);
 		Registry.CurrentUser.DeleteSubKeyTree(m_strReg, false);
-	}
-}
-
-static class Ui
-{
-	/// <summary>
-	/// Runs show (which opens forms on this thread) while a 100 ms timer hands each new visible
-	/// form to handle once. Forms still open after about 10 s are closed, so no test can hang.
-	/// </summary>
-	public static void WithForms(Action show, Action<Form> handle)
-	{
-		var seen = new List<Form>();
-		int nTicks = 0;
-		using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
-		{
-			timer.Tick += (s, e) =>
-			{
-				nTicks++;
-				foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToArray())
-				{
-					if (nTicks > 100)
-						f.Close();
-					else if (!seen.Contains(f))
-					{
-						seen.Add(f);
-						handle(f);
-					}
-				}
-			};
-			timer.Start();
-			show();
-		}
-	}
-
-	public static T Find<T>(Control c, string strName) where T : Control =>
-		(T)c.Controls.Find(strName, true).Single();
-
-	/// <summary>Polls until done or about 10 s have passed.</summary>
-	public static bool WaitFor(Func<bool> done)
-	{
-		DateTime end = DateTime.Now.AddSeconds(10);
-		while (!done())
-		{
-			if (DateTime.Now > end)
-				return false;
-			Thread.Sleep(20);
-		}
-		return true;
 	}
 }

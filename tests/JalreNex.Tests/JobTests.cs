@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using JalreNex;
+using TestShared;
 using Xunit;
 
 /// <summary>One test per JalreNex job (PROJECT.md jobs 1-10).</summary>

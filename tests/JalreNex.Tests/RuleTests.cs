@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using JalreNex;
+using TestShared;
 using Xunit;
 
 /// <summary>Rules and error paths the JalreNex jobs rest on.</summary>

@@ -1,14 +1,11 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Linq;
 using System.Reflection;
-using System.Threading;
-using System.Windows.Forms;
 using JalreNex;
 using Microsoft.Win32;
+using TestShared;
 using Xunit;
 
 // MT, AppDataStore, LanguageObjects, PictogramObjects, RTLHelp and the splash keep static state.
@@ -18,8 +15,8 @@ public class JalreNexStatics { }
 /// <summary>A temporary folder and a settings location of its own for each test.</summary>
 public abstract class JalreNexTestBase : IDisposable
 {
-    protected readonly string Dir = Path.Combine(Path.GetTempPath(), "jnx-" + Guid.NewGuid().ToString("N"));
-    readonly string m_strRegPath = @"Software\JalreNexTests\" + Guid.NewGuid().ToString("N");
+    protected readonly string Dir = Host.Temp("jnx-");
+    readonly string m_strRegPath = Host.RegPath("JalreNexTests");
     protected string RegLocation => @"HKEY_CURRENT_USER\" + m_strRegPath;
 
     protected JalreNexTestBase() { Directory.CreateDirectory(Dir); }
@@ -50,62 +47,13 @@ public abstract class JalreNexTestBase : IDisposable
     }
 }
 
-static class Ui
-{
-    /// <summary>
-    /// Runs show (which opens modal forms on this thread) while a timer hands each modal form to
-    /// handle (default: OK). Forms still open after about 10 s are closed, so no test can hang.
-    /// </summary>
-    public static List<Form> WithModals(Action show, Action<Form> handle = null)
-    {
-        var seen = new List<Form>();
-        int nTicks = 0;
-        using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
-        {
-            timer.Tick += (s, e) =>
-            {
-                nTicks++;
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToArray())
-                {
-                    if (nTicks > 100)
-                        f.Close();
-                    else if (!seen.Contains(f))
-                    {
-                        seen.Add(f);
-                        (handle ?? (x => x.DialogResult = DialogResult.OK))(f);
-                    }
-                }
-            };
-            timer.Start();
-            show();
-        }
-        return seen;
-    }
-
-    /// <summary>The message of a Mono message box.</summary>
-    public static string MessageText(Form box) =>
-        (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
-
-    public static T WaitFor<T>(Func<T> get, Func<T, bool> done)
-    {
-        DateTime end = DateTime.Now.AddSeconds(10);
-        T value = get();
-        while (!done(value) && DateTime.Now < end)
-        {
-            Thread.Sleep(20);
-            value = get();
-        }
-        return value;
-    }
-}
-
 /// <summary>One pictogram set per process: PictogramObjects appends on every load.</summary>
 static class Pictograms
 {
     public static readonly Color Generic = Color.FromArgb(255, 128, 128, 128), Light = Color.FromArgb(255, 255, 255, 0), Temp = Color.FromArgb(255, 255, 0, 0);
     static readonly Lazy<string> s_dir = new Lazy<string>(() =>
     {
-        string strDir = Path.Combine(Path.GetTempPath(), "jnx-pictograms-" + Guid.NewGuid().ToString("N"));
+        string strDir = Host.Temp("jnx-pictograms-");
         Directory.CreateDirectory(strDir);
         Save(Path.Combine(strDir, "generic.png"), Generic);
         Save(Path.Combine(strDir, "light.png"), Light);

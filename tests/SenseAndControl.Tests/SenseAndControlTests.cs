@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using CalroVan;
+using TestShared;
 using Xunit;
 
 /// <summary>

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using CalroVan;
 using JalreNex;
+using TestShared;
 using Xunit;
 
 /// <summary>InterfaceEasySense over a COM port, FTDI USB and the flash device, through stubs/win32 to the logger stand-in.</summary>

@@ -17,7 +17,7 @@ namespace TeldaLio.Tests
 	/// behind the peripheral. The proxy's ports are fixed, so all its tests are in this one class
 	/// and run one at a time.
 	/// </summary>
-	public class ProxyServerTests : IDisposable
+	public partial class ProxyServerTests : IDisposable
 	{
 		const int WAIT = 10000;
 		static readonly IPAddress Host = Dns.GetHostAddresses(Dns.GetHostName()).First(a => a.AddressFamily == AddressFamily.InterNetwork);
@@ -27,13 +27,14 @@ namespace TeldaLio.Tests
 		ProxyServer Proxy;
 
 		/// <summary>
-		/// Two loggers with complete names and one advertising only a shortened name.
+		/// Two loggers with complete names and one advertising only a shortened name, their data
+		/// going to the test's listener or to the port given.
 		/// </summary>
-		void Start()
+		void Start(int Forward = 0)
 		{
 			Logger.Start();
 			string Settings = Path.GetTempFileName();
-			File.WriteAllText(Settings, "names=MIRORIA-01,MIRORIA-02\nshort_names=MIRORIA-03\nforward=127.0.0.1:" + ((IPEndPoint)Logger.LocalEndpoint).Port + "\n");
+			File.WriteAllText(Settings, "names=MIRORIA-01,MIRORIA-02\nshort_names=MIRORIA-03\nforward=127.0.0.1:" + (Forward != 0 ? Forward : ((IPEndPoint)Logger.LocalEndpoint).Port) + "\n");
 			string Script = Path.Combine(Root(), "stubs", "dongle", "dongle.py");
 			Dongle = Process.Start(new ProcessStartInfo("python3", "\"" + Script + "\" \"" + Settings + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
 			Task<string> PortName = Dongle.StandardOutput.ReadLineAsync();
