@@ -114,8 +114,7 @@ namespace TeldaLio
 				{
 					return false;
 				}
-				BGPacket Stale;
-				while (_Responses.TryTake(out Stale)) { }
+				ClearRxQueue();
 				if (SendOnly(Command) == false)
 				{
 					return false;

@@ -50,7 +50,7 @@ namespace JalreNex
                 // Only the first '=' (tab in EasyDatareaderConfig, whose values are also tab
                 // separated) separates key from value; e.g. "a=b=c" gives key "a", value
                 // "b=c".
-                nFind = strRest.IndexOf((m_nFt == FileType.Equals) ? '=' : '\t');
+                nFind = strRest.IndexOf((m_nFt == FileType.Equals) ? '=' : cSeparator);
                 if (nFind < 0)
                 {
                     return;

@@ -12,7 +12,6 @@ namespace CalroVan
 	/// </summary>
 	public class DialogChooseChannels : MIRORIA_Dialog
 	{
-		private bool[] m_abIn;
 		// index into the caller's channel arrays of each listed entry
 		private int[] m_anChannel;
 
@@ -34,7 +33,6 @@ namespace CalroVan
 			}
 			SetLanguageOverride(language);
 
-			m_abIn = abIn;
 			m_anChannel = new int[abIn.Length];
 			for (int i = 0; i < abIn.Length; i++)
 			{
@@ -52,7 +50,7 @@ namespace CalroVan
 		/// </summary>
 		public void GetChannelSelection(out bool[] abOut)
 		{
-			abOut = new bool[m_abIn.Length];
+			abOut = new bool[m_anChannel.Length];
 			for (int i = 0; i < listChannels.Items.Count; i++)
 				abOut[m_anChannel[i]] = listChannels.GetItemChecked(i);
 		}

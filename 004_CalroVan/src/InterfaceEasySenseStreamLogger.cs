@@ -75,7 +75,7 @@ namespace CalroVan
 			m_nTriggerChannel = 0;
 			if (nTriggerOn == InterfaceBase.TriggerOnType.Analogue)
 			{
-				m_nTriggerChannel = nAnalogueTriggerChannel % NUM_CHANNELS;
+				m_nTriggerChannel = nAnalogueTriggerChannel;
 				m_nTriggerRaw = m_ifParent.ReverseCalibValue(fAnalogueValue, ref m_ifParent.m_aSensorCalInfo[nAnalogueTriggerChannel]);
 			}
 			m_nLastTriggerRaw = -1;

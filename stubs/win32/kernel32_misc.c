@@ -1,6 +1,6 @@
-/* Stand-in for the kernel32.dll timer and power calls that JalreNex imports through Win32:
-   QueryPerformanceCounter / QueryPerformanceFrequency (a nanosecond counter from
-   CLOCK_MONOTONIC) and SetThreadExecutionState (keeps the calling thread's state). */
+/* Stand-in for the kernel32.dll timer and power calls that JalreNex imports through Win32 and the
+   proxy calls: QueryPerformanceCounter / QueryPerformanceFrequency (a nanosecond counter from
+   CLOCK_MONOTONIC), GetTickCount and SetThreadExecutionState (keeps the calling thread's state). */
 #include "stub.h"
 #include <time.h>
 
@@ -16,6 +16,14 @@ int QueryPerformanceCounter(uint64_t *count)
     clock_gettime(CLOCK_MONOTONIC, &ts);
     *count = (uint64_t)ts.tv_sec * 1000000000ull + (uint64_t)ts.tv_nsec;
     return 1;
+}
+
+/* Milliseconds since the machine started, wrapping like the Windows call. */
+uint32_t GetTickCount(void)
+{
+    struct timespec ts;
+    clock_gettime(CLOCK_MONOTONIC, &ts);
+    return (uint32_t)((uint64_t)ts.tv_sec * 1000u + (uint64_t)ts.tv_nsec / 1000000u);
 }
 
 #define ES_CONTINUOUS 0x80000000u

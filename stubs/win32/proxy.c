@@ -1,24 +1,15 @@
-/* Stand-in for what the Wi-Fi to BLE proxy (002_TeldaLio) needs under Mono: kernel32's
-   GetTickCount, and the modem lines of the BLE USB dongle's serial port. Mono's SerialPort reads
-   and sets DTR/RTS when it opens a port; a pseudo-terminal (the dongle stand-in) has no modem
-   lines and refuses those ioctls, so this interposer (loaded with LD_PRELOAD) keeps them per
-   descriptor for a terminal that refuses them. Every other ioctl goes to the C library. */
+/* Stand-in for what the Wi-Fi to BLE proxy (002_TeldaLio) needs under Mono: the modem lines of
+   the BLE USB dongle's serial port. Mono's SerialPort reads and sets DTR/RTS when it opens a
+   port; a pseudo-terminal (the dongle stand-in) has no modem lines and refuses those ioctls, so
+   this interposer (loaded with LD_PRELOAD) keeps them per descriptor for a terminal that refuses
+   them. Every other ioctl goes to the C library. */
 #define _GNU_SOURCE
 #include "stub.h"
 #include <dlfcn.h>
 #include <errno.h>
 #include <stdarg.h>
 #include <sys/ioctl.h>
-#include <time.h>
 #include <unistd.h>
-
-/* Milliseconds since the machine started, wrapping like the Windows call. */
-uint32_t GetTickCount(void)
-{
-    struct timespec ts;
-    clock_gettime(CLOCK_MONOTONIC, &ts);
-    return (uint32_t)((uint64_t)ts.tv_sec * 1000u + (uint64_t)ts.tv_nsec / 1000000u);
-}
 
 #define MAX_FD 4096
 static int modem_lines[MAX_FD];
