@@ -283,7 +283,12 @@ namespace CalroVan
 				if(nWriteLen != 0)
 					nOffset = 8;
 				byte[] readByte = new byte[nReadLen + nOffset];
-				try { m_tcpStream.Read(readByte, 0, nReadLen + nOffset); }
+				try {
+					// A reply can arrive in more than one piece.
+					for(int nGot = 0, n; nGot < readByte.Length; nGot += n)
+						if((n = m_tcpStream.Read(readByte, nGot, readByte.Length - nGot)) == 0)
+							return false;
+				}
 				catch(System.IO.IOException) {
 					return false;
 				}

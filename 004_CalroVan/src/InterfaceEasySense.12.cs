@@ -842,7 +842,7 @@ namespace CalroVan
 
 			/// <summary>
 			/// Copies 8 consecutive slots, which is one group of 4 samples plus 4 pad zeros. Slots
-			/// past the end are read from the start of the buffer at index h.
+			/// past the end continue from the start of the buffer.
 			/// </summary>
 			public Int32[] NextSamples
 			{
@@ -855,7 +855,7 @@ namespace CalroVan
 					{
 						if (_NextSample + h >= _Samples.Length)
 						{
-							_SampleNow = h;
+							_SampleNow = _NextSample + h - _Samples.Length;
 						}
 						else
 						{
