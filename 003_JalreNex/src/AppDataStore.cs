@@ -34,9 +34,9 @@ namespace JalreNex
         {
             try
             {
-                // The cast fails unless the value is a DWORD, so missing or non-DWORD values
-                // return 0, indistinguishable from a stored 0.
-                return (UInt32)Registry.GetValue(strRegLoc, strKey, null);
+                // A DWORD comes back as a boxed Int32. The cast fails unless the value is a DWORD,
+                // so missing or non-DWORD values return 0, indistinguishable from a stored 0.
+                return (UInt32)(Int32)Registry.GetValue(strRegLoc, strKey, null);
             }
             catch (Exception e)
             {

@@ -47,7 +47,8 @@ namespace JalreNex
       // At 0.05 per 50 ms tick, fade-in takes about 20 ticks, roughly one second. At 0.08 per
       // tick, fade-out takes about 13 ticks. Form.Opacity clamps to 0..1.
       timer1.Start();
-      // Go to the right size for the image
+      // Go to the right size for the image, and keep it when the form loads
+      this.AutoScaleMode=AutoScaleMode.None;
       this.ClientSize=this.BackgroundImage.Size;   
     }
  

@@ -77,6 +77,10 @@ public class JobTests : JalreNexTestBase
         Assert.Null(AppDataStore.Get("Interface"));
         AppDataStore.Set("Interface", "ExampleData");
         Assert.Equal("ExampleData", AppDataStore.Get("Interface"));
+
+        // A stored DWORD reads back as its value.
+        Microsoft.Win32.Registry.SetValue(RegLocation, "Channels", 4, Microsoft.Win32.RegistryValueKind.DWord);
+        Assert.Equal(4u, AppDataStore.Get(RegLocation, "Channels"));
     }
 
     [Fact]
@@ -122,6 +126,7 @@ public class JobTests : JalreNexTestBase
         SplashScreen form = Ui.WaitFor(() => SplashScreen.SplashForm, f => f != null);
         Assert.NotNull(form);
         Assert.True(Ui.WaitFor(() => form.Opacity, o => o >= 1) >= 1);
+        Assert.Equal(new Size(300, 100), (Size)form.Invoke(new Func<Size>(() => form.ClientSize)));
 
         // Paint the text lines into a bitmap on the splash thread.
         var text = (Bitmap)form.Invoke(new Func<Bitmap>(() =>
