@@ -48,7 +48,17 @@ namespace CalroVanExample
 					return 1;
 				}
 				int n = strAddress.LastIndexOf(':');
-				theIF.GiveValidIp(new TcpClient(strAddress.Substring(0, n), int.Parse(strAddress.Substring(n + 1))));
+				TcpClient tcp;
+				try
+				{
+					tcp = new TcpClient(strAddress.Substring(0, n), int.Parse(strAddress.Substring(n + 1)));
+				}
+				catch (SocketException e)
+				{
+					Console.WriteLine("Could not connect to {0}: {1}", strAddress, e.Message);
+					return 1;
+				}
+				theIF.GiveValidIp(tcp);
 			}
 
 			if (!theIF.Open())

@@ -86,7 +86,6 @@ namespace CalroVan
 			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
 			this.AutoScaleMode = AutoScaleMode.Font;
 			this.ClientSize = new System.Drawing.Size(320, 92);
-			this.ControlBox = false;
 			this.Controls.Add(this.labelText);
 			this.Controls.Add(this.progressBar);
 			this.Controls.Add(this.buttonCancel);
@@ -98,6 +97,8 @@ namespace CalroVan
 			this.StartPosition = FormStartPosition.CenterScreen;
 			this.Text = "Retrieving";
 			this.ResumeLayout(false);
+			// After the scaling: Mono sizes a form without a control box as if it had no caption.
+			this.ControlBox = false;
 		}
 	}
 }

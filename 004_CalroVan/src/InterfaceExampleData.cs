@@ -421,6 +421,17 @@ namespace CalroVan
             m_nRetrieveData_BufIndex = nBufSize;
             m_nRetrieveData_Index = 0;
             m_nRetrieveData_SnapshotIndex = 0;
+
+            // Every example set holds the example channels: 100 readings, one a second, from the
+            // date the dialogue lists, replaying the waves from phase zero.
+            m_nRetrieveDataSetNumChannels = GetCapabilities().nNumChannels;
+            m_cRetrieveDataSetChannels = (byte)((1 << m_nRetrieveDataSetNumChannels) - 1);
+            m_nRetrieveDataSetNumReadings = 100;
+            m_tsRetrieveDataSetTimeSpan = new TimeSpan(0, 0, 0, 1, 0);
+            m_dtRetrieveDataSetStartTime = DateTime.Today;
+            for (int i = 0; i < m_nRetrieveDataSetNumChannels; i++)
+               ReadCalTable(i, m_nRetrieveSetNumber, ref m_aSensorCalInfo[i]);
+            Array.Clear(m_afSinSeed, 0, m_afSinSeed.Length);
          }
          else if (nRetrieveType == RetrieveDataType.Timing)
          {
@@ -548,10 +559,13 @@ namespace CalroVan
          return true;
       }
       /// <summary>
-      /// No values are written to the array. Only the read position moves forward.
+      /// Each call takes the next reading of the waves and gives one calibrated value per channel.
       /// </summary>
       public override bool RetrieveDataSet_GetAnalogueSamples(ref float[] fAnalogueData)
       {
+         ReadAllChannels();
+         for (int i = 0; i < m_nRetrieveDataSetNumChannels; i++)
+            GetAnalogueCalibratedValue(i, out fAnalogueData[i]);
          m_nRetrieveData_BufIndex++;
          m_nRetrieveData_Index++;
          return true;

@@ -29,7 +29,6 @@ public class ExampleDataTests : CalroVanTestBase
             Assert.Equal(("%", 0f, 100f, 2), (strUnits, fMin, fMax, nDps));
         }
 
-        // Channel n moves n+1 degrees per read, mid-scale at 50 %.
         for (int nRead = 0; nRead < 100; nRead++)
         {
             Assert.True(m_if.ReadAllChannels());
@@ -37,13 +36,19 @@ public class ExampleDataTests : CalroVanTestBase
             {
                 float fVal;
                 Assert.True(m_if.GetAnalogueCalibratedValue(ch, out fVal));
-                double fRaw = (int)(32768 + 32767 * Math.Sin(Math.PI * 2 * ((nRead * (ch + 1)) % 360) / 360));
-                Assert.Equal(fRaw * 100 / 65535, fVal, 0.001);
+                Assert.Equal(Wave(nRead, ch), fVal, 0.001);
             }
         }
         int nRaw;
         Assert.True(m_if.GetReverseCalibratedValue(0, 25, out nRaw));
         Assert.InRange(nRaw, 16382, 16385);
+    }
+
+    /// <summary>Channel n moves n+1 degrees per read, mid-scale at 50 %.</summary>
+    static double Wave(int nRead, int ch)
+    {
+        double fRaw = (int)(32768 + 32767 * Math.Sin(Math.PI * 2 * ((nRead * (ch + 1)) % 360) / 360));
+        return fRaw * 100 / 65535;
     }
 
     [Fact]
@@ -73,7 +78,7 @@ public class ExampleDataTests : CalroVanTestBase
     }
 
     [Fact]
-    public void RetrieveShowsTheDataSetsInDialogRetrieve()
+    public void RetrieveShowsTheDataSetsInDialogRetrieveAndGivesTheChosenSet()
     {
         InterfaceBase.RetrieveDataType type = InterfaceBase.RetrieveDataType.Timing;
         bool bOk = false;
@@ -89,6 +94,29 @@ public class ExampleDataTests : CalroVanTestBase
         Assert.Equal(3, nRows);
         Assert.True(bOk);
         Assert.Equal(InterfaceBase.RetrieveDataType.Continuous, type);
+
+        int nChannels, nSamples, nPre;
+        bool bPre;
+        TimeSpan tsInterval;
+        DateTime dtStart;
+        string strDescription;
+        Assert.True(m_if.RetrieveDataSet_GetAnalogueInfo(out nChannels, out nSamples, out bPre, out nPre, out tsInterval, out dtStart, out strDescription));
+        Assert.Equal((4, 100, TimeSpan.FromSeconds(1), DateTime.Today), (nChannels, nSamples, tsInterval, dtStart));
+        string strName, strUnits;
+        float fMin, fMax;
+        int nDps, nId;
+        InterfaceBase.SensorClass sc;
+        Assert.True(m_if.RetrieveDataSet_GetAnalogueChannelInfo(3, out strName, out strUnits, out fMin, out fMax, out nDps, out sc, out nId));
+        Assert.Equal(("Example sensor 4", "%", 0f, 100f), (strName, strUnits, fMin, fMax));
+        Assert.False(m_if.RetrieveDataSet_GetAnalogueChannelInfo(4, out strName, out strUnits, out fMin, out fMax, out nDps, out sc, out nId));
+
+        float[] afData = new float[nChannels];
+        for (int nRead = 0; nRead < nSamples; nRead++)
+        {
+            Assert.True(m_if.RetrieveDataSet_GetAnalogueSamples(ref afData));
+            for (int ch = 0; ch < nChannels; ch++)
+                Assert.Equal(Wave(nRead, ch), afData[ch], 0.001);
+        }
         Assert.True(m_if.RetrieveDataSet_Close());
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -195,7 +196,14 @@ public class HidTests : HidTestBase
 		File.WriteAllLines(Path.Combine(Files, "Logs", "big.txt"), Enumerable.Range(0, 40000).Select(i => i + ",21.5,22.5,23.5"));
 		InterfaceEasySense ies = Open(22, "bridge", BRIDGE_VID, BRIDGE_PID);
 		InterfaceBase.RetrieveDataType rdt;
-		Assert.False(Retrieve(ies, "Logs", "big.txt", true, f => f.Controls.OfType<Button>().Single().PerformClick(), out rdt));
+		Rectangle rcClient = Rectangle.Empty, rcCancel = Rectangle.Empty;
+		Assert.False(Retrieve(ies, "Logs", "big.txt", true, f =>
+		{
+			Button cancel = f.Controls.OfType<Button>().Single();
+			(rcClient, rcCancel) = (f.ClientRectangle, cancel.Bounds);
+			cancel.PerformClick();
+		}, out rdt));
+		Assert.True(rcClient.Contains(rcCancel), "Cancel is cut off");
 		Assert.Equal("", ies.GetTempFile());
 		Assert.True(File.Exists(Path.Combine(Files, "Logs", "big.txt")));
 		ies.Close();
