@@ -80,17 +80,17 @@ namespace JalreNex
                     }
                 }
             }
-            // Sorting is required before Get can binary search. Unused slots are null, which
-            // Array.Sort places first, so the search still works. Duplicate keys are kept; which
-            // one Get finds is not defined.
-            Array.Sort(m_aMembers);
+            // Sorting is required before Get can binary search. Only the filled slots are sorted, so
+            // the next file's entries go after them. Duplicate keys are kept; which one Get finds
+            // is not defined.
+            Array.Sort(m_aMembers, 0, m_nNextIndex);
         }
 
         public static string Get(string strIndex)
         {
             ConfigMember cm = new ConfigMember(strIndex, null);
             // A negative result means no match; a miss never throws.
-            int nIndex = Array.BinarySearch(m_aMembers, cm);
+            int nIndex = Array.BinarySearch(m_aMembers, 0, m_nNextIndex, cm);
 
             if (nIndex < 0)
             {

@@ -83,14 +83,18 @@ namespace JalreNex
 
         private static bool TranslateToPortableName_Individual(ref string strFilename, string strFind, string strPortablePattern)
         {
-            // Prefix match ignoring case with no check for a separator boundary, so a folder
-            // merely starting with the same text also matches.
-            if (strFilename.Length > strFind.Length && strFilename.StartsWith(strFind, StringComparison.InvariantCultureIgnoreCase))
+            // Prefix match ignoring case. An empty folder (one the system does not have) matches
+            // nothing. The tail must start a new path element (strFind ends with a separator or
+            // the tail starts with one), so a folder merely starting with the same text is left.
+            if (strFind.Length > 0 && strFilename.Length > strFind.Length && strFilename.StartsWith(strFind, StringComparison.InvariantCultureIgnoreCase))
             {
                 string strTail = strFilename.Substring(strFind.Length);
+                if (!Path.IsPathRooted(strTail) && !Path.IsPathRooted(strFind.Substring(strFind.Length - 1)))
+                {
+                    return false;
+                }
                 strFilename = strPortablePattern;
-                // A separator is added only when the tail lacks one, so both "...\Docs\a" and
-                // "...\Docsa" give a separator after the placeholder.
+                // A separator is added only when the tail lacks one, as when strFind ends with one.
                 if (!Path.IsPathRooted(strTail))
                 {
                     strFilename += Path.DirectorySeparatorChar;

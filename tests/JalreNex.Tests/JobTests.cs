@@ -95,6 +95,10 @@ public class JobTests : JalreNexTestBase
         string strData = Path.Combine(Dir, "data");
         Assert.Equal("[Data]" + Path.DirectorySeparatorChar + "a.txt", FileNamePortable.TranslateToPortableNameSupplied(Path.Combine(strData, "a.txt"), strData, "[Data]"));
         Assert.Equal(Path.Combine(strData, "a.txt"), FileNamePortable.TranslateToRealNameSupplied("[data]" + Path.DirectorySeparatorChar + "a.txt", "[Data]", strData));
+
+        // A sibling folder that starts with the same name, and a path in no special folder, stay as they are.
+        Assert.Equal(Path.Combine(strData + "2", "a.txt"), FileNamePortable.TranslateToPortableNameSupplied(Path.Combine(strData + "2", "a.txt"), strData, "[Data]"));
+        Assert.Equal(Path.Combine(strData, "a.txt"), FileNamePortable.TranslateToPortableName(Path.Combine(strData, "a.txt")));
     }
 
     [Fact]

@@ -54,6 +54,15 @@ public class RuleTests : JalreNexTestBase
     }
 
     [Fact]
+    public void ConfigStringsFromASecondFileKeepTheFirstFilesKeys()
+    {
+        ApplicationConfigStrings.ReadInValues(WriteFile("first.txt", string.Concat(Enumerable.Range(0, 70).Select(i => "First" + i + "=" + i + "\n"))));
+        ApplicationConfigStrings.ReadInValues(WriteFile("second.txt", "Second=s\n"));
+        Assert.Equal("s", ApplicationConfigStrings.Get("Second"));
+        Assert.All(Enumerable.Range(0, 70), i => Assert.Equal(i.ToString(), ApplicationConfigStrings.Get("First" + i)));
+    }
+
+    [Fact]
     public void LocalisedTextReportsExtraAndMissingKeys()
     {
         string strFile = WriteFile("objects.txt", "A_ONE one\nEXTRA_KEY surplus\n");
