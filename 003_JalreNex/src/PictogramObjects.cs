@@ -95,6 +95,7 @@ namespace JalreNex
       bool bBuildString = false ;
       string strParameter = "" ;
 
+      _ReadParams.Clear() ;
       using ( StreamReader sr = new StreamReader ( SetupFileName ) )
       {
         while ( ( strLine = sr.ReadLine() ) != null )
@@ -104,19 +105,19 @@ namespace JalreNex
             continue ;
           if ( strLine.StartsWith( PARAM_START ) && strLine.IndexOf( PARAM_END) != -1 )
           {
-            strLine.Trim() ;
+            strLine = strLine.Trim() ;
             _ReadParams.Add( strLine ) ;
             continue ;
           }
           // allow parameters that span several lines
           if ( bBuildString == true )
           {
-            strLine.Trim() ;
+            strLine = strLine.Trim() ;
             strParameter += strLine ;
           }
           if ( strLine.StartsWith( PARAM_START ))
           {
-            strLine.Trim() ;
+            strLine = strLine.Trim() ;
             strParameter += strLine ;
             bBuildString = true ;
           }
@@ -135,12 +136,15 @@ namespace JalreNex
     {
       _KnownSensors = new int [ _ReadParams.Count][] ;
       _FileNames = new string [_ReadParams.Count] ;
+      _FreeSensor = -1 ;
       foreach( string strLine in _ReadParams )
       {
-        ParseLineFromFile( strLine );
+        if ( !ParseLineFromFile( strLine ) )
+          return false ;
       }
       // find position in array of generic pictogram
       int nCount = 0 ;
+      _GenericIndex = 0 ;
       // The first entry without ids is the generic one; if every entry has ids, _GenericIndex
       // stays 0.
       foreach ( int [] arrSensor in _KnownSensors )
@@ -185,9 +189,10 @@ namespace JalreNex
       // The final character, expected to be "}", is dropped.
       Parameter = Line.Substring( nStart , (
               Line.Length - 1 - nStart )) ;
-      if ( Parameter == "" || Parameter.Length == 0 )
+      if ( Parameter.Length != 0 )
+        arlIds.Add( Parameter) ;
+      if ( arlIds.Count == 0 )
         return true ; 
-      arlIds.Add( Parameter) ;
       _KnownSensors [ _FreeSensor] = new int[ arlIds.Count] ;
       foreach ( object Item in arlIds )
       {
@@ -233,7 +238,7 @@ namespace JalreNex
     /// </summary>
     public static Image GetSensorImage( int SensorId)
     {
-      Image imgPictogram = new Bitmap(128,128) ;
+      Image imgPictogram = null ;
       int i=0 ;
       
       bool FoundIt=false ;
@@ -273,7 +278,7 @@ namespace JalreNex
     /// </summary>
     public static Image GetSensorImage( int SensorId , out string ImageFileName )
     {
-      Image imgPictogram = new Bitmap(128,128) ;
+      Image imgPictogram = null ;
       ImageFileName = "" ;
       int i=0 ;
       

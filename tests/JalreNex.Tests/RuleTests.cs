@@ -100,4 +100,11 @@ public class RuleTests : JalreNexTestBase
         Assert.Equal(Pictograms.Generic, Pictograms.Colour(PictogramObjects.GetSensorImageFromName("Humidity")));
         Assert.Equal(Pictograms.Generic, Pictograms.Colour(PictogramObjects.GetSensorImage(Path.Combine(strDir, "absent.png"))));
     }
+
+    [Fact]
+    public void PictogramsReloadFromTheSetupFile()
+    {
+        Assert.True(PictogramObjects.LoadPictogramIcons(Path.Combine(Pictograms.Dir, "pictograms.txt")));
+        Assert.Equal(Pictograms.Light, Pictograms.Colour(PictogramObjects.GetSensorImage(201)));
+    }
 }

@@ -47,7 +47,7 @@ public abstract class JalreNexTestBase : IDisposable
     }
 }
 
-/// <summary>One pictogram set per process: PictogramObjects appends on every load.</summary>
+/// <summary>One pictogram set per process, loaded on first use.</summary>
 static class Pictograms
 {
     public static readonly Color Generic = Color.FromArgb(255, 128, 128, 128), Light = Color.FromArgb(255, 255, 255, 0), Temp = Color.FromArgb(255, 255, 0, 0);
