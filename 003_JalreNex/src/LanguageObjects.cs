@@ -164,9 +164,11 @@ namespace JalreNex
       dial.SetOptions(astrOptions);
       dial.Current=m_nCurrent;
       DialogResult res=dial.ShowDialog();
+      int nChosen=dial.Current;
+      dial.Dispose();
       if (res!=DialogResult.OK)
         return false;
-      m_nCurrent=dial.Current;
+      m_nCurrent=nChosen;
       // Save for next time
       AppDataStore.Set("Language",((Dirs)m_alOptions[m_nCurrent]).m_strLanguage);
       return true;

@@ -139,7 +139,8 @@ namespace JalreNex
 		{
 			string strOutput="";
 
-			string[] strAll=new string[70];
+			// Up to two lines per channel and two blank lines.
+			string[] strAll=new string[size*2+2];
 			int count=0;
 
 			// print out results

@@ -27,6 +27,7 @@ namespace JalreNex
     private static SplashScreen ms_frmSplash = null;
     private static Thread ms_oThread = null;
     private static Image ms_iBackground= null;
+    private static ManualResetEvent ms_evShown=new ManualResetEvent(false);
     private static string[] m_astrText=null;
     private int m_iActualTicks=0;  
 
@@ -64,6 +65,9 @@ namespace JalreNex
         {
           components.Dispose();
         }
+        // The picture was loaded for this splash alone; disposing it also frees its file.
+        if (BackgroundImage != null)
+          BackgroundImage.Dispose();
       }
       base.Dispose(disposing);
     }
@@ -102,7 +106,7 @@ namespace JalreNex
  
     /// <summary>
     /// A second call while a splash is showing is ignored. An unreadable image file shows nothing
-    /// and raises no error.
+    /// and raises no error. Returns once the splash window exists.
     /// </summary>
     public static void ShowSplashScreen(string strFileName,string[] astrText)
     {
@@ -128,8 +132,11 @@ namespace JalreNex
       // We have to set its ApartmentState to STA to be able to show a Win Form
       // MTA is set by default, so if we don't change it, the dialog will not show
       ms_oThread.SetApartmentState(ApartmentState.STA);   
-      // Start the thread
+      // Start the thread, and wait for its window so that CloseForm, SetOwner and a second
+      // call find it
+      ms_evShown.Reset();
       ms_oThread.Start();
+      ms_evShown.WaitOne();
     }
 
     public static SplashScreen SplashForm
@@ -141,13 +148,13 @@ namespace JalreNex
     }
 
     /// <summary>
-    /// ms_frmSplash is set on the splash thread, so just after ShowSplashScreen returns, SplashForm
-    /// may still be null.
+    /// ms_frmSplash is set on the splash thread; ShowSplashScreen waits until its window is loaded.
     /// </summary>
     private static void ShowForm()
     {
       // Thread procedure
       ms_frmSplash = new SplashScreen();
+      ms_frmSplash.Load += delegate { ms_evShown.Set(); };
       // Run the form
       // Note that the splash screen is tied to the thread - not the parent form
       // This is again not necessary, but a good idea
@@ -174,11 +181,12 @@ namespace JalreNex
     public static void SetOwner(Form form)
     {
       // This doesn't work as owner, but just makes it stay unselected
-      if (ms_frmSplash == null)
+      SplashScreen frmSplash = ms_frmSplash;   // CloseForm may clear the field meanwhile
+      if (frmSplash == null)
         return;
-      SplashScreen.delg d=new SplashScreen.delg(ms_frmSplash.SetOwnerAsync);
+      SplashScreen.delg d=new SplashScreen.delg(frmSplash.SetOwnerAsync);
       // Invoke runs on the splash thread and blocks the caller until it returns.
-      ms_frmSplash.Invoke(d,new object[] {form});
+      frmSplash.Invoke(d,new object[] {form});
     }
 
     public void SetOwnerAsync(Form form)

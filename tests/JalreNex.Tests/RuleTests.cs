@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using JalreNex;
@@ -106,5 +107,18 @@ public class RuleTests : JalreNexTestBase
     {
         Assert.True(PictogramObjects.LoadPictogramIcons(Path.Combine(Pictograms.Dir, "pictograms.txt")));
         Assert.Equal(Pictograms.Light, Pictograms.Colour(PictogramObjects.GetSensorImage(201)));
+    }
+
+    [Fact]
+    public void SplashClosedRightAfterShowingFadesOut()
+    {
+        string strImage = Path.Combine(Dir, "splash.png");
+        Pictograms.Save(strImage, Color.White);
+        SplashScreen.ShowSplashScreen(strImage, null);
+        SplashScreen form = SplashScreen.SplashForm;
+        SplashScreen.CloseForm();
+        Assert.NotNull(form);
+        Assert.True(Ui.WaitFor(() => form.IsDisposed, d => d));
+        Assert.Null(SplashScreen.SplashForm);
     }
 }
