@@ -19,7 +19,8 @@ units, dp, first, last, first_adc, steps, step_bytes, type, settle_ms, reading {
 period_s, step, step_s}, general, ranges, range, configurable, internal, internal_enabled,
 user_cal, firmware, eeprom hex), sets (stored from stand-alone use: kind timing, counting,
 snapshot or continuous, start, count, ...), corrupt_checksum (commands whose reply checksum is
-spoilt, to try the host's checks).
+spoilt, to try the host's checks), split_replies (network messages go out in two pieces a little
+apart, as a real network may deliver them).
 Run: python3 logger.py [--config FILE] [--port N] [--serial-port N]   (port 0 picks a free one)
 It prints one line per listener, "network 127.0.0.1:PORT" and "serial 127.0.0.1:PORT".
 """
@@ -549,7 +550,13 @@ def serve(core, port, kind):
             sock = self.request
             sock.setsockopt(socket.IPPROTO_TCP, socket.TCP_NODELAY, 1)
             if kind == 'network':
-                sess = Session(kind, sock.sendall, lambda m: struct.pack('<Q', len(m)) + m)
+                def write(data):
+                    if core.cfg.get('split_replies'):
+                        sock.sendall(data[:len(data) // 2])
+                        time.sleep(0.02)
+                        data = data[len(data) // 2:]
+                    sock.sendall(data)
+                sess = Session(kind, write, lambda m: struct.pack('<Q', len(m)) + m)
             else:
                 sess = Session(kind, sock.sendall)
                 splitter = FrameSplitter(core, sess)

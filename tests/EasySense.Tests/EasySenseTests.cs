@@ -415,6 +415,25 @@ public class EasySenseTests : EasySenseTestBase
 	}
 
 	[Fact]
+	public void RepliesArrivingInPieces_AreReadWhole()
+	{
+		InterfaceEasySense ies = Connect(29, @", ""split_replies"": true");
+		bool bOpen = false;
+		Ui.WithModals(() => bOpen = ies.Open());
+		Assert.True(bOpen);
+		Assert.Equal((int)InterfaceEasySense.Model.VLog4WiFi, ies.GetUnitType());
+		string s1, s2;
+		float f1, f2;
+		int n1, n2;
+		bool b;
+		InterfaceBase.SensorClass sc;
+		Assert.True(ies.GetAnalogueChannelInfo(0, out s1, out s2, out f1, out f2, out n1, out sc, out n2, out b));
+		Assert.True(ies.ReadAllChannels());
+		Assert.True(ies.GetAnalogueCalibratedValue(0, out f1));
+		Assert.Equal(TEMP, f1, 3);
+	}
+
+	[Fact]
 	public void MissingOverrideFile_FallsBackToTheSensorsOwnStrings()
 	{
 		InterfaceEasySense.ReadInOverrideStrings(OverrideFile + ".missing");

@@ -57,6 +57,22 @@ public class HidTests : HidTestBase
 		Assert.Equal(LIGHT, Value(ies, 1), 3);
 	}
 
+	[Fact]
+	public void HidLogStream_ReadWrapsToTheStoreStart()
+	{
+		InterfaceEasySense ies = Open(22, "bridge", BRIDGE_VID, BRIDGE_PID);
+		var hs = new InterfaceEasySenseHidStream(ies);
+		// 10 ms samples on the 20 ms stream: each read moves 4 of the 8192 slots, so read 2048
+		// takes the last 4 slots (pad) and then the first 4 (the first group's readings).
+		Assert.True(hs.SetupHidLogStream(TimeSpan.FromMilliseconds(10)));
+		Thread.Sleep(300);
+		int[] an = null;
+		for (int i = 0; i < 2048; i++)
+			Assert.True(hs.GetNextSamples(out an));
+		hs.StopStream();
+		Assert.Equal(new[] { 0, 0, 0, 0, 20000, 30000, 0, 0 }, an);
+	}
+
 	/// <summary>Edges come every 50 ms; input A changes at each, input B at every second one.</summary>
 	static void ReadEdges(InterfaceEasySense ies)
 	{
