@@ -426,6 +426,7 @@ namespace CalroVan
 
 			if (!StartTiming())
 			{
+				_VisionHid.CloseHidHandle();
 				return false;
 			}
 
@@ -453,6 +454,7 @@ namespace CalroVan
 
 			if (!StartStream())
 			{
+				_VisionHid.CloseHidHandle();
 				return false;
 			}
 
@@ -521,6 +523,7 @@ namespace CalroVan
 
 			if (!StartStream())
 			{
+				_VisionHid.CloseHidHandle();
 				return false;
 			}
 
@@ -628,10 +631,8 @@ namespace CalroVan
 			b[0] = 63;
 			b[1] = 67;
 
-			if (!_VisionHid.WriteOpReport(b, 2, 0))
-			{
-				return false;
-			}
+			// A failed write is returned, but the handle and the store are still released.
+			bool bSent = _VisionHid.WriteOpReport(b, 2, 0);
 
 			// The longer timeout is set before flushing and closing so that later users of the
 			// handle get the normal wait.
@@ -640,7 +641,7 @@ namespace CalroVan
 			_VisionHid.CloseHidHandle();
 			_TimingData.Destroy();
 
-			return true;
+			return bSent;
 		}
 
 		public void StopStream()

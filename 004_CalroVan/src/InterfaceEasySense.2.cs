@@ -108,11 +108,14 @@ namespace CalroVan
                     for (int i = 0; i < this.m_ahSerial.Length; i++)
                     {
                         this.m_ahSerial[i] = JalreNex.Win32.FT_W32_CreateFile((uint) list[i], 3221225472, 0, 0, 3, 0x84, 0);
-                        // If any handle fails, Close releases the ones already opened, in reverse
-                        // order, before the error is shown.
+                        // If any handle fails, the ones already opened are released, in reverse
+                        // order, before the error is shown. This open is not yet counted in
+                        // m_nNumUSBOpen, so Close (which uncounts one) is not used.
                         if (this.m_ahSerial[i] == ((IntPtr) (-1)))
                         {
-                            this.Close();
+                            while (--i >= 0)
+                                JalreNex.Win32.FT_W32_CloseHandle(this.m_ahSerial[i]);
+                            this.m_ahSerial = null;
                             string text3 = JalreNex.MT.LU("IES_E5_B") + "\n\r\n\r" + JalreNex.MT.LU("IES_E5_B2");
                             JalreNex.RTLHelp.RTLMessageBoxShow(text3, JalreNex.MT.LU("IES_E5_H"), MessageBoxButtons.OK, MessageBoxIcon.Hand);
                             return false;
@@ -409,6 +412,7 @@ namespace CalroVan
                 num7 = JalreNex.Win32.FT_SetLatencyTimer(ftHandle, 2);
                 if (num7 != 0)
                 {
+                    JalreNex.Win32.FT_Close(ftHandle);
                     return false;
                 }
                 JalreNex.Win32.FT_Close(ftHandle);

@@ -68,7 +68,7 @@ namespace CalroVan
 					{
 						// i advances inside this loop, so the for loop resumes after the closing
 						// '>'. An item with no '>' is dropped.
-						while(i++ < _HidCache.Length)
+						while(++i < _HidCache.Length)
 						{
 							if(_HidCache[i] == '>')		// control character denotes end of real content
 							{
@@ -97,7 +97,7 @@ namespace CalroVan
 				{
 					if(_HidCache[i] == '<')	// control character denotes beginning of real content
 					{
-						while(i++ < _HidCache.Length)
+						while(++i < _HidCache.Length)
 						{
 							if(_HidCache[i] == '>')		// control character denotes end of real content
 							{
@@ -150,7 +150,7 @@ namespace CalroVan
 					{
 						// If the path ends in a separator, buf is empty here and an empty-named
 						// child would be added.
-						if(! Nodes.ContainsKey(buf) && count > 0)
+						if(count > 0 && ! node.Nodes.ContainsKey(buf))
 							node.Nodes.Add(buf, buf);
 						return;
 					}

@@ -773,7 +773,8 @@ namespace CalroVan
                         if (!CheckCS(10)) continue;
 
                         // Clear all excess/unnecessary data, since its a little bit untidy doing it at device level
-                        for (int i = HID_COMMS_RETRY; i < 19; i++)
+                        // From the checksum byte 10 on, so channels 4 to 7 read 0
+                        for (int i = 10; i < 19; i++)
                         {
                             m_buf[i] = 0x00;
                         }

@@ -808,7 +808,7 @@ namespace CalroVan
 					strModel = MT.LU("IES_ITYPE_LOGGER"); break;
 
 				case Model.Advanced:
-					strModel = MT.LU(""); break;
+					strModel = MT.LU("IES_ITYPE_ADV"); break;
 
 				case Model.Fast:
 					strModel = MT.LU("IES_ITYPE_FAST"); break;

@@ -1744,6 +1744,10 @@ namespace CalroVan
                             return true;
                         }
                     }
+                    else
+                    {
+                        dlgFile.Close();
+                    }
                 }
             }
 
