@@ -191,8 +191,8 @@ namespace TeldaLio
         /// <summary>
         /// Uses class and command bytes written as literals (2 and 1). These equal
         /// ClassID.AttributeDatabase and AttributeDatabaseID.Attributes_Read. The response payload
-        /// holds the handle and offset first, so the result is read from bytes 4 and 5. Everything
-        /// from byte 6 to the end is returned as the value.
+        /// holds the handle and offset first, so the result is read from bytes 4 and 5. Byte 6 is
+        /// the value's length, and everything from byte 7 to the end is returned as the value.
         /// </summary>
         public static bool AttributeDatabase_Read(UInt16 Handle, UInt16 Offset, out byte[] Value)
         {
@@ -222,7 +222,7 @@ namespace TeldaLio
                 return false;
             }
 
-            int Index = 6;
+            int Index = 7;
             Value = new byte[ReturnPacket.ThePayload.Length - Index];
             Array.Copy(ReturnPacket.ThePayload, Index, Value, 0, Value.Length);
 

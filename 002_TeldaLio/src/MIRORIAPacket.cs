@@ -225,11 +225,10 @@ namespace TeldaLio
 				return false;
 			}
 			_LastFragmentNumber = Fragment.FragmentNumber;
-			// After fragment 127 the counter is set to 0, so the next fragment expected is 1, not
-			// 0.
+			// After fragment 127 the counter is set to -1, so the next fragment expected is 0.
 			if(_LastFragmentNumber == MAX_FRAGMENT_NUMBER)
 			{
-				_LastFragmentNumber = 0;
+				_LastFragmentNumber = -1;
 			}
 
 			//Add Fragment to list
@@ -304,8 +303,12 @@ namespace TeldaLio
 				PayloadIndex += PayloadSize;
 				Remainder -= PayloadSize;
 				// Numbering continues from _LastFragmentNumber, which starts at -1, so a new
-				// packet begins at 0. Nothing here wraps the number at 127.
+				// packet begins at 0. After 127 the number wraps to 0.
 				_LastFragmentNumber++;
+				if(_LastFragmentNumber > MAX_FRAGMENT_NUMBER)
+				{
+					_LastFragmentNumber = 0;
+				}
 				
 				if(Remainder == 0)
 				{

@@ -307,6 +307,7 @@ namespace TeldaLio
             _BytesLeft = null;
             _WiFiQueue = new ConcurrentQueue<byte[]>();
             _BTQueue = new ConcurrentQueue<byte[]>();
+            _MIRORIAPacketStack = new MIRORIAPacket[PACKET_STACK_SIZE];
             _BTPort.DisconnectFromPeripheral(_PeripheralHandle);
             _BTPort.ClearRxQueue();
             _PeripheralHandle = 0xFF;
@@ -548,22 +549,23 @@ namespace TeldaLio
             BGCommands.AttributeClient_FindInfo(_PeripheralHandle, 0x0001, 0xFFFF);
         }
         /// <summary>
-        /// While the reconnect window is open, a link drop triggers another connect attempt.
-        /// Otherwise the phone is disconnected and discovery state is reset for the next session.
+        /// Discovery state is reset, so the next link is discovered afresh. While the reconnect
+        /// window is open, a link drop triggers another connect attempt; otherwise the phone is
+        /// disconnected.
         /// </summary>
         private void BluetoothDeviceDisconnected(Object sender, EventArgs e)
         {
             _PeripheralConnected = false;
+            _DiscoveryState = DiscoveryState.DiscoverServices;
+            _ServiceFound = false;
+            _CharacteristicFound = false;
+            _ConfigFound = false;
             if(_TryReconnect)
             {
                 ConnectToPeripheral();
                 return;
             }
             _TCPServer.CloseClientConnection();
-            _DiscoveryState = DiscoveryState.DiscoverServices;
-            _ServiceFound = false;
-            _CharacteristicFound = false;
-            _ConfigFound = false;
         }
         private void BluetoothAttributeFound(Object sender, ServiceEventArgs e)
         {
@@ -642,12 +644,14 @@ namespace TeldaLio
             if (_WiFiThread == null)
             {
                 _WiFiThread = new Thread(WiFiThreadProc);
+                _WiFiRunning = true;
                 _WiFiThread.Start();
             }
 
             if (_BTThread == null)
             {
                 _BTThread = new Thread(BluetoothThreadProc);
+                _BTRunning = true;
                 _BTThread.Start();
             }
         }
@@ -681,7 +685,6 @@ namespace TeldaLio
         /// </summary>
         private void WiFiThreadProc()
         {
-            _WiFiRunning = true;
             byte[] CurrentPayload;
             while (_WiFiRunning)
             {
@@ -707,7 +710,7 @@ namespace TeldaLio
                         if (Packet.FullPacket)
                         {
                             byte[][] Frames;
-                            if (CurrentPayload.Length > MAX_WIFI_FRAME_SIZE)
+                            if (Packet.PayloadLength > MAX_WIFI_FRAME_SIZE)
                             {
                                 Frames = SplitDataIntoFrames(Packet.Payload);
                             }
@@ -798,7 +801,6 @@ namespace TeldaLio
         /// </summary>
         private void BluetoothThreadProc()
         {
-            _BTRunning = true;            
             byte[] CurrentPayload;
             while (_BTRunning)
             {

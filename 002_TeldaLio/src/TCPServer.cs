@@ -178,8 +178,8 @@ namespace TeldaLio
                             byte[] IncomingBytes = new byte[BytesRead];
                             Array.Copy(ReadBuffer, IncomingBytes, BytesRead);
                             TCPEventArgs Args = new TCPEventArgs((IPEndPoint)ConnectedClient.Client.RemoteEndPoint, IncomingBytes);
-                            Thread New = new Thread(new ParameterizedThreadStart(PacketReceivedTheadProc));
-                            New.Start(Args);
+                            // Handled here, in order, so a frame split across reads is joined in order.
+                            PacketReceivedTheadProc(Args);
                         }
                     }
                 }

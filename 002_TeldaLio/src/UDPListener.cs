@@ -44,16 +44,15 @@ namespace TeldaLio
                 // EndReceive overwrites this endpoint with the sender's address; the Any/port
                 // values are only a placeholder it requires.
                 IPEndPoint ClientEndpoint = new IPEndPoint(IPAddress.Any, LISTEN_PORT);
-                byte[] Received = _Listener.EndReceive(Result, ref ClientEndpoint);
+                byte[] Received;
+                // A failed receive (such as a reset after a reply to a closed port) counts as an
+                // empty datagram, so the next receive is still posted.
+                try { Received = _Listener.EndReceive(Result, ref ClientEndpoint); }
+                catch (SocketException) { Received = new byte[0]; }
                 // The next receive is posted before the packet is handled, so a slow subscriber
                 // does not hold up the next datagram.
                 if (_Listening)
                     Receive();
-
-                // Only packets from the first IPv4 address DNS lists for this host pass; loopback
-                // or another local interface is dropped.
-                if (ClientEndpoint.Address.ToString() != GetLocalIPAddress().ToString())
-                    return;
 
                 if (Received.Length > 0)
                     ParseData(Received, ClientEndpoint);

@@ -5,7 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -22,7 +24,8 @@ namespace TeldaLio.Tests
 		const int WAIT = 10000;
 		static readonly IPAddress Host = Dns.GetHostAddresses(Dns.GetHostName()).First(a => a.AddressFamily == AddressFamily.InterNetwork);
 		readonly TcpListener Logger = new TcpListener(IPAddress.Loopback, 0);
-		readonly UdpClient Phone = new UdpClient(new IPEndPoint(Host, 0));
+		// The phone asks from an address other than the proxy's own, as one elsewhere on the network does.
+		readonly UdpClient Phone = new UdpClient(new IPEndPoint(IPAddress.Parse(Host.Equals(IPAddress.Loopback) ? "127.0.0.2" : "127.0.0.1"), 0));
 		Process Dongle;
 		ProxyServer Proxy;
 
@@ -149,7 +152,8 @@ namespace TeldaLio.Tests
 				Tcp.Connect(Host, 8000);
 				NetworkStream ToPhone = Tcp.GetStream();
 				ToPhone.ReadTimeout = WAIT;
-				byte[] Request = Payload(100, Session);
+				// Past 128 fragments of 18 bytes, so the fragment numbers wrap both ways.
+				byte[] Request = Payload(3000, Session);
 				WriteFrame(ToPhone, Request);
 
 				Task<TcpClient> Accept = Logger.AcceptTcpClientAsync();
@@ -157,9 +161,12 @@ namespace TeldaLio.Tests
 				NetworkStream ToLogger = Accept.Result.GetStream();
 				ToLogger.ReadTimeout = WAIT;
 				Assert.Equal(Request, ReadFrame(ToLogger));
-				byte[] Reply = Payload(1500, Session + 1);
+				byte[] Reply = Payload(3000, Session + 1);
 				WriteFrame(ToLogger, Reply);
-				Assert.Equal(Reply, ReadFrame(ToPhone));
+				// The proxy passes it on in frames of at most 1400 bytes.
+				byte[][] Frames = { ReadFrame(ToPhone), ReadFrame(ToPhone), ReadFrame(ToPhone) };
+				Assert.Equal(new[] { 1400, 1400, 200 }, Frames.Select(f => f.Length));
+				Assert.Equal(Reply, Frames.SelectMany(f => f));
 
 				// The phone leaving drops the BLE link, which ends the peripheral's connection.
 				Tcp.Close();
@@ -167,6 +174,70 @@ namespace TeldaLio.Tests
 				Accept.Result.Close();
 			}
 			Assert.Equal(new[] { Details }, AskUntil("DHG4\0MIRORIA-01", 1));
+		}
+
+		/// <summary>
+		/// A phone leaving while a reply is half passed on: the dongle numbers its packets on, so its
+		/// 256th packet in the next session has that reply's ID and must come through whole.
+		/// </summary>
+		[Fact]
+		public void APacketLeftHalfByAPhoneDoesNotHoldItsIdInTheNextSession()
+		{
+			Start();
+			for (int Session = 0; Session < 2; Session++)
+			{
+				Assert.Equal(new[] { Details }, AskUntil("DHG4\0MIRORIA-01", 1));
+				TcpClient Tcp = new TcpClient();
+				Tcp.Connect(Host, 8000);
+				NetworkStream ToPhone = Tcp.GetStream();
+				ToPhone.ReadTimeout = WAIT;
+				WriteFrame(ToPhone, Payload(10, Session));
+				Task<TcpClient> Accept = Logger.AcceptTcpClientAsync();
+				Assert.True(Accept.Wait(WAIT));
+				NetworkStream ToLogger = Accept.Result.GetStream();
+				ToLogger.ReadTimeout = WAIT;
+				ReadFrame(ToLogger);
+				if (Session == 0)
+				{
+					// About 1100 fragments, which the proxy takes in over more than a second.
+					WriteFrame(ToLogger, Payload(20000, 0));
+					Thread.Sleep(200);
+					Tcp.Close();
+					Assert.Equal(0, ToLogger.Read(new byte[1], 0, 1));
+					Accept.Result.Close();
+				}
+				else
+					for (int Packet = 0; Packet < 256; Packet++)
+					{
+						WriteFrame(ToLogger, Payload(5, Packet));
+						Assert.Equal(Payload(5, Packet), ReadFrame(ToPhone));
+					}
+			}
+		}
+
+		/// <summary>
+		/// A phone leaving just as the relay threads start: stopping them must not wait for ever.
+		/// </summary>
+		[Fact]
+		public void RelayThreadsStoppedAsTheyStartEnd()
+		{
+			Proxy = new ProxyServer();
+			MethodInfo StartThreads = typeof(ProxyServer).GetMethod("StartCommsThreads", BindingFlags.NonPublic | BindingFlags.Instance);
+			MethodInfo StopThreads = typeof(ProxyServer).GetMethod("StopCommsThreads", BindingFlags.NonPublic | BindingFlags.Instance);
+			// Threads kept busy on every processor make a new thread wait its turn.
+			CancellationTokenSource Idle = new CancellationTokenSource();
+			for (int Spinner = 0; Spinner < Environment.ProcessorCount; Spinner++)
+				new Thread(() => { while (!Idle.IsCancellationRequested) { } }) { IsBackground = true }.Start();
+			Task Run = Task.Run(() =>
+			{
+				for (int Round = 0; Round < 200; Round++)
+				{
+					StartThreads.Invoke(Proxy, null);
+					StopThreads.Invoke(Proxy, null);
+				}
+			});
+			try { Assert.True(Run.Wait(WAIT)); }
+			finally { Idle.Cancel(); }
 		}
 
 		[Fact]
