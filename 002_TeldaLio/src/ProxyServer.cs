@@ -425,6 +425,10 @@ namespace TeldaLio
             }
 
             //Start timer to check peripheral 'AliveCount' 
+            if (_AliveCountTimer != null)
+            {
+                _AliveCountTimer.Dispose();
+            }
             _AliveTimerCallback = new TimerCallback(AliveCounterCallback);
             _AliveCountTimer = new System.Threading.Timer(_AliveTimerCallback, null, 500, 500);
 

@@ -192,6 +192,7 @@ namespace TeldaLio
                 TCPClientDisconnected(this, new EventArgs());
             }
             _ClientConnected = false;
+            ConnectedClient.Close();
         }
 
         private void PacketReceivedTheadProc(object Args)
