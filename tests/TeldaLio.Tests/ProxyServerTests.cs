@@ -126,6 +126,30 @@ namespace TeldaLio.Tests
 			return Enumerable.Range(Seed, Length).Select(i => (byte)(i * 7)).ToArray();
 		}
 
+		/// <summary>Selects MIRORIA-01, connects a phone and sends Request, which must reach the logger.</summary>
+		TcpClient OpenSession(byte[] Request, out TcpClient AtLogger)
+		{
+			Assert.Equal(new[] { Details }, AskUntil("DHG4\0MIRORIA-01", 1));
+			TcpClient Tcp = new TcpClient();
+			Tcp.Connect(Host, 8000);
+			Tcp.GetStream().ReadTimeout = WAIT;
+			WriteFrame(Tcp.GetStream(), Request);
+			Task<TcpClient> Accept = Logger.AcceptTcpClientAsync();
+			Assert.True(Accept.Wait(WAIT));
+			AtLogger = Accept.Result;
+			AtLogger.GetStream().ReadTimeout = WAIT;
+			Assert.Equal(Request, ReadFrame(AtLogger.GetStream()));
+			return Tcp;
+		}
+
+		/// <summary>The phone leaving drops the BLE link, which ends the peripheral's connection.</summary>
+		static void Leave(TcpClient Tcp, TcpClient AtLogger)
+		{
+			Tcp.Close();
+			Assert.Equal(0, AtLogger.GetStream().Read(new byte[1], 0, 1));
+			AtLogger.Close();
+		}
+
 		string Details { get { return "DHG3\0" + Host + "\08000\01"; } }
 
 		[Fact]
@@ -147,20 +171,9 @@ namespace TeldaLio.Tests
 			// After a phone leaves, the proxy answers again once it has scanned the logger again.
 			for (int Session = 0; Session < 2; Session++)
 			{
-				Assert.Equal(new[] { Details }, AskUntil("DHG4\0MIRORIA-01", 1));
-				TcpClient Tcp = new TcpClient();
-				Tcp.Connect(Host, 8000);
-				NetworkStream ToPhone = Tcp.GetStream();
-				ToPhone.ReadTimeout = WAIT;
 				// Past 128 fragments of 18 bytes, so the fragment numbers wrap both ways.
-				byte[] Request = Payload(3000, Session);
-				WriteFrame(ToPhone, Request);
-
-				Task<TcpClient> Accept = Logger.AcceptTcpClientAsync();
-				Assert.True(Accept.Wait(WAIT));
-				NetworkStream ToLogger = Accept.Result.GetStream();
-				ToLogger.ReadTimeout = WAIT;
-				Assert.Equal(Request, ReadFrame(ToLogger));
+				TcpClient AtLogger, Tcp = OpenSession(Payload(3000, Session), out AtLogger);
+				NetworkStream ToPhone = Tcp.GetStream(), ToLogger = AtLogger.GetStream();
 				byte[] Reply = Payload(3000, Session + 1);
 				WriteFrame(ToLogger, Reply);
 				// The proxy passes it on in frames of at most 1400 bytes.
@@ -168,10 +181,7 @@ namespace TeldaLio.Tests
 				Assert.Equal(new[] { 1400, 1400, 200 }, Frames.Select(f => f.Length));
 				Assert.Equal(Reply, Frames.SelectMany(f => f));
 
-				// The phone leaving drops the BLE link, which ends the peripheral's connection.
-				Tcp.Close();
-				Assert.Equal(0, ToLogger.Read(new byte[1], 0, 1));
-				Accept.Result.Close();
+				Leave(Tcp, AtLogger);
 			}
 			Assert.Equal(new[] { Details }, AskUntil("DHG4\0MIRORIA-01", 1));
 		}
@@ -186,25 +196,14 @@ namespace TeldaLio.Tests
 			Start();
 			for (int Session = 0; Session < 2; Session++)
 			{
-				Assert.Equal(new[] { Details }, AskUntil("DHG4\0MIRORIA-01", 1));
-				TcpClient Tcp = new TcpClient();
-				Tcp.Connect(Host, 8000);
-				NetworkStream ToPhone = Tcp.GetStream();
-				ToPhone.ReadTimeout = WAIT;
-				WriteFrame(ToPhone, Payload(10, Session));
-				Task<TcpClient> Accept = Logger.AcceptTcpClientAsync();
-				Assert.True(Accept.Wait(WAIT));
-				NetworkStream ToLogger = Accept.Result.GetStream();
-				ToLogger.ReadTimeout = WAIT;
-				ReadFrame(ToLogger);
+				TcpClient AtLogger, Tcp = OpenSession(Payload(10, Session), out AtLogger);
+				NetworkStream ToPhone = Tcp.GetStream(), ToLogger = AtLogger.GetStream();
 				if (Session == 0)
 				{
 					// About 1100 fragments, which the proxy takes in over more than a second.
 					WriteFrame(ToLogger, Payload(20000, 0));
 					Thread.Sleep(200);
-					Tcp.Close();
-					Assert.Equal(0, ToLogger.Read(new byte[1], 0, 1));
-					Accept.Result.Close();
+					Leave(Tcp, AtLogger);
 				}
 				else
 					for (int Packet = 0; Packet < 256; Packet++)
