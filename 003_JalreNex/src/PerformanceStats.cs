@@ -62,7 +62,7 @@ namespace JalreNex
 			Win32.QueryPerformanceCounter(out QuadValue);
 
 			QuadValue-=m_CurrentStart[nChan];
-			QuadValue/=(ulong)m_frequency;
+			QuadValue/=m_frequency;
 
 			m_LastCalcedValue[nChan]=QuadValue;
 			m_Number[nChan]++;
@@ -89,7 +89,7 @@ namespace JalreNex
 			m_CurrentStart[nChan]=QuadValue;
 
 			QuadValue-=QuadPrevious;
-			QuadValue/=(ulong)m_frequency;
+			QuadValue/=m_frequency;
 
 			m_Number[nChan]++;
 			m_Total[nChan]+=QuadValue;
@@ -116,7 +116,7 @@ namespace JalreNex
 			// This measures from the last mark on channel 0, set by RecordBaseAndDif, so channel 0
 			// is reserved as the base.
 			QuadValue-=m_CurrentStart[0];
-			QuadValue/=(ulong)m_frequency;
+			QuadValue/=m_frequency;
 
 			m_LastCalcedValue[nChan]=QuadValue;
 			m_Number[nChan]++;
