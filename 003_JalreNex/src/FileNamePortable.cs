@@ -15,11 +15,11 @@ namespace JalreNex
         public static string TranslateToRealName(string strFilename)
         {
             // My Documents is tried first; the first placeholder that matches wins.
-            if (TranslateToRealName_Individual(ref strFilename, strMyDocuments, System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal)))
+            if (TranslateToRealName_Individual(ref strFilename, strMyDocuments, Environment.GetFolderPath(Environment.SpecialFolder.Personal)))
             {
                 return strFilename;
             }
-            if (TranslateToRealName_Individual(ref strFilename, strProgramFiles, System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles)))
+            if (TranslateToRealName_Individual(ref strFilename, strProgramFiles, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)))
             {
                 return strFilename;
             }
@@ -60,11 +60,11 @@ namespace JalreNex
         public static string TranslateToPortableName(string strFilename)
         {
             // My Documents is tried before Program Files.
-            if (TranslateToPortableName_Individual(ref strFilename, System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), strMyDocuments))
+            if (TranslateToPortableName_Individual(ref strFilename, Environment.GetFolderPath(Environment.SpecialFolder.Personal), strMyDocuments))
             {
                 return strFilename;
             }
-            if (TranslateToPortableName_Individual(ref strFilename, System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles), strProgramFiles))
+            if (TranslateToPortableName_Individual(ref strFilename, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), strProgramFiles))
             {
                 return strFilename;
             }

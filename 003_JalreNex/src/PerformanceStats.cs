@@ -108,7 +108,7 @@ namespace JalreNex
 		{
 			if (nChan==0)
 			{
-				System.Windows.Forms.MessageBox.Show("Error");
+				MessageBox.Show("Error");
 				return;
 			}
 			ulong QuadValue;

@@ -20,8 +20,8 @@ namespace JalreNex
     /// with no sensor ids keeps a null id array and can serve as the generic image.
     /// </summary>
     private static string [] _FileNames     = null ;
-    private static System.Drawing.Image [] _PictogramImages = null ;
-    private static System.Drawing.Image _GenericImage = null ;
+    private static Image [] _PictogramImages = null ;
+    private static Image _GenericImage = null ;
     private static ArrayList _ReadParams = new ArrayList() ;
     private static int _FreeSensor = -1 ;
     private static int _GenericIndex = 0 ;
@@ -361,14 +361,14 @@ namespace JalreNex
     {
       FileNames = null ;
       ArrayList All = new ArrayList();
-      if ( ( LocalImagesDirectory != null ) && (System.IO.Directory.Exists( LocalImagesDirectory ) ) )
+      if ( ( LocalImagesDirectory != null ) && (Directory.Exists( LocalImagesDirectory ) ) )
       {
         foreach ( string strFileSpec in FileFilters )
         {
           All.AddRange ( Directory.GetFiles( LocalImagesDirectory, strFileSpec));
         }
       }
-      if ( System.IO.Directory.Exists( MiroriaImagesDirectory ) )
+      if ( Directory.Exists( MiroriaImagesDirectory ) )
       {
         foreach ( string strFileSpec in FileFilters )
         {
