@@ -39,7 +39,7 @@ namespace JalreNex
             {
                 // Runs before base.OnLoad so controls are repositioned before Load handlers and
                 // display.
-                RTLS2(this, false);
+                MirrorChildControls(this, false);
             }
             // Handle the above, and needed general Forms load stuff
             base.OnLoad(e);
@@ -67,7 +67,7 @@ namespace JalreNex
         /// Walks child controls recursively. The top form is not swapped because RightToLeftLayout
         /// already mirrors it; nested Panels, GroupBoxes and tab pages are mirrored by position.
         /// </summary>
-        private void RTLS2(Control control, bool bSwap)
+        private void MirrorChildControls(Control control, bool bSwap)
         {
             if (bSwap)
             {
@@ -84,7 +84,7 @@ namespace JalreNex
                 // Exact type matches only; subclasses of these containers are not descended into.
                 if (c.GetType() == typeof(Panel) || c.GetType() == typeof(GroupBox))
                 {
-                    RTLS2(c, true);
+                    MirrorChildControls(c, true);
                 }
                 if (c.GetType() == typeof(TabControl))  // In .NET, Tab Panels don't nest.  Hence simpler code
                 {
@@ -93,7 +93,7 @@ namespace JalreNex
                     tc.RightToLeftLayout = true;
                     foreach (Control c2 in c.Controls)
                     {
-                        RTLS2(c2, true);
+                        MirrorChildControls(c2, true);
                     }
                 }
                 if (c.GetType() == typeof(ListView))

@@ -384,7 +384,7 @@ namespace JalreNex
     /// <summary>
     /// GetThumbnailImage requires this callback; returning false never aborts.
     /// </summary>
-    private static bool AbortThumnail()
+    private static bool AbortThumbnail()
     {
       return false ;
     }
@@ -393,7 +393,7 @@ namespace JalreNex
     {
       Thumbnail = null ;
       Image.GetThumbnailImageAbort thumbAbort;
-      thumbAbort = new Image.GetThumbnailImageAbort(AbortThumnail);
+      thumbAbort = new Image.GetThumbnailImageAbort(AbortThumbnail);
       Thumbnail = OriginalImage.GetThumbnailImage( ThumbWidth , ThumbHeight , thumbAbort , IntPtr.Zero);
       return true ; 
     }

@@ -184,7 +184,7 @@ namespace JalreNex
       SplashScreen frmSplash = ms_frmSplash;   // CloseForm may clear the field meanwhile
       if (frmSplash == null)
         return;
-      SplashScreen.delg d=new SplashScreen.delg(frmSplash.SetOwnerAsync);
+      SplashScreen.SetOwnerDelegate d=new SplashScreen.SetOwnerDelegate(frmSplash.SetOwnerAsync);
       // Invoke runs on the splash thread and blocks the caller until it returns.
       frmSplash.Invoke(d,new object[] {form});
     }
@@ -196,7 +196,7 @@ namespace JalreNex
 
     #endregion Static methods
 
-    private delegate void delg(Form Form);
+    private delegate void SetOwnerDelegate(Form Form);
 
     private void timer1_Tick(object sender, System.EventArgs e)
     {
