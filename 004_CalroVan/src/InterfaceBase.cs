@@ -629,7 +629,7 @@ namespace CalroVan
 
       // This is the value change between neighbouring cal points. A table with a single point has
       // no steps and gives a zero divisor here.
-      _IncValue = (float)(sci.fLast - sci.fFirst) / (sci.nNumCalPoints - 1);
+      _IncValue = (sci.fLast - sci.fFirst) / (sci.nNumCalPoints - 1);
 
       _Total = sci.nFirstADC;
       _Found = false;

@@ -504,7 +504,7 @@ namespace CalroVan
                     config[28] = (byte)(dtStart.Second);
                     config[29] = (byte)(dtStart.Month);
                     config[30] = (byte)(dtStart.Day);
-                    i = (int)dtStart.Year;
+                    i = dtStart.Year;
                     config[31] = (byte)(dtStart.Year % 100);
                     config[32] = 0x80;            // NUM_LOGS
                     break;
