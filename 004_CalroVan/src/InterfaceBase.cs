@@ -474,16 +474,13 @@ namespace CalroVan
 
       int nIndex = 17;
       int j = 0;
-      int nBits;
 
       ////*************************************************************************************************************
       while (nCalPointsLeft > 0)
       {
-        nBits = nCalBytes;
-
         // The step encoding from byte 6 is 1 for two bytes per step (big-endian), 2 for one byte
         // per step, and 4 for two 4-bit steps per byte. Any other value rejects the table.
-        switch (nBits)
+        switch (nCalBytes)
         {
           case 1:
             if (nIndex + 1 > nLast)
