@@ -442,7 +442,7 @@ namespace CalroVan
         return false;
       }
 
-      int nCalBytes = buf[6];
+      int nStepEncoding = buf[6];
 
       // The float arrives most significant byte first and is written in reverse into memory. The
       // bytes land in the right order only on a little-endian machine, which is what .NET
@@ -480,7 +480,7 @@ namespace CalroVan
       {
         // The step encoding from byte 6 is 1 for two bytes per step (big-endian), 2 for one byte
         // per step, and 4 for two 4-bit steps per byte. Any other value rejects the table.
-        switch (nCalBytes)
+        switch (nStepEncoding)
         {
           case 1:
             if (nIndex + 1 > nLast)
