@@ -191,11 +191,11 @@ namespace CalroVan
 			int nPossOpt = (int) m_anPossibleInterfaceOptions[(int) m_nRegCopyInterface];
 			// The stored interface's option mask decides whether USB is allowed. For example,
 			// SenseAndControl has ShowComPort only, so a stored USBPort is corrected to ComPort.
-			if ((nPossOpt & (int) DialogInterface.PortOptions.ShowUSBPort) == 0 && m_nRegCopyPortType == InterfaceHandler.PortType.USBPort)
+			if ((nPossOpt & (int) DialogInterface.PortOptions.ShowUSBPort) == 0 && m_nRegCopyPortType == PortType.USBPort)
 			{
 				// We cannot have a USB port with this interface, change to com
 				m_bShowDialogue = true;
-				m_nRegCopyPortType = InterfaceHandler.PortType.ComPort;
+				m_nRegCopyPortType = PortType.ComPort;
 			}
 
 			// Should we show dialogue
@@ -334,7 +334,7 @@ namespace CalroVan
 			InterfaceBase theIF;
 
 			// get port type from dialog
-			InterfaceHandler.PortType enumPort;
+			PortType enumPort;
 				
 			// Work out the port type - the dialogue only supports Com or USB, we need Flash or Network too
 			if (m_nRegCopyPortType == PortType.ComPort) 
@@ -342,11 +342,11 @@ namespace CalroVan
 				// Only ComPort stays as it is. A stored Flash, Network or USBPort value is passed
 				// on as USBPort, and Flash and Network are chosen below by interface and
 				// connection instead.
-				enumPort = InterfaceHandler.PortType.ComPort;
+				enumPort = PortType.ComPort;
 			} 
 			else 
 			{
-				enumPort = InterfaceHandler.PortType.USBPort;
+				enumPort = PortType.USBPort;
 			}
 
 			if (m_nConnection == ConnectionType.Local)
@@ -364,7 +364,7 @@ namespace CalroVan
 					// The flash logger uses the EasySense class with PortType.Flash, ignoring the
 					// chosen com or USB port type.
 					theIF = new InterfaceEasySense(m_strRegCopyComPort,
-						InterfaceHandler.PortType.Flash,
+						PortType.Flash,
 						false,
 						m_bShareLocalLogger,
 						m_strLocalShareName);
@@ -391,7 +391,7 @@ namespace CalroVan
 				// A network connection always builds an EasySense interface with no port name. The
 				// selected interface type and port are ignored.
 				theIF = new InterfaceEasySense("",
-					InterfaceHandler.PortType.Network,
+					PortType.Network,
 					true,
 					m_bShareLocalLogger,
 					m_strLocalShareName);
