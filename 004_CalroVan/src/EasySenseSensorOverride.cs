@@ -92,7 +92,7 @@ namespace CalroVan
             }
             m_bOverrideFileFound = true;
 
-            using(CommaFileReader cfr = new JalreNex.CommaFileReader(CommaFileReader.FileType.EasyDatareaderConfig,strFileName))
+            using(CommaFileReader cfr = new CommaFileReader(CommaFileReader.FileType.EasyDatareaderConfig,strFileName))
             {
                 RIOS_StartWholeSystem();
 
