@@ -254,9 +254,9 @@ namespace CalroVan
                 MessageBox.Show("The number of Calibration ranges is one but there are sensor range strings. Product ID (unless internal!)=" + m_strLastProductID, "Read in Sensor Language Strings");
 
             // Need to find out if the sensor IDs are unique or not.  Masimo are not, Nonin are.
-            int compare = m_alCalTableOverrides.Count - 1;
+            int nLastIndex = m_alCalTableOverrides.Count - 1;
             bool bCheckSensDoubles = false;
-            for (int i = 0; i < compare; ++i)
+            for (int i = 0; i < nLastIndex; ++i)
             {
                 for (int j = i + 1; j < m_alCalTableOverrides.Count; ++j)
                 {
