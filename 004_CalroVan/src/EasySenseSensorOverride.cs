@@ -410,7 +410,7 @@ namespace CalroVan
                 return;
             }
 
-            // m_corrCurrent is null if the sensor is on the exclude list
+            // m_corsCurrent is null if the sensor is on the exclude list
             if (m_corsCurrent == null)
                 return;
 
@@ -431,7 +431,7 @@ namespace CalroVan
                 return;
             }
 
-            // m_corrCurrent is null if the sensor is on the exclude list
+            // m_corsCurrent is null if the sensor is on the exclude list
             if (m_corsCurrent == null)
                 return;
 
