@@ -16,14 +16,14 @@ namespace CalroVan
         {
             InitializeComponent();
 
-            MessageSetting[] random = new MessageSetting[4];
+            MessageSetting[] language = new MessageSetting[4];
             {
-                random[0] = new MessageSetting(this, "DLG_I_RET_TITLE");
-                random[1] = new MessageSetting(button1, "DLG_I_RET_S1");
-                random[2] = new MessageSetting(button2, "DLG_I_RET_S2");
-                random[3] = new MessageSetting(checkBox1, "DLG_I_RET_S3");
+                language[0] = new MessageSetting(this, "DLG_I_RET_TITLE");
+                language[1] = new MessageSetting(button1, "DLG_I_RET_S1");
+                language[2] = new MessageSetting(button2, "DLG_I_RET_S2");
+                language[3] = new MessageSetting(checkBox1, "DLG_I_RET_S3");
             }
-            SetLanguageOverride(random);
+            SetLanguageOverride(language);
 
             this.Date.Text = MT.LU("DLG_I_RET_S4");
             this.Time.Text = MT.LU("DLG_I_RET_S5");
