@@ -595,14 +595,14 @@ namespace CalroVan
 
             // Get the file
             FileStream fss = new FileStream(strLogStreamFilePath, FileMode.Open, FileAccess.Read);
-            int l = (int)fss.Length;
+            int nFileLen = (int)fss.Length;
 
             // Read and dispatch
-            byte[] buf2 = new byte[l];
-            fss.Read(buf2, 0, l);
+            byte[] bufProgram = new byte[nFileLen];
+            fss.Read(bufProgram, 0, nFileLen);
             fss.Close();
 
-            int nNumToSend = l;
+            int nNumToSend = nFileLen;
 
             m_buf[0] = 0x80;
             m_buf[1] = 0xFE;
@@ -618,7 +618,7 @@ namespace CalroVan
             if (!Serial(m_buf, 7, 0)) return false;
 
             // Write it
-            if (!Serial(buf2, nNumToSend, 0)) return false;
+            if (!Serial(bufProgram, nNumToSend, 0)) return false;
 
             m_buf[0] = 0x80;
             m_buf[1] = 0xFE;
@@ -1347,8 +1347,8 @@ namespace CalroVan
             int nNumToSend = (int)fss.Length;
 
             // Read and dispatch
-            byte[] buf2 = new byte[nNumToSend];
-            fss.Read(buf2, 0, nNumToSend);
+            byte[] bufProgram = new byte[nNumToSend];
+            fss.Read(bufProgram, 0, nNumToSend);
             fss.Close();
 
 
@@ -1362,7 +1362,7 @@ namespace CalroVan
             if (!Serial(m_buf, 7, 0)) return false;
 
             // Write it
-            if (!Serial(buf2, nNumToSend, 0)) return false;
+            if (!Serial(bufProgram, nNumToSend, 0)) return false;
 
             return true;
         }
@@ -1427,9 +1427,9 @@ namespace CalroVan
             if ((m_buf[0] & 0x10) != 0)  cData |= 0x02;
             // The tick count is a 32-bit big-endian value in bytes 1-4. Time equals ticks times
             // about 99.8 µs, so 10000 ticks is about 0.998 s.
-            uint nTcksb = (uint)((Math.Pow(2, 24)) * m_buf[1] + 65536 * m_buf[2] + 256 * m_buf[3] + m_buf[4]);
+            uint uTicks = (uint)((Math.Pow(2, 24)) * m_buf[1] + 65536 * m_buf[2] + 256 * m_buf[3] + m_buf[4]);
 
-            fTime = nTcksb * GetTimingResolution();
+            fTime = uTicks * GetTimingResolution();
 
             return true;
         }
@@ -1708,8 +1708,8 @@ namespace CalroVan
         private bool LoadCalTable(int nSensorID, ref InterfaceBase.SensorCalInfo sci)
         {
             string strFullPath;
-            FileStream dlgFile;
-            int l, i;
+            FileStream calFile;
+            int nFileLen, i;
 
             // Check for 0
             if (nSensorID != 0)
@@ -1719,16 +1719,16 @@ namespace CalroVan
 
                 if (File.Exists(strFullPath))
                 {
-                    dlgFile = new FileStream(strFullPath, FileMode.Open, FileAccess.Read);
+                    calFile = new FileStream(strFullPath, FileMode.Open, FileAccess.Read);
 
-                    l = (int)dlgFile.Length;
-                    if (l <= 256)
+                    nFileLen = (int)calFile.Length;
+                    if (nFileLen <= 256)
                     {
-                        dlgFile.Read(m_buf, 0, l);
-                        dlgFile.Close();
+                        calFile.Read(m_buf, 0, nFileLen);
+                        calFile.Close();
 
                         // Check it has the correct number of data values
-                        if (m_buf[2] == l - 1)
+                        if (m_buf[2] == nFileLen - 1)
                         {
                             // There are apparently unused bytes in the project file (but perhaps I have it wrong!)
                             // Stick is in it, and send it off to be cooked
@@ -1746,7 +1746,7 @@ namespace CalroVan
                     }
                     else
                     {
-                        dlgFile.Close();
+                        calFile.Close();
                     }
                 }
             }
