@@ -51,7 +51,7 @@ namespace CalroVan
                 true,                                   // Remote - Set to indicate Remote logging is available
                 0,                                      // BtVersion made a 0 so will default to 1001
                 1001,                                   // CvVersion
-                2,                                      // hidversion    
+                DHO.Continuous,                         // nNumTimingChannels
                 false);                                 // isMplLogger
 
       private float[] m_afSinSeed;

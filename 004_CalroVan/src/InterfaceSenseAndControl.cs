@@ -1844,7 +1844,7 @@ namespace CalroVan
                 true,
                 50,		// Snapshot buffer default
                 1001,	// Snapshot buffer max
-                2, //max comment length
+                DHO.Continuous, // nNumTimingChannels
                 false	// Is WiFi	
                 );
 	}
