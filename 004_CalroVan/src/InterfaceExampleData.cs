@@ -35,24 +35,24 @@ namespace CalroVan
       private int m_nRetrieveData_SnapshotIndex;
 
       /// <summary>
-      /// Only chunked data transfer and remote logging are reported as available, with BtVersion
-      /// left at 0.
+      /// Four channels that log, with a digital trigger and up to 1001 samples. There is no
+      /// remote logging and no pre-trigger.
       /// </summary>
       private static Capabilities m_caps_ExampleData = new Capabilities(
-                "ExampleData",                          // Name of logger
-                4,                                      // Language     // if this is zero ie English, the structure stops here tho i find out anyway
-                false,                                  // DataTransfer - Set when IGetNonStop is fitted
-                false,                                  // DataTransfer - Set when repeated filling of buffer is supported
-                true,                                   // DataTransfer - Set when IGetDataInChunks is fitted
-                false,                                  // DataTransfer - Set when IGetDataInChunksStream is fitted
-                false,                                  // OOK Radio 
-                false,                                  // Easylog USB 
-                false,                                  // Bluetooth PDA 
-                true,                                   // Remote - Set to indicate Remote logging is available
-                0,                                      // BtVersion made a 0 so will default to 1001
-                1001,                                   // CvVersion
+                "ExampleData",                          // strName
+                4,                                      // nNumChannels
+                false,                                  // bHasTriggerOnEnter
+                false,                                  // bHasTriggerOnTime
+                true,                                   // bHasTriggerOnDigital
+                false,                                  // bSupportsPreTrigger
+                false,                                  // bSupportsSensorConfig
+                false,                                  // bShowEasyLogWizard
+                false,                                  // bSupportsRemote
+                true,                                   // bDoesLogging
+                0,                                      // nMinIntersampleTimeForRealTimeInMs
+                1001,                                   // nMaxNumSamples
                 DHO.Continuous,                         // nNumTimingChannels
-                false);                                 // isMplLogger
+                false);                                 // bNeedsStreamingForRealTime
 
       private float[] m_afSinSeed;
 

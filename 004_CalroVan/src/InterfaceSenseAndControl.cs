@@ -1834,16 +1834,16 @@ namespace CalroVan
         private static InterfaceBase.Capabilities m_caps_SaC =
             new InterfaceBase.Capabilities("SenseAndControl", 
                 4,      // Num Analogue
-                true,       // This used to be false, but we must switch ON the instruments.  bool bSwitchOffAfterDownload,			
-                true,       // But it has just been realised that sensors are left powered OFF, so GetChannelInfo always reads from logger switches. bool bRespectSwitchedOffChannels,
+                true,       // bHasTriggerOnEnter
+                true,       // bHasTriggerOnTime
                 true,
                 false,
                 false,
                 false,
                 true,
                 true,
-                50,		// Snapshot buffer default
-                1001,	// Snapshot buffer max
+                50,		// nMinIntersampleTimeForRealTimeInMs
+                1001,	// nMaxNumSamples
                 DHO.Continuous, // nNumTimingChannels
                 false	// Is WiFi	
                 );
