@@ -720,19 +720,18 @@ namespace CalroVan
 
             if (!Serial(m_buf, 7, 8)) return false;
 
-            int[] nAddr = new int[4];
+            int[] anSensorID = new int[4];
 
             for (int i = 0; i < 4; i++)
             {
-                // Each address is built from a low byte in buf[0..3] and a high byte in buf[4..7].
+                // Each sensor ID is built from a low byte in buf[0..3] and a high byte in buf[4..7].
                 // Values outside 0..32767 are treated as 0, and LoadCalTable then falls back to
-                // the no-sensor settings. The name says address, but LoadCalTable uses the value
-                // as a sensor ID.
-                nAddr[i] = m_buf[i] + m_buf[4 + i] * 256;
+                // the no-sensor settings.
+                anSensorID[i] = m_buf[i] + m_buf[4 + i] * 256;
 
-                if (nAddr[i] >= 32768 || nAddr[i] < 0)
+                if (anSensorID[i] >= 32768 || anSensorID[i] < 0)
                 {
-                    nAddr[i] = 0;
+                    anSensorID[i] = 0;
                 }
             }
 
@@ -740,7 +739,7 @@ namespace CalroVan
             {
                 // Gathers the following data
                 // .iSensorID, .strName .strUnits .bIsNoSensor .nDps .fFirst .fLast
-                if (!LoadCalTable(nAddr[i], ref m_aSensorCalInfo[i])) return false;
+                if (!LoadCalTable(anSensorID[i], ref m_aSensorCalInfo[i])) return false;
             }
 
 
@@ -1249,21 +1248,21 @@ namespace CalroVan
 
             m_buf[0] = 0xc7;
             if (!Serial(m_buf, 1, 8)) return false;
-            int[] nAddr = new int[4];
+            int[] anSensorID = new int[4];
 
             for (int i = 0; i < 4; i++)
             {
-                nAddr[i] = m_buf[i] + m_buf[4 + i] * 256;
+                anSensorID[i] = m_buf[i] + m_buf[4 + i] * 256;
 
-                if (nAddr[i] >= 32768 || nAddr[i] < 0)
+                if (anSensorID[i] >= 32768 || anSensorID[i] < 0)
                 {
-                    nAddr[i] = 0;
+                    anSensorID[i] = 0;
                 }
             }
 
 
             // Read the calibration table
-            if (!LoadCalTable(nAddr[nChannel], ref m_aSensorCalInfo[nChannel])) return false;
+            if (!LoadCalTable(anSensorID[nChannel], ref m_aSensorCalInfo[nChannel])) return false;
 
             strName = m_aSensorCalInfo[nChannel].strName;
             strUnits = m_aSensorCalInfo[nChannel].strUnits;
