@@ -557,8 +557,7 @@ namespace CalroVan
                 {
                     // The millisecond period is written as a four-byte little-endian value into
                     // config[8..11]. For example, 500 ms gives F4 01 00 00.
-                    double d = tsInterval.TotalMilliseconds;
-                    int nVal = (int)d;
+                    int nVal = (int)tsInterval.TotalMilliseconds;
 
                     // Encode 4 Bytes
                     config[8] = (byte)(nVal % 256);
