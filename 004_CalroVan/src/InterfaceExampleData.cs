@@ -76,7 +76,7 @@ namespace CalroVan
          m_cRetrieveData_Buffer = new byte[nBufSize];
 
          // Init the sin values
-         m_afSinSeed = new float[6];             // Saves 2 seeds
+         m_afSinSeed = new float[6];             // one seed per wave
       }
       
       public override bool Open()
