@@ -161,7 +161,7 @@ namespace CalroVan
             // dialogue.
             do
             {
-                Win32.PurgeComm(m_hSerial, 8);           // PURGE_RXCLEAR 8
+                Win32.PurgeComm(m_hSerial, Win32.PURGE_RXCLEAR);
                 Win32.PurgeComm(m_hSerial, 4);           // PURGE_TXCLEAR 4
 
                 // Is this a SenseandControl instrument?
@@ -886,7 +886,7 @@ namespace CalroVan
                 m_nRetrieveDataSetNumReadings = (m_buf[0] + m_buf[1] * 256) - (m_buf[4] + m_buf[5] * 256);
             }
 
-            m_nRetrieveData_BufIndex = 0x80;
+            m_nRetrieveData_BufIndex = nBufSize;
             m_nRetrieveData_Index = 0;
 
             return true;
@@ -992,11 +992,11 @@ namespace CalroVan
             int[] aAddr;
             int i, nNumToRead, k;
 
-            // A BufIndex of 0x80 (128, equal to nBufSize) means the block buffer is used up, so
+            // A BufIndex of nBufSize (128) means the block buffer is used up, so
             // the next block of up to 128 readings per channel is fetched before a sample is
-            // returned. RetrieveOpenCommon sets it to 0x80 so that the first call always loads a
+            // returned. RetrieveOpenCommon sets it to nBufSize so that the first call always loads a
             // block.
-            if (m_nRetrieveData_BufIndex == 0x80)
+            if (m_nRetrieveData_BufIndex == nBufSize)
             {
                 // Block reads are nBufSize (128) readings, and only the final short block holds
                 // fewer. With 300 readings the blocks are 128, 128 and then 300 % 128 = 44. When
@@ -1109,7 +1109,7 @@ namespace CalroVan
                 }
                 cMask <<= 1;
             }
-            // Both counters advance together. BufIndex returning to 0x80 after 128 samples
+            // Both counters advance together. BufIndex returning to nBufSize after 128 samples
             // triggers the next block fetch, and Index is the absolute reading number used to
             // compute logger addresses.
             m_nRetrieveData_BufIndex++;
@@ -1173,7 +1173,7 @@ namespace CalroVan
             uint cchIn = sComStat.cbInQue;
             if (cchIn >= 1)
             {
-                Win32.PurgeComm(m_hSerial, 8);           // PURGE_RXCLEAR 8
+                Win32.PurgeComm(m_hSerial, Win32.PURGE_RXCLEAR);
                 bResult = true;
                 return true;
             }
@@ -1375,7 +1375,7 @@ namespace CalroVan
 
             // Timer is stopped - ready for new incoming data, so clear the bffer so bit 15 of the first packet back
             // is correct.
-            Win32.PurgeComm(m_hSerial, 8);           // PURGE_RXCLEAR 8
+            Win32.PurgeComm(m_hSerial, Win32.PURGE_RXCLEAR);
 
             return true;
         }
