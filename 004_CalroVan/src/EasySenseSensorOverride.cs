@@ -92,7 +92,7 @@ namespace CalroVan
             }
             m_bOverrideFileFound = true;
 
-            using(CommaFileReader cfr = new JalreNex.CommaFileReader(CommaFileReader.FileType.EasyDatareaderConfig,strFileName))
+            using(CommaFileReader cfr = new CommaFileReader(CommaFileReader.FileType.EasyDatareaderConfig,strFileName))
             {
                 RIOS_StartWholeSystem();
 
@@ -254,9 +254,9 @@ namespace CalroVan
                 MessageBox.Show("The number of Calibration ranges is one but there are sensor range strings. Product ID (unless internal!)=" + m_strLastProductID, "Read in Sensor Language Strings");
 
             // Need to find out if the sensor IDs are unique or not.  Masimo are not, Nonin are.
-            int compare = m_alCalTableOverrides.Count - 1;
+            int nLastIndex = m_alCalTableOverrides.Count - 1;
             bool bCheckSensDoubles = false;
-            for (int i = 0; i < compare; ++i)
+            for (int i = 0; i < nLastIndex; ++i)
             {
                 for (int j = i + 1; j < m_alCalTableOverrides.Count; ++j)
                 {
@@ -410,7 +410,7 @@ namespace CalroVan
                 return;
             }
 
-            // m_corrCurrent is null if the sensor is on the exclude list
+            // m_corsCurrent is null if the sensor is on the exclude list
             if (m_corsCurrent == null)
                 return;
 
@@ -431,7 +431,7 @@ namespace CalroVan
                 return;
             }
 
-            // m_corrCurrent is null if the sensor is on the exclude list
+            // m_corsCurrent is null if the sensor is on the exclude list
             if (m_corsCurrent == null)
                 return;
 

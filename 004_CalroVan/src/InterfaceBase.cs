@@ -442,7 +442,7 @@ namespace CalroVan
         return false;
       }
 
-      int nCalBytes = buf[6];
+      int nStepEncoding = buf[6];
 
       // The float arrives most significant byte first and is written in reverse into memory. The
       // bytes land in the right order only on a little-endian machine, which is what .NET
@@ -474,16 +474,13 @@ namespace CalroVan
 
       int nIndex = 17;
       int j = 0;
-      int nBits;
 
       ////*************************************************************************************************************
       while (nCalPointsLeft > 0)
       {
-        nBits = nCalBytes;
-
         // The step encoding from byte 6 is 1 for two bytes per step (big-endian), 2 for one byte
         // per step, and 4 for two 4-bit steps per byte. Any other value rejects the table.
-        switch (nBits)
+        switch (nStepEncoding)
         {
           case 1:
             if (nIndex + 1 > nLast)
@@ -629,7 +626,7 @@ namespace CalroVan
 
       // This is the value change between neighbouring cal points. A table with a single point has
       // no steps and gives a zero divisor here.
-      _IncValue = (float)(sci.fLast - sci.fFirst) / (sci.nNumCalPoints - 1);
+      _IncValue = (sci.fLast - sci.fFirst) / (sci.nNumCalPoints - 1);
 
       _Total = sci.nFirstADC;
       _Found = false;

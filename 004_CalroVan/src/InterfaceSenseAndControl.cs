@@ -161,7 +161,7 @@ namespace CalroVan
             // dialogue.
             do
             {
-                Win32.PurgeComm(m_hSerial, 8);           // PURGE_RXCLEAR 8
+                Win32.PurgeComm(m_hSerial, Win32.PURGE_RXCLEAR);
                 Win32.PurgeComm(m_hSerial, 4);           // PURGE_TXCLEAR 4
 
                 // Is this a SenseandControl instrument?
@@ -504,7 +504,7 @@ namespace CalroVan
                     config[28] = (byte)(dtStart.Second);
                     config[29] = (byte)(dtStart.Month);
                     config[30] = (byte)(dtStart.Day);
-                    i = (int)dtStart.Year;
+                    i = dtStart.Year;
                     config[31] = (byte)(dtStart.Year % 100);
                     config[32] = 0x80;            // NUM_LOGS
                     break;
@@ -557,8 +557,7 @@ namespace CalroVan
                 {
                     // The millisecond period is written as a four-byte little-endian value into
                     // config[8..11]. For example, 500 ms gives F4 01 00 00.
-                    double d = tsInterval.TotalMilliseconds;
-                    int nVal = (int)d;
+                    int nVal = (int)tsInterval.TotalMilliseconds;
 
                     // Encode 4 Bytes
                     config[8] = (byte)(nVal % 256);
@@ -595,14 +594,14 @@ namespace CalroVan
 
             // Get the file
             FileStream fss = new FileStream(strLogStreamFilePath, FileMode.Open, FileAccess.Read);
-            int l = (int)fss.Length;
+            int nFileLen = (int)fss.Length;
 
             // Read and dispatch
-            byte[] buf2 = new byte[l];
-            fss.Read(buf2, 0, l);
+            byte[] bufProgram = new byte[nFileLen];
+            fss.Read(bufProgram, 0, nFileLen);
             fss.Close();
 
-            int nNumToSend = l;
+            int nNumToSend = nFileLen;
 
             m_buf[0] = 0x80;
             m_buf[1] = 0xFE;
@@ -618,7 +617,7 @@ namespace CalroVan
             if (!Serial(m_buf, 7, 0)) return false;
 
             // Write it
-            if (!Serial(buf2, nNumToSend, 0)) return false;
+            if (!Serial(bufProgram, nNumToSend, 0)) return false;
 
             m_buf[0] = 0x80;
             m_buf[1] = 0xFE;
@@ -720,19 +719,18 @@ namespace CalroVan
 
             if (!Serial(m_buf, 7, 8)) return false;
 
-            int[] nAddr = new int[4];
+            int[] anSensorID = new int[4];
 
             for (int i = 0; i < 4; i++)
             {
-                // Each address is built from a low byte in buf[0..3] and a high byte in buf[4..7].
+                // Each sensor ID is built from a low byte in buf[0..3] and a high byte in buf[4..7].
                 // Values outside 0..32767 are treated as 0, and LoadCalTable then falls back to
-                // the no-sensor settings. The name says address, but LoadCalTable uses the value
-                // as a sensor ID.
-                nAddr[i] = m_buf[i] + m_buf[4 + i] * 256;
+                // the no-sensor settings.
+                anSensorID[i] = m_buf[i] + m_buf[4 + i] * 256;
 
-                if (nAddr[i] >= 32768 || nAddr[i] < 0)
+                if (anSensorID[i] >= 32768 || anSensorID[i] < 0)
                 {
-                    nAddr[i] = 0;
+                    anSensorID[i] = 0;
                 }
             }
 
@@ -740,7 +738,7 @@ namespace CalroVan
             {
                 // Gathers the following data
                 // .iSensorID, .strName .strUnits .bIsNoSensor .nDps .fFirst .fLast
-                if (!LoadCalTable(nAddr[i], ref m_aSensorCalInfo[i])) return false;
+                if (!LoadCalTable(anSensorID[i], ref m_aSensorCalInfo[i])) return false;
             }
 
 
@@ -888,7 +886,7 @@ namespace CalroVan
                 m_nRetrieveDataSetNumReadings = (m_buf[0] + m_buf[1] * 256) - (m_buf[4] + m_buf[5] * 256);
             }
 
-            m_nRetrieveData_BufIndex = 0x80;
+            m_nRetrieveData_BufIndex = nBufSize;
             m_nRetrieveData_Index = 0;
 
             return true;
@@ -994,11 +992,11 @@ namespace CalroVan
             int[] aAddr;
             int i, nNumToRead, k;
 
-            // A BufIndex of 0x80 (128, equal to nBufSize) means the block buffer is used up, so
+            // A BufIndex of nBufSize (128) means the block buffer is used up, so
             // the next block of up to 128 readings per channel is fetched before a sample is
-            // returned. RetrieveOpenCommon sets it to 0x80 so that the first call always loads a
+            // returned. RetrieveOpenCommon sets it to nBufSize so that the first call always loads a
             // block.
-            if (m_nRetrieveData_BufIndex == 0x80)
+            if (m_nRetrieveData_BufIndex == nBufSize)
             {
                 // Block reads are nBufSize (128) readings, and only the final short block holds
                 // fewer. With 300 readings the blocks are 128, 128 and then 300 % 128 = 44. When
@@ -1111,7 +1109,7 @@ namespace CalroVan
                 }
                 cMask <<= 1;
             }
-            // Both counters advance together. BufIndex returning to 0x80 after 128 samples
+            // Both counters advance together. BufIndex returning to nBufSize after 128 samples
             // triggers the next block fetch, and Index is the absolute reading number used to
             // compute logger addresses.
             m_nRetrieveData_BufIndex++;
@@ -1175,7 +1173,7 @@ namespace CalroVan
             uint cchIn = sComStat.cbInQue;
             if (cchIn >= 1)
             {
-                Win32.PurgeComm(m_hSerial, 8);           // PURGE_RXCLEAR 8
+                Win32.PurgeComm(m_hSerial, Win32.PURGE_RXCLEAR);
                 bResult = true;
                 return true;
             }
@@ -1249,21 +1247,21 @@ namespace CalroVan
 
             m_buf[0] = 0xc7;
             if (!Serial(m_buf, 1, 8)) return false;
-            int[] nAddr = new int[4];
+            int[] anSensorID = new int[4];
 
             for (int i = 0; i < 4; i++)
             {
-                nAddr[i] = m_buf[i] + m_buf[4 + i] * 256;
+                anSensorID[i] = m_buf[i] + m_buf[4 + i] * 256;
 
-                if (nAddr[i] >= 32768 || nAddr[i] < 0)
+                if (anSensorID[i] >= 32768 || anSensorID[i] < 0)
                 {
-                    nAddr[i] = 0;
+                    anSensorID[i] = 0;
                 }
             }
 
 
             // Read the calibration table
-            if (!LoadCalTable(nAddr[nChannel], ref m_aSensorCalInfo[nChannel])) return false;
+            if (!LoadCalTable(anSensorID[nChannel], ref m_aSensorCalInfo[nChannel])) return false;
 
             strName = m_aSensorCalInfo[nChannel].strName;
             strUnits = m_aSensorCalInfo[nChannel].strUnits;
@@ -1347,8 +1345,8 @@ namespace CalroVan
             int nNumToSend = (int)fss.Length;
 
             // Read and dispatch
-            byte[] buf2 = new byte[nNumToSend];
-            fss.Read(buf2, 0, nNumToSend);
+            byte[] bufProgram = new byte[nNumToSend];
+            fss.Read(bufProgram, 0, nNumToSend);
             fss.Close();
 
 
@@ -1362,7 +1360,7 @@ namespace CalroVan
             if (!Serial(m_buf, 7, 0)) return false;
 
             // Write it
-            if (!Serial(buf2, nNumToSend, 0)) return false;
+            if (!Serial(bufProgram, nNumToSend, 0)) return false;
 
             return true;
         }
@@ -1377,7 +1375,7 @@ namespace CalroVan
 
             // Timer is stopped - ready for new incoming data, so clear the bffer so bit 15 of the first packet back
             // is correct.
-            Win32.PurgeComm(m_hSerial, 8);           // PURGE_RXCLEAR 8
+            Win32.PurgeComm(m_hSerial, Win32.PURGE_RXCLEAR);
 
             return true;
         }
@@ -1427,9 +1425,9 @@ namespace CalroVan
             if ((m_buf[0] & 0x10) != 0)  cData |= 0x02;
             // The tick count is a 32-bit big-endian value in bytes 1-4. Time equals ticks times
             // about 99.8 µs, so 10000 ticks is about 0.998 s.
-            uint nTcksb = (uint)((Math.Pow(2, 24)) * m_buf[1] + 65536 * m_buf[2] + 256 * m_buf[3] + m_buf[4]);
+            uint uTicks = (uint)((Math.Pow(2, 24)) * m_buf[1] + 65536 * m_buf[2] + 256 * m_buf[3] + m_buf[4]);
 
-            fTime = nTcksb * GetTimingResolution();
+            fTime = uTicks * GetTimingResolution();
 
             return true;
         }
@@ -1708,8 +1706,8 @@ namespace CalroVan
         private bool LoadCalTable(int nSensorID, ref InterfaceBase.SensorCalInfo sci)
         {
             string strFullPath;
-            FileStream dlgFile;
-            int l, i;
+            FileStream calFile;
+            int nFileLen, i;
 
             // Check for 0
             if (nSensorID != 0)
@@ -1719,16 +1717,16 @@ namespace CalroVan
 
                 if (File.Exists(strFullPath))
                 {
-                    dlgFile = new FileStream(strFullPath, FileMode.Open, FileAccess.Read);
+                    calFile = new FileStream(strFullPath, FileMode.Open, FileAccess.Read);
 
-                    l = (int)dlgFile.Length;
-                    if (l <= 256)
+                    nFileLen = (int)calFile.Length;
+                    if (nFileLen <= 256)
                     {
-                        dlgFile.Read(m_buf, 0, l);
-                        dlgFile.Close();
+                        calFile.Read(m_buf, 0, nFileLen);
+                        calFile.Close();
 
                         // Check it has the correct number of data values
-                        if (m_buf[2] == l - 1)
+                        if (m_buf[2] == nFileLen - 1)
                         {
                             // There are apparently unused bytes in the project file (but perhaps I have it wrong!)
                             // Stick is in it, and send it off to be cooked
@@ -1746,7 +1744,7 @@ namespace CalroVan
                     }
                     else
                     {
-                        dlgFile.Close();
+                        calFile.Close();
                     }
                 }
             }
@@ -1834,17 +1832,17 @@ namespace CalroVan
         private static InterfaceBase.Capabilities m_caps_SaC =
             new InterfaceBase.Capabilities("SenseAndControl", 
                 4,      // Num Analogue
-                true,       // This used to be false, but we must switch ON the instruments.  bool bSwitchOffAfterDownload,			
-                true,       // But it has just been realised that sensors are left powered OFF, so GetChannelInfo always reads from logger switches. bool bRespectSwitchedOffChannels,
+                true,       // bHasTriggerOnEnter
+                true,       // bHasTriggerOnTime
                 true,
                 false,
                 false,
                 false,
                 true,
                 true,
-                50,		// Snapshot buffer default
-                1001,	// Snapshot buffer max
-                2, //max comment length
+                50,		// nMinIntersampleTimeForRealTimeInMs
+                1001,	// nMaxNumSamples
+                DHO.Continuous, // nNumTimingChannels
                 false	// Is WiFi	
                 );
 	}
