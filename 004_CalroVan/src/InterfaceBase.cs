@@ -192,13 +192,13 @@ namespace CalroVan
       public int nNumSamples;
       public int nMaxChannels;
 
-      public BasicRTI(string strP1, TimeSpan tsP2, TimeSpan tsP3, int nP4, int nP5)
+      public BasicRTI(string strDuration, TimeSpan tsDuration, TimeSpan tsIntersample, int nNumSamples, int nMaxChannels)
       {
-        strDuration = strP1;
-        tsDuration = tsP2;
-        tsIntersample = tsP3;
-        nNumSamples = nP4;
-        nMaxChannels = nP5;
+        this.strDuration = strDuration;
+        this.tsDuration = tsDuration;
+        this.tsIntersample = tsIntersample;
+        this.nNumSamples = nNumSamples;
+        this.nMaxChannels = nMaxChannels;
       }
     }
 
@@ -208,11 +208,11 @@ namespace CalroVan
       public TimeSpan tsIntersample;
       public int nMaxChannels;
 
-      public AdvancedII(string strP1, TimeSpan tsP2, int nP3)
+      public AdvancedII(string strIntersample, TimeSpan tsIntersample, int nMaxChannels)
       {
-        strIntersample = strP1;
-        tsIntersample = tsP2;
-        nMaxChannels = nP3;
+        this.strIntersample = strIntersample;
+        this.tsIntersample = tsIntersample;
+        this.nMaxChannels = nMaxChannels;
       }
     }
 
@@ -221,10 +221,10 @@ namespace CalroVan
       public TimeSpan tsIntersample;
       public int nMaxChannels;
 
-      public ScopeInfo(TimeSpan tsP1, int nP2)
+      public ScopeInfo(TimeSpan tsIntersample, int nMaxChannels)
       {
-        tsIntersample = tsP1;
-        nMaxChannels = nP2;
+        this.tsIntersample = tsIntersample;
+        this.nMaxChannels = nMaxChannels;
       }
     }   
 
@@ -246,26 +246,29 @@ namespace CalroVan
       public bool bNeedsStreamingForRealTime;
 
       /// <summary>
-      /// Arguments are taken by position in the field order below, so any caller building one must
+      /// Arguments are taken by position in the field order above, so any caller building one must
       /// keep to this order.
       /// </summary>
-      public Capabilities(string strP1, int nP2, bool bP3, bool bP4a, bool bP4b, bool bP5, bool bP6, bool bP7,
-                          bool bP8, bool bP9, int nP10, int nP11, int nP12, bool bP13)
+      public Capabilities(string strName, int nNumChannels, bool bHasTriggerOnEnter, bool bHasTriggerOnTime,
+                          bool bHasTriggerOnDigital, bool bSupportsPreTrigger, bool bSupportsSensorConfig,
+                          bool bShowEasyLogWizard, bool bSupportsRemote, bool bDoesLogging,
+                          int nMinIntersampleTimeForRealTimeInMs, int nMaxNumSamples, int nNumTimingChannels,
+                          bool bNeedsStreamingForRealTime)
       {
-        strName = strP1;
-        nNumChannels = nP2;
-        bHasTriggerOnEnter = bP3;
-        bHasTriggerOnTime = bP4a;
-        bHasTriggerOnDigital = bP4b;
-        bSupportsPreTrigger = bP5;
-        bSupportsSensorConfig = bP6;
-        bShowEasyLogWizard = bP7;
-        bSupportsRemote = bP8;
-        bDoesLogging = bP9;
-        nMinIntersampleTimeForRealTimeInMs = nP10;
-        nMaxNumSamples = nP11;
-        nNumTimingChannels = nP12;
-        bNeedsStreamingForRealTime = bP13;
+        this.strName = strName;
+        this.nNumChannels = nNumChannels;
+        this.bHasTriggerOnEnter = bHasTriggerOnEnter;
+        this.bHasTriggerOnTime = bHasTriggerOnTime;
+        this.bHasTriggerOnDigital = bHasTriggerOnDigital;
+        this.bSupportsPreTrigger = bSupportsPreTrigger;
+        this.bSupportsSensorConfig = bSupportsSensorConfig;
+        this.bShowEasyLogWizard = bShowEasyLogWizard;
+        this.bSupportsRemote = bSupportsRemote;
+        this.bDoesLogging = bDoesLogging;
+        this.nMinIntersampleTimeForRealTimeInMs = nMinIntersampleTimeForRealTimeInMs;
+        this.nMaxNumSamples = nMaxNumSamples;
+        this.nNumTimingChannels = nNumTimingChannels;
+        this.bNeedsStreamingForRealTime = bNeedsStreamingForRealTime;
       }
     }
 
