@@ -193,17 +193,13 @@ namespace CalroVan
 			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S8"), new TimeSpan(0,0,0,1,0), new TimeSpan(0,0,0,0,20), 50, 8) ;
 			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S9"), new TimeSpan(0,0,0,2,0), new TimeSpan(0,0,0,0,20), 100, 8) ;
 			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S10"), new TimeSpan(0,0,0,5,0), new TimeSpan(0,0,0,0,20), 250, 8) ;
-			// The duration is built from HID_COMMS_RETRY. The sample count 200 matches duration /
-			// interval only for the value that constant holds.
-			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S11"), new TimeSpan(0,0,0,HID_COMMS_RETRY,0), new TimeSpan(0,0,0,0,50), 200, 8) ;
+			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S11"), new TimeSpan(0,0,0,10,0), new TimeSpan(0,0,0,0,50), 200, 8) ;
 			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S12"), new TimeSpan(0,0,0,20,0), new TimeSpan(0,0,0,0,50), 400, 8) ;
 			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S13"), new TimeSpan(0,0,0,30,0), new TimeSpan(0,0,0,0,50), 600, 8) ;
 			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S14"), new TimeSpan(0,0,1,0,0), new TimeSpan(0,0,0,0,100), 600, 8) ;
 			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S15"), new TimeSpan(0,0,2,0,0), new TimeSpan(0,0,0,0,200), 600, 8) ;
 			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S16"), new TimeSpan(0,0,5,0,0), new TimeSpan(0,0,0,0,500), 600, 8) ;
-			// This row also builds its duration from HID_COMMS_RETRY. The fixed count 600 depends
-			// on that constant together with the 1 s interval.
-			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S17"), new TimeSpan(0,0,HID_COMMS_RETRY,0,0), new TimeSpan(0,0,0,1,0), 600, 8) ;
+			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S17"), new TimeSpan(0,0,10,0,0), new TimeSpan(0,0,0,1,0), 600, 8) ;
 			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S18"), new TimeSpan(0,0,20,0,0), new TimeSpan(0,0,0,2,0), 600, 8) ;
 			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S19"), new TimeSpan(0,0,30,0,0), new TimeSpan(0,0,0,2,0), 900, 8) ;
 			// 1 h at 5 s intervals = 720 samples.
@@ -223,15 +219,11 @@ namespace CalroVan
 			// 2 days at 5 min intervals = 576 samples.
 			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S30"), new TimeSpan(2,0,0,0,0), new TimeSpan(0,0,5,0,0), 576, 8) ;
 			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S31"), new TimeSpan(3,0,0,0,0), new TimeSpan(0,0,5,0,0), 864, 8) ;
-			// From here on, the interval is built from HID_COMMS_RETRY in minutes, so the counts
-			// of this row and the next two depend on that constant.
-			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S32"), new TimeSpan(4,0,0,0,0), new TimeSpan(0,0,HID_COMMS_RETRY,0,0), 576, 8) ;
-			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S33"), new TimeSpan(5,0,0,0,0), new TimeSpan(0,0,HID_COMMS_RETRY,0,0), 720, 8) ;
-			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S34"), new TimeSpan(6,0,0,0,0), new TimeSpan(0,0,HID_COMMS_RETRY,0,0), 864, 8) ;
+			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S32"), new TimeSpan(4,0,0,0,0), new TimeSpan(0,0,10,0,0), 576, 8) ;
+			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S33"), new TimeSpan(5,0,0,0,0), new TimeSpan(0,0,10,0,0), 720, 8) ;
+			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S34"), new TimeSpan(6,0,0,0,0), new TimeSpan(0,0,10,0,0), 864, 8) ;
 			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S35"), new TimeSpan(7,0,0,0,0), new TimeSpan(0,0,20,0,0), 504, 8) ;
-			// The duration in days comes from HID_COMMS_RETRY; with the 20 min interval, that
-			// constant sets whether 720 is the real sample count.
-			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S36"), new TimeSpan(HID_COMMS_RETRY,0,0,0,0), new TimeSpan(0,0,20,0,0), 720, 8) ;
+			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S36"), new TimeSpan(10,0,0,0,0), new TimeSpan(0,0,20,0,0), 720, 8) ;
 			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S37"), new TimeSpan(14,0,0,0,0), new TimeSpan(0,0,30,0,0), 672, 8) ;
 			// 21 days at 1 h intervals = 504 samples; the last three rows keep the 1 h interval.
 			aRti[k++] = new BasicRTI(MT.LU("IG_DUR_S38"), new TimeSpan(21,0,0,0,0), new TimeSpan(0,1,0,0,0), 504, 8) ;

@@ -84,10 +84,7 @@ namespace CalroVan
             aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S8"), new TimeSpan(0, 0, 0, 1), new TimeSpan(0, 0, 0, 0, 20), 50, 8);
             aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S9"), new TimeSpan(0, 0, 0, 2), new TimeSpan(0, 0, 0, 0, 20), 100, 8);
             aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S10"), new TimeSpan(0, 0, 0, 5), new TimeSpan(0, 0, 0, 0, 20), 250, 8);
-            // HID_COMMS_RETRY is used here as a number of seconds. Changing that constant changes
-            // this row's duration, but the count stays at 200, so the row no longer follows
-            // duration divided by interval unless the count is updated too.
-            aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S11"), new TimeSpan(0, 0, 0, HID_COMMS_RETRY), new TimeSpan(0, 0, 0, 0, 50), 200, 8);
+            aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S11"), new TimeSpan(0, 0, 0, 10), new TimeSpan(0, 0, 0, 0, 50), 200, 8);
             aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S12"), new TimeSpan(0, 0, 0, 20), new TimeSpan(0, 0, 0, 0, 50), 400, 8);
             aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S13"), new TimeSpan(0, 0, 0, 30), new TimeSpan(0, 0, 0, 0, 50), 600, 8);
             aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S14"), new TimeSpan(0, 0, 1, 0), new TimeSpan(0, 0, 0, 0, 100), 600, 8);
@@ -97,9 +94,7 @@ namespace CalroVan
             aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S18"), new TimeSpan(0, 0, 20, 0), new TimeSpan(0, 0, 0, 2), 600, 8);
             aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S19"), new TimeSpan(0, 0, 30, 0), new TimeSpan(0, 0, 0, 2), 900, 8);
             aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S20"), new TimeSpan(0, 1, 0, 0), new TimeSpan(0, 0, 0, 5), 720, 8);
-            // HID_COMMS_RETRY is the interval here, in seconds, and the count is fixed at 720. The
-            // same coupling to that constant applies as above.
-            aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S21"), new TimeSpan(0, 2, 0, 0), new TimeSpan(0, 0, 0, HID_COMMS_RETRY), 720, 8);
+            aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S21"), new TimeSpan(0, 2, 0, 0), new TimeSpan(0, 0, 0, 10), 720, 8);
             // The count is 540 because 3 h at 20 s gives 10800 / 20 = 540.
             aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S22"), new TimeSpan(0, 3, 0, 0), new TimeSpan(0, 0, 0, 20), 540, 8);
             aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S23"), new TimeSpan(0, 4, 0, 0), new TimeSpan(0, 0, 0, 20), 720, 8);
@@ -112,11 +107,9 @@ namespace CalroVan
             // From this row the interval is in minutes: 2 days at 5 min gives 2880 / 5 = 576.
             aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S30"), new TimeSpan(2, 0, 0, 0), new TimeSpan(0, 0, 5, 0), 576, 8);
             aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S31"), new TimeSpan(3, 0, 0, 0), new TimeSpan(0, 0, 5, 0), 864, 8);
-            // HID_COMMS_RETRY is now in minutes. The fixed counts on this row and the next two
-            // depend on its value, just as on the rows above.
-            aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S32"), new TimeSpan(4, 0, 0, 0), new TimeSpan(0, 0, HID_COMMS_RETRY, 0), 576, 8);
-            aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S33"), new TimeSpan(5, 0, 0, 0), new TimeSpan(0, 0, HID_COMMS_RETRY, 0), 720, 8);
-            aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S34"), new TimeSpan(6, 0, 0, 0), new TimeSpan(0, 0, HID_COMMS_RETRY, 0), 864, 8);
+            aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S32"), new TimeSpan(4, 0, 0, 0), new TimeSpan(0, 0, 10, 0), 576, 8);
+            aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S33"), new TimeSpan(5, 0, 0, 0), new TimeSpan(0, 0, 10, 0), 720, 8);
+            aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S34"), new TimeSpan(6, 0, 0, 0), new TimeSpan(0, 0, 10, 0), 864, 8);
             aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S35"), new TimeSpan(7, 0, 0, 0), new TimeSpan(0, 0, 20, 0), 504, 8);
             aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S36"), new TimeSpan(10, 0, 0, 0), new TimeSpan(0, 0, 20, 0), 720, 8);
             aRti[ix++] = new BasicRTI(MT.LU("IG_DUR_S37"), new TimeSpan(14, 0, 0, 0), new TimeSpan(0, 0, 30, 0), 672, 8);

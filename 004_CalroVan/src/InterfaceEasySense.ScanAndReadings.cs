@@ -565,12 +565,12 @@ namespace CalroVan
                     {
                         if (!FastAndScopeIsScanFinished(out bResult)) return false;
 
-                        // After the first SACK is seen, a second check after HID_COMMS_RETRY must
-                        // also pass, otherwise a message box is shown and the abort fails.
+                        // After the first SACK is seen, a second check 10 ms later must also pass,
+                        // otherwise a message box is shown and the abort fails.
                         if (bResult == true)
                         {
                             // Sack has been returned
-                            Thread.Sleep(HID_COMMS_RETRY);
+                            Thread.Sleep(10);
                             if(!FastAndScopeIsScanFinished(out bResult)) return false;
                             if(!bResult )
                             {
@@ -1003,7 +1003,7 @@ namespace CalroVan
 
                 if (!ReSync()) return false;
 
-                Thread.Sleep(HID_COMMS_RETRY);
+                Thread.Sleep(10);
 
                 // Else retry again, until limit reached
             }

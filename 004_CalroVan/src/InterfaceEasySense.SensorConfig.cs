@@ -103,7 +103,7 @@ namespace CalroVan
 					{
 						fixed( byte* p = m_buf )
 						{
-							JalreNex.Win32.DeviceIoControl(m_ahSerial[0], 0x222010, null, 0, p, HID_COMMS_RETRY, &nReceivedBytes, null);
+							JalreNex.Win32.DeviceIoControl(m_ahSerial[0], 0x222010, null, 0, p, 10, &nReceivedBytes, null);
 						}
 					}
 					if (m_buf[0] > 0)
