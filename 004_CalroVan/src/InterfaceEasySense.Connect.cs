@@ -160,8 +160,8 @@ namespace CalroVan
                 }
                 // Both the receive (8) and transmit (4) buffers are cleared so leftover bytes from
                 // an earlier session are not read as the reply to the query below.
-                JalreNex.Win32.FT_W32_PurgeComm(this.m_ahSerial[0], 8);
-                JalreNex.Win32.FT_W32_PurgeComm(this.m_ahSerial[0], 4);
+                JalreNex.Win32.FT_W32_PurgeComm(this.m_ahSerial[0], PURGE_RXCLEAR);
+                JalreNex.Win32.FT_W32_PurgeComm(this.m_ahSerial[0], PURGE_TXCLEAR);
                 // MinimalOpen stops once the port is set up and skips the model query, so m_nModel
                 // keeps whatever value it held before.
                 if (nQuitType == InterfaceEasySense.OpenFinish.MinimalOpen)
@@ -717,7 +717,7 @@ namespace CalroVan
             // the unit count, whatever model the reply gave.
             if ((this.m_ahSerial != null) && (this.m_ahSerial.Length > 1))
             {
-                return new InterfaceBase.Capabilities("EasySense_E1L", this.m_ahSerial.Length, false, false, false, true, true, false, false, true, 20, 0xfa1, 1, false);
+                return new InterfaceBase.Capabilities("EasySense_E1L", this.m_ahSerial.Length, false, false, false, true, true, false, false, true, 20, 0xfa1, DHO.ExternalTrigger, false);
             }
             switch (this.m_nModel)
             {

@@ -270,7 +270,7 @@ namespace CalroVan
                     {
                         this.Close();
                         this._OpenRetry++;
-                        if (this._OpenRetry < 5)
+                        if (this._OpenRetry < OPEN_PORT_RETRY_MAX)
                         {
                             Thread.Sleep(10);
                             continue;
@@ -336,8 +336,8 @@ namespace CalroVan
                     Win32.EscapeCommFunction(this.m_ahSerial[0], 6);
                     Thread.Sleep(10);
                     Win32.EscapeCommFunction(this.m_ahSerial[0], 5);
-                    Win32.PurgeComm(this.m_ahSerial[0], 8);
-                    Win32.PurgeComm(this.m_ahSerial[0], 4);
+                    Win32.PurgeComm(this.m_ahSerial[0], PURGE_RXCLEAR);
+                    Win32.PurgeComm(this.m_ahSerial[0], PURGE_TXCLEAR);
                     Thread.Sleep(10);
                 }
                 else
@@ -353,8 +353,8 @@ namespace CalroVan
                     {
                         Thread.Sleep(10);
                     }
-                    Win32.PurgeComm(this.m_ahSerial[0], 8);
-                    Win32.PurgeComm(this.m_ahSerial[0], 4);
+                    Win32.PurgeComm(this.m_ahSerial[0], PURGE_RXCLEAR);
+                    Win32.PurgeComm(this.m_ahSerial[0], PURGE_TXCLEAR);
                     this.m_buf[0] = 0x41;
                     // Probe frame: 'A','A', five zero bytes, then 130, which is the byte sum of
                     // 0x41 + 0x41 and matches the checksum rule used for the other frames.
@@ -399,8 +399,8 @@ namespace CalroVan
                 // purged and the probe sent once more before counting it a failure.
                 if (!bResponded && !bNoReply)
                 {
-                    Win32.PurgeComm(this.m_ahSerial[0], 8);
-                    Win32.PurgeComm(this.m_ahSerial[0], 4);
+                    Win32.PurgeComm(this.m_ahSerial[0], PURGE_RXCLEAR);
+                    Win32.PurgeComm(this.m_ahSerial[0], PURGE_TXCLEAR);
                     // A minimal open (bootloader) stops here with the port open and the model
                     // unread, so m_nModel and the buffer sizes keep whatever they held before.
                     if (nQuitType == OpenFinish.MinimalOpen)
@@ -501,7 +501,7 @@ namespace CalroVan
                 Win32.GetCommState(this.m_ahSerial[0], ref structure);
                 structure.BaudRate = 0x9600;
                 Win32.SetCommState(this.m_ahSerial[0], ref structure);
-                Win32.PurgeComm(this.m_ahSerial[0], 8);
+                Win32.PurgeComm(this.m_ahSerial[0], PURGE_RXCLEAR);
                 return true;
             }
             this.Close();
