@@ -308,10 +308,10 @@ namespace CalroVan
         /// </summary>
         private bool GetUSBProductName(out ArrayList alUSBLocIDs, out string strUSBName, InterfaceEasySense.OpenChoice nOpenChoice)
         {
-            ArrayList list = new ArrayList();
-            ArrayList list2 = new ArrayList();
-            ArrayList list3 = new ArrayList();
-            ArrayList list4 = new ArrayList();
+            ArrayList alWizardLocIDs = new ArrayList();
+            ArrayList alOtherLocIDs = new ArrayList();
+            ArrayList alWizardIndices = new ArrayList();
+            ArrayList alOtherIndices = new ArrayList();
             alUSBLocIDs = null;
             strUSBName = "";
             // The device list is only rebuilt when no USB session is open; otherwise the count
@@ -339,10 +339,10 @@ namespace CalroVan
             IntPtr ftHandle = IntPtr.Zero;
             for (uint i = 0; i < m_nNumDevicesConnected; i++)
             {
-                uint num6 = JalreNex.Win32.FT_GetDeviceInfoDetail(i, ref lpdwFlags, ref lpdwType, ref lpdwID, ref lpdwLocID, sbSerialNumber, sbDescription, ref ftHandle);
+                uint status = JalreNex.Win32.FT_GetDeviceInfoDetail(i, ref lpdwFlags, ref lpdwType, ref lpdwID, ref lpdwLocID, sbSerialNumber, sbDescription, ref ftHandle);
                 // One failed detail call ends the whole search, even if earlier devices already
                 // matched.
-                if (num6 != 0)
+                if (status != 0)
                 {
                     return false;
                 }
@@ -354,63 +354,63 @@ namespace CalroVan
                         // opened together; otherwise only the first of the other IDs is used.
                         if (lpdwID == 0x403ba8a)
                         {
-                            list.Add(lpdwLocID);
-                            list3.Add(i);
+                            alWizardLocIDs.Add(lpdwLocID);
+                            alWizardIndices.Add(i);
                         }
                         else
                         {
-                            list2.Add(lpdwLocID);
-                            list4.Add(i);
+                            alOtherLocIDs.Add(lpdwLocID);
+                            alOtherIndices.Add(i);
                         }
                     }
                 }
                 else if ((nOpenChoice == InterfaceEasySense.OpenChoice.DHT338) && (lpdwID == 0x403fe5f))
                 {
-                    list2.Add(lpdwLocID);
-                    list4.Add(i);
+                    alOtherLocIDs.Add(lpdwLocID);
+                    alOtherIndices.Add(i);
                 }
             }
-            ArrayList list5 = new ArrayList();
+            ArrayList alOpenIndices = new ArrayList();
             // The DHT338 choice only ever opens the first matching device.
             if (nOpenChoice == InterfaceEasySense.OpenChoice.DHT338)
             {
-                if (list2.Count == 0)
+                if (alOtherLocIDs.Count == 0)
                 {
                     return false;
                 }
                 alUSBLocIDs = new ArrayList();
-                alUSBLocIDs.Add(list2[0]);
-                list5.Add(list4[0]);
+                alUSBLocIDs.Add(alOtherLocIDs[0]);
+                alOpenIndices.Add(alOtherIndices[0]);
             }
             if (nOpenChoice == InterfaceEasySense.OpenChoice.LoggingProducts)
             {
-                alUSBLocIDs = list;
-                // list5 and list3 are the same list here, so adding to list5 below also changes
-                // list3.
-                list5 = list3;
-                if (list.Count == 0)
+                alUSBLocIDs = alWizardLocIDs;
+                // alOpenIndices and alWizardIndices are the same list here, so adding to
+                // alOpenIndices below also changes alWizardIndices.
+                alOpenIndices = alWizardIndices;
+                if (alWizardLocIDs.Count == 0)
                 {
-                    if (list2.Count == 0)
+                    if (alOtherLocIDs.Count == 0)
                     {
                         return false;
                     }
                     alUSBLocIDs = new ArrayList();
-                    alUSBLocIDs.Add(list2[0]);
-                    list5.Add(list4[0]);
+                    alUSBLocIDs.Add(alOtherLocIDs[0]);
+                    alOpenIndices.Add(alOtherIndices[0]);
                 }
             }
             strUSBName = "";
             // Each device is briefly opened by index to set a 2 ms latency timer, then closed
             // again; the lasting handle is made later from the location ID.
-            foreach (uint num8 in list5)
+            foreach (uint nDeviceIndex in alOpenIndices)
             {
-                uint num7 = JalreNex.Win32.FT_Open((int) num8, ref ftHandle);
-                if (num7 != 0)
+                uint status = JalreNex.Win32.FT_Open((int) nDeviceIndex, ref ftHandle);
+                if (status != 0)
                 {
                     return false;
                 }
-                num7 = JalreNex.Win32.FT_SetLatencyTimer(ftHandle, 2);
-                if (num7 != 0)
+                status = JalreNex.Win32.FT_SetLatencyTimer(ftHandle, 2);
+                if (status != 0)
                 {
                     JalreNex.Win32.FT_Close(ftHandle);
                     return false;
