@@ -13,27 +13,27 @@ namespace CalroVan
     {
         private bool OpenUSB(bool bShowEnhancedDialogue, InterfaceEasySense.OpenChoice nOpenChoice, InterfaceEasySense.OpenFinish nQuitType)
         {
-            bool flag = true;
-            DialogResult result2 = DialogResult.None;
+            bool bFirstTry = true;
+            DialogResult resultEnhanced = DialogResult.None;
             JalreNex.Win32.FTDCB lpDCB = new JalreNex.Win32.FTDCB();
             lpDCB.DCBlength = Marshal.SizeOf(typeof(JalreNex.Win32.FTDCB));
             while (true)
             {
                 if (this.m_ahSerial == null)
                 {
-                    ArrayList list;
+                    ArrayList alLocIDs;
                     string strName;
                     while (true)
                     {
                         // The FTDI serial lookup is tried first; the HID probe and the dialogs
                         // below only run when no matching USB serial unit is found.
-                        if (this.GetUSBProductName(out list, out strName, nOpenChoice))
+                        if (this.GetUSBProductName(out alLocIDs, out strName, nOpenChoice))
                         {
                             break;
                         }
                         // Retry counter for the HID probe; it is reset each time the outer loop
                         // comes round after a dialog.
-                        int num3 = 0;
+                        int nHidTries = 0;
                         while (this._VisionHid.DetectHid())
                         {
                             // These vendor and product ID pairs switch the transport to USBHID2;
@@ -59,13 +59,13 @@ namespace CalroVan
                             {
                                 return this.CheckOpenedModel(nQuitType);
                             }
-                            // A found HID device gets four tries in all (num3 = 0 to 3) before the
-                            // open gives up and returns false without showing a dialog.
-                            if (num3 >= 3)
+                            // A found HID device gets four tries in all (nHidTries = 0 to 3) before
+                            // the open gives up and returns false without showing a dialog.
+                            if (nHidTries >= 3)
                             {
                                 return false;
                             }
-                            num3++;
+                            nHidTries++;
                         }
                         if (!bShowEnhancedDialogue)
                         {
@@ -104,10 +104,10 @@ namespace CalroVan
                     }
                     // One handle per location ID; more than one only comes from the wizard lookup,
                     // and GetCapabilities treats more than one as several loggers.
-                    this.m_ahSerial = new IntPtr[list.Count];
+                    this.m_ahSerial = new IntPtr[alLocIDs.Count];
                     for (int i = 0; i < this.m_ahSerial.Length; i++)
                     {
-                        this.m_ahSerial[i] = JalreNex.Win32.FT_W32_CreateFile((uint) list[i], 3221225472, 0, 0, 3, 0x84, 0);
+                        this.m_ahSerial[i] = JalreNex.Win32.FT_W32_CreateFile((uint) alLocIDs[i], 3221225472, 0, 0, 3, 0x84, 0);
                         // If any handle fails, the ones already opened are released, in reverse
                         // order, before the error is shown. This open is not yet counted in
                         // m_nNumUSBOpen, so Close (which uncounts one) is not used.
@@ -116,8 +116,8 @@ namespace CalroVan
                             while (--i >= 0)
                                 JalreNex.Win32.FT_W32_CloseHandle(this.m_ahSerial[i]);
                             this.m_ahSerial = null;
-                            string text3 = JalreNex.MT.LU("IES_E5_B") + "\n\r\n\r" + JalreNex.MT.LU("IES_E5_B2");
-                            JalreNex.RTLHelp.RTLMessageBoxShow(text3, JalreNex.MT.LU("IES_E5_H"), MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                            string text = JalreNex.MT.LU("IES_E5_B") + "\n\r\n\r" + JalreNex.MT.LU("IES_E5_B2");
+                            JalreNex.RTLHelp.RTLMessageBoxShow(text, JalreNex.MT.LU("IES_E5_H"), MessageBoxButtons.OK, MessageBoxIcon.Hand);
                             return false;
                         }
                     }
@@ -195,8 +195,8 @@ namespace CalroVan
                         {
                             break;
                         }
-                        uint num5 = (ftcs.cbInQue > 0x100) ? ((uint) 0x100) : ftcs.cbInQue;
-                        this.Serial(this.m_ahSerial[0], this.m_buf, 0, (int) num5);
+                        uint nChunk = (ftcs.cbInQue > 0x100) ? ((uint) 0x100) : ftcs.cbInQue;
+                        this.Serial(this.m_ahSerial[0], this.m_buf, 0, (int) nChunk);
                     }
                     // Sends single zero bytes, up to 10 at 20 ms apart, until the unit answers;
                     // this looks for where the unit's command framing restarts. The answer is read
@@ -231,9 +231,9 @@ namespace CalroVan
                 }
                 // The first failure is retried silently through the outer loop; only later
                 // failures show a dialog.
-                if (flag)
+                if (bFirstTry)
                 {
-                    flag = false;
+                    bFirstTry = false;
                 }
                 else
                 {
@@ -248,11 +248,11 @@ namespace CalroVan
                         // skipped and only the purge and query are repeated.
                         continue;
                     }
-                    string[] strArray2 = new string[] { JalreNex.MT.LU("IES_E7_B1B"), JalreNex.MT.LU("IES_E7_B2"), JalreNex.MT.LU("IES_E7_B3"), JalreNex.MT.LU("IES_E7_B4") };
-                    DialogInitialCommsError error2 = new DialogInitialCommsError(strArray2);
-                    result2 = error2.ShowDialog();
+                    string[] troubleShootPoints = new string[] { JalreNex.MT.LU("IES_E7_B1B"), JalreNex.MT.LU("IES_E7_B2"), JalreNex.MT.LU("IES_E7_B3"), JalreNex.MT.LU("IES_E7_B4") };
+                    DialogInitialCommsError error = new DialogInitialCommsError(troubleShootPoints);
+                    resultEnhanced = error.ShowDialog();
                     System.Windows.Forms.Application.DoEvents();
-                    if (result2 != DialogResult.Retry)
+                    if (resultEnhanced != DialogResult.Retry)
                     {
                         break;
                     }
@@ -260,7 +260,7 @@ namespace CalroVan
             }
             // The enhanced dialog's Cancel closes the port but still returns true, matching the
             // Cancel case before the port was opened.
-            if (result2 == DialogResult.Cancel)
+            if (resultEnhanced == DialogResult.Cancel)
             {
                 this.Close();
                 return true;
@@ -422,9 +422,9 @@ namespace CalroVan
 
         private unsafe bool OpenFlash(bool bShowEnhancedDialogue)
         {
-            bool flag = true;
+            bool bFirstTry = true;
             int num2;
-            DialogResult result2 = DialogResult.None;
+            DialogResult resultEnhanced = DialogResult.None;
             while (true)
             {
                 if (this.m_ahSerial == null)
@@ -469,9 +469,9 @@ namespace CalroVan
                 }
                 // As with USB, the first failed query is retried silently and only later failures
                 // prompt the user.
-                if (flag)
+                if (bFirstTry)
                 {
-                    flag = false;
+                    bFirstTry = false;
                 }
                 else
                 {
@@ -485,18 +485,18 @@ namespace CalroVan
                         this.Close();
                         return false;
                     }
-                    string[] strArray = new string[] { JalreNex.MT.LU("IFLSH_E7_B1"), JalreNex.MT.LU("IFLSH_E7_B2"), JalreNex.MT.LU("IFLSH_E7_B3"), JalreNex.MT.LU("IFLSH_E7_B4") };
-                    DialogInitialCommsError error = new DialogInitialCommsError(strArray);
-                    result2 = error.ShowDialog();
+                    string[] troubleShootPoints = new string[] { JalreNex.MT.LU("IFLSH_E7_B1"), JalreNex.MT.LU("IFLSH_E7_B2"), JalreNex.MT.LU("IFLSH_E7_B3"), JalreNex.MT.LU("IFLSH_E7_B4") };
+                    DialogInitialCommsError error = new DialogInitialCommsError(troubleShootPoints);
+                    resultEnhanced = error.ShowDialog();
                     System.Windows.Forms.Application.DoEvents();
-                    if (result2 != DialogResult.Retry)
+                    if (resultEnhanced != DialogResult.Retry)
                     {
                         break;
                     }
                 }
             }
             // Cancel from the enhanced dialog returns true after closing, the same as OpenUSB.
-            if (result2 == DialogResult.Cancel)
+            if (resultEnhanced == DialogResult.Cancel)
             {
                 this.Close();
                 return true;

@@ -151,21 +151,21 @@ namespace CalroVan
             this.m_nTransportType = Transports.Generic;
             // Reset before every open; only a path that detects several loggers would change it.
             this.m_nNumLoggersConnectedAtLastOpen = 1;
-            bool flag = true;
+            bool bOpened = true;
             if (this.m_nPortType == InterfaceHandler.PortType.Network)
             {
                 this.m_nTransportType = Transports.WiFi;
-                flag = this.OpenWiFi();
+                bOpened = this.OpenWiFi();
             }
             else if (this.m_nPortType == InterfaceHandler.PortType.ComPort)
             {
-                flag = this.OpenCOM(bShowEnhancedDialogue, nQuitType);
+                bOpened = this.OpenCOM(bShowEnhancedDialogue, nQuitType);
             }
             else if (this.m_nPortType == InterfaceHandler.PortType.USBPort)
             {
                 try
                 {
-                    flag = this.OpenUSB(bShowEnhancedDialogue, nOpenChoice, nQuitType);
+                    bOpened = this.OpenUSB(bShowEnhancedDialogue, nOpenChoice, nQuitType);
                 }
                 catch (DllNotFoundException)
                 {
@@ -177,9 +177,9 @@ namespace CalroVan
             }
             else
             {
-                flag = this.OpenFlash(bShowEnhancedDialogue);
+                bOpened = this.OpenFlash(bShowEnhancedDialogue);
             }
-            if (flag)
+            if (bOpened)
             {
                 DateTime now;
                 if (this.GetInternalCapabilities(IntCapabilities.SetTimeOnOpen) != 0)
@@ -250,7 +250,7 @@ namespace CalroVan
 
         private bool OpenCOM(bool bShowEnhancedDialogue, OpenFinish nQuitType)
         {
-            bool flag = true;
+            bool bFirstTry = true;
             this._OpenRetry = 0;
             Win32.DCB structure = new Win32.DCB();
             structure.DCBlength = Marshal.SizeOf(typeof(Win32.DCB));
@@ -286,13 +286,13 @@ namespace CalroVan
                         }
                         string[] troubleShootPoints = new string[] { MT.LU("IES_E7_B1A"), MT.LU("IES_E7_B2"), MT.LU("IES_E7_B3"), MT.LU("IES_E7_B4") };
                         DialogInitialCommsError error = new DialogInitialCommsError(troubleShootPoints);
-                        DialogResult result3 = error.ShowDialog();
+                        DialogResult resultEnhanced = error.ShowDialog();
                         Application.DoEvents();
-                        if (result3 == DialogResult.Retry)
+                        if (resultEnhanced == DialogResult.Retry)
                         {
                             continue;
                         }
-                        if (result3 == DialogResult.Cancel)
+                        if (resultEnhanced == DialogResult.Cancel)
                         {
                             // With the enhanced dialog, Cancel returns true even though no port is
                             // open, so callers cannot treat true as meaning connected.
@@ -345,7 +345,7 @@ namespace CalroVan
                     Win32.EscapeCommFunction(this.m_ahSerial[0], 6);
                     Thread.Sleep(10);
                     Win32.EscapeCommFunction(this.m_ahSerial[0], 5);
-                    if (flag)
+                    if (bFirstTry)
                     {
                         Thread.Sleep(400);
                     }
@@ -422,32 +422,32 @@ namespace CalroVan
                 }
                 if (!bResponded)
                 {
-                    // The first failure only clears flag and loops again; flag also picks the 400
-                    // ms settle after the DTR pulse, so the second attempt waits 10 ms instead.
-                    if (flag)
+                    // The first failure only clears bFirstTry and loops again; bFirstTry also picks
+                    // the 400 ms settle after the DTR pulse, so the second attempt waits 10 ms instead.
+                    if (bFirstTry)
                     {
-                        flag = false;
+                        bFirstTry = false;
                         continue;
                     }
                     if (!bShowEnhancedDialogue)
                     {
-                        DialogResult result5 = RTLHelp.RTLMessageBoxShow(MT.LU("IES_E3_B"), MT.LU("IES_E3_H"), MessageBoxButtons.RetryCancel, MessageBoxIcon.Exclamation);
-                        if (result5 == DialogResult.Retry)
+                        DialogResult result = RTLHelp.RTLMessageBoxShow(MT.LU("IES_E3_B"), MT.LU("IES_E3_H"), MessageBoxButtons.RetryCancel, MessageBoxIcon.Exclamation);
+                        if (result == DialogResult.Retry)
                         {
                             continue;
                         }
                         this.Close();
                         return false;
                     }
-                    string[] textArray2 = new string[] { MT.LU("IES_E7_B1A"), MT.LU("IES_E7_B2"), MT.LU("IES_E7_B3"), MT.LU("IES_E7_B4") };
-                    DialogInitialCommsError error2 = new DialogInitialCommsError(textArray2);
-                    DialogResult result6 = error2.ShowDialog();
+                    string[] troubleShootPoints = new string[] { MT.LU("IES_E7_B1A"), MT.LU("IES_E7_B2"), MT.LU("IES_E7_B3"), MT.LU("IES_E7_B4") };
+                    DialogInitialCommsError error = new DialogInitialCommsError(troubleShootPoints);
+                    DialogResult resultEnhanced = error.ShowDialog();
                     Application.DoEvents();
-                    if (result6 == DialogResult.Retry)
+                    if (resultEnhanced == DialogResult.Retry)
                     {
                         continue;
                     }
-                    if (result6 == DialogResult.Cancel)
+                    if (resultEnhanced == DialogResult.Cancel)
                     {
                         this.Close();
                         return true;
@@ -488,8 +488,8 @@ namespace CalroVan
                 }
                 if (!this.Serial(this.m_ahSerial[0], this.m_buf, 8, 5))
                 {
-                    DialogResult result7 = RTLHelp.RTLMessageBoxShow(MT.LU("IES_E3_B"), MT.LU("IES_E3_H"), MessageBoxButtons.RetryCancel, MessageBoxIcon.Exclamation);
-                    if (result7 != DialogResult.Retry)
+                    DialogResult result = RTLHelp.RTLMessageBoxShow(MT.LU("IES_E3_B"), MT.LU("IES_E3_H"), MessageBoxButtons.RetryCancel, MessageBoxIcon.Exclamation);
+                    if (result != DialogResult.Retry)
                     {
                         // Cancelling here leaves the loop and closes the port; Retry runs the
                         // whole probe again on the still-open handle.
