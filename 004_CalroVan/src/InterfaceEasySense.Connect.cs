@@ -423,7 +423,7 @@ namespace CalroVan
         private unsafe bool OpenFlash(bool bShowEnhancedDialogue)
         {
             bool bFirstTry = true;
-            int num2;
+            int nReturnedBytes;
             DialogResult resultEnhanced = DialogResult.None;
             while (true)
             {
@@ -442,7 +442,7 @@ namespace CalroVan
                 }
                 // This control code is sent before every query and a second code after a good
                 // reply; their meaning comes from the flash driver.
-                JalreNex.Win32.DeviceIoControl(this.m_ahSerial[0], 0x222008, null, 0, null, 0, &num2, null);
+                JalreNex.Win32.DeviceIoControl(this.m_ahSerial[0], 0x222008, null, 0, null, 0, &nReturnedBytes, null);
                 this.m_buf[0] = 0x41;
                 this.m_buf[1] = 0x41;
                 this.m_buf[2] = 0;
@@ -461,7 +461,7 @@ namespace CalroVan
                         this.Close();
                         return false;
                     }
-                    JalreNex.Win32.DeviceIoControl(this.m_ahSerial[0], 0x22200c, null, 0, null, 0, &num2, null);
+                    JalreNex.Win32.DeviceIoControl(this.m_ahSerial[0], 0x22200c, null, 0, null, 0, &nReturnedBytes, null);
                     // Gives the device 50 ms after the second control code before the caller
                     // starts talking to it.
                     Thread.Sleep(50);
@@ -507,7 +507,7 @@ namespace CalroVan
 
         private IntPtr Flash_GetHandle()
         {
-            IntPtr ptr2;
+            IntPtr hFile;
             JalreNex.Win32.SP_DEVICE_INTERFACE_DATA device_interface_data = new JalreNex.Win32.SP_DEVICE_INTERFACE_DATA();
             // Returns -1 when no handle could be made, the same value CreateFile uses for failure,
             // so callers need only one check.
@@ -526,32 +526,32 @@ namespace CalroVan
                 JalreNex.Win32.SetupDiGetDeviceInterfaceDetail(device, ref device_interface_data, IntPtr.Zero, 0, ref requiredSize, IntPtr.Zero);
                 // Every path below frees this block before returning, whether the detail call or
                 // the CreateFile call fails or succeeds.
-                IntPtr ptr3 = Marshal.AllocHGlobal(requiredSize);
+                IntPtr pDetailData = Marshal.AllocHGlobal(requiredSize);
                 structure.cbSize = 6;
-                Marshal.StructureToPtr(structure, ptr3, false);
-                if (!JalreNex.Win32.SetupDiGetDeviceInterfaceDetail(device, ref device_interface_data, ptr3, requiredSize, ref requiredSize, IntPtr.Zero))
+                Marshal.StructureToPtr(structure, pDetailData, false);
+                if (!JalreNex.Win32.SetupDiGetDeviceInterfaceDetail(device, ref device_interface_data, pDetailData, requiredSize, ref requiredSize, IntPtr.Zero))
                 {
-                    Marshal.FreeHGlobal(ptr3);
+                    Marshal.FreeHGlobal(pDetailData);
                 }
                 else
                 {
                     // The device path starts 4 bytes into the detail block, just after its size
                     // field; the string is read from there up to its terminator.
-                    IntPtr ptr4 = (IntPtr) (((long) ptr3) + 4);
-                    string devicePath = Marshal.PtrToStringAuto(ptr4);
-                    ptr2 = JalreNex.Win32.CreateFile(devicePath, 0xC0000000, 0, 0, 3, 0, 0);
-                    if (ptr2 == ((IntPtr) (-1)))
+                    IntPtr pDevicePath = (IntPtr) (((long) pDetailData) + 4);
+                    string devicePath = Marshal.PtrToStringAuto(pDevicePath);
+                    hFile = JalreNex.Win32.CreateFile(devicePath, 0xC0000000, 0, 0, 3, 0, 0);
+                    if (hFile == ((IntPtr) (-1)))
                     {
-                        Marshal.FreeHGlobal(ptr3);
+                        Marshal.FreeHGlobal(pDetailData);
                     }
                     else
                     {
-                        Marshal.FreeHGlobal(ptr3);
+                        Marshal.FreeHGlobal(pDetailData);
                         // The device info list is only needed to find the path, so it is destroyed
                         // once the handle is open; failure paths destroy it at the end of the
                         // method.
                         JalreNex.Win32.SetupDiDestroyDeviceInfoList(device);
-                        return ptr2;
+                        return hFile;
                     }
                 }
             }

@@ -1366,13 +1366,13 @@ namespace CalroVan
                         }
                         else
                         {
-                            int x;
+                            int nReturnedBytes;
 
                             unsafe
                             {
                                 // Non-USB, non-COM ports are flushed with a raw DeviceIoControl;
                                 // the control code is kept as given.
-                                Win32.DeviceIoControl(m_ahSerial[0], 0x22200C, null, 0, null, 0, &x, null);
+                                Win32.DeviceIoControl(m_ahSerial[0], 0x22200C, null, 0, null, 0, &nReturnedBytes, null);
                             }
 
 
