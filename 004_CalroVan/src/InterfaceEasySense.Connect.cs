@@ -826,10 +826,9 @@ namespace CalroVan
 
         public override int GetSpecialCaseTest(InterfaceBase.SpecialCaseTests nTest)
         {
-            InterfaceBase.SpecialCaseTests tests = nTest;
             // Returns 1 only when the last open found this model with more than one unit; every
             // other test returns 0.
-            if (tests == InterfaceBase.SpecialCaseTests.Multiple1LinkAtLastOpen)
+            if (nTest == InterfaceBase.SpecialCaseTests.Multiple1LinkAtLastOpen)
             {
                 if ((this.m_nModel == InterfaceEasySense.Model.E1L) && (this.m_nNumLoggersConnectedAtLastOpen > 1))
                 {

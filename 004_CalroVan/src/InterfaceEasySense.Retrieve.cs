@@ -596,10 +596,8 @@ namespace CalroVan
 
 		public override bool RetrieveDataSet_GetTimingHeader(out TimingRetrieveAction nDataAction, out RetrieveTimingMode rtm, out float fP1, out float fP2, out float fP3, out int nP4, out int nP5, out int nP6)
 		{
-			bool retval;
 			string strFriendlyName;
-			retval = RetrieveDataSetInternalGetTimingHeader(m_nRetrieveSetNumber, out nDataAction, out rtm, out strFriendlyName, out fP1, out fP2, out fP3, out nP4, out nP5, out nP6);
-			return retval;
+			return RetrieveDataSetInternalGetTimingHeader(m_nRetrieveSetNumber, out nDataAction, out rtm, out strFriendlyName, out fP1, out fP2, out fP3, out nP4, out nP5, out nP6);
 		}
 
 		private bool RetrieveDataSetInternalGetTimingHeader(int nSet, out TimingRetrieveAction nDataAction, out RetrieveTimingMode rtm, out string strFriendlyName, out float fP1, out float fP2, out float fP3, out int nP4, out int nP5, out int nP6)

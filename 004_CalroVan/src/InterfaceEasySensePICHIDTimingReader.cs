@@ -41,8 +41,7 @@ namespace CalroVan
 
 		public Boolean GetTimingSample(ref byte[] abBuf)
 		{
-			TimingDataStore td;
-			lock (td = m_td)
+			lock (m_td)
 			{
 				if (m_td.GetTimingSample(ref abBuf) == false)
 					return false;
