@@ -83,7 +83,7 @@ namespace CalroVan
 			//Transfer data into the required array
 			for (Int32 i = 0;i < RawSample.Length;i++)
 			{
-				Buff[i] = (byte)RawSample[i];
+				Buff[i] = RawSample[i];
 			}
 			NumChars = (uint)_TimingData.SampleSize;
 
@@ -424,7 +424,7 @@ namespace CalroVan
 				}
 				if (lenRx >= _TimingData.SampleSize)
 				{
-					size = (int)lenRx/(int)_TimingData.SampleSize;
+					size = (int)lenRx/_TimingData.SampleSize;
 					lock (_TimingData)
 					{
 						for (pos = 0; pos < (size*_TimingData.SampleSize); pos += _TimingData.SampleSize)
@@ -489,13 +489,13 @@ namespace CalroVan
 			if (mod > 0) // odd number of samples
 			{
 				_ByteLeft = true;
-				_OddByte = (byte)_RxBuff[startPos + samples - 1];
+				_OddByte = _RxBuff[startPos + samples - 1];
 				samples--; //remove last byte			
 			}
 
 			for (int j = startPos; j < (startPos + samples); j += 2)
 			{
-				_Data.AddSample((byte)_RxBuff[j + 1], (byte)_RxBuff[j]);
+				_Data.AddSample(_RxBuff[j + 1], _RxBuff[j]);
 			}
 		}
 
