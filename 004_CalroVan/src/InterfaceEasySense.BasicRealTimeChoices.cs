@@ -10,7 +10,7 @@ namespace CalroVan
         /// Fills aRti with the preset real-time choices, in ascending order of total duration.
         /// Every model gets the same list, so the result does not depend on m_nModel.
         /// </summary>
-        public override void GetBasicRealTimeChoices(out CalroVan.InterfaceBase.BasicRTI[] aRti)
+        public override void GetBasicRealTimeChoices(out BasicRTI[] aRti)
         {
             int ix = 0;
             // Every branch allocates 33 slots. That matches the 33 assignments below, so the array

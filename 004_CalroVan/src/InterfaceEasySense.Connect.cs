@@ -89,7 +89,7 @@ namespace CalroVan
                         string[] message = new string[] { JalreNex.MT.LU("IES_E5_B") + "\n\r\n\r" + JalreNex.MT.LU("IES_E5_B2") };
                         DialogInitialCommsError error = new DialogInitialCommsError(message);
                         DialogResult result = error.ShowDialog();
-                        System.Windows.Forms.Application.DoEvents();
+                        Application.DoEvents();
                         if (result == DialogResult.Cancel)
                         {
                             // Cancel from the enhanced dialog returns true even though nothing is
@@ -251,7 +251,7 @@ namespace CalroVan
                     string[] troubleShootPoints = new string[] { JalreNex.MT.LU("IES_E7_B1B"), JalreNex.MT.LU("IES_E7_B2"), JalreNex.MT.LU("IES_E7_B3"), JalreNex.MT.LU("IES_E7_B4") };
                     DialogInitialCommsError error = new DialogInitialCommsError(troubleShootPoints);
                     resultEnhanced = error.ShowDialog();
-                    System.Windows.Forms.Application.DoEvents();
+                    Application.DoEvents();
                     if (resultEnhanced != DialogResult.Retry)
                     {
                         break;
@@ -488,7 +488,7 @@ namespace CalroVan
                     string[] troubleShootPoints = new string[] { JalreNex.MT.LU("IFLSH_E7_B1"), JalreNex.MT.LU("IFLSH_E7_B2"), JalreNex.MT.LU("IFLSH_E7_B3"), JalreNex.MT.LU("IFLSH_E7_B4") };
                     DialogInitialCommsError error = new DialogInitialCommsError(troubleShootPoints);
                     resultEnhanced = error.ShowDialog();
-                    System.Windows.Forms.Application.DoEvents();
+                    Application.DoEvents();
                     if (resultEnhanced != DialogResult.Retry)
                     {
                         break;

@@ -707,8 +707,8 @@ namespace CalroVan
 			}
 
 			//setup a temp file to write to
-			string TempPath = System.IO.Path.GetTempPath();
-			TempFile = System.IO.Path.Combine(TempPath, "Retrieve.SSL");
+			string TempPath = Path.GetTempPath();
+			TempFile = Path.Combine(TempPath, "Retrieve.SSL");
 
 			//write the text to the file
 			try

@@ -115,7 +115,7 @@ namespace CalroVan
 			_HidCache.Length = 0;// clear the string for next use
 			_VisionFiles.Sort();
 		}
-		private System.Windows.Forms.TreeNodeCollection BuildTreeView()
+		private TreeNodeCollection BuildTreeView()
 		{
 			TreeNode Tree = new TreeNode();                             // "virtual node" for the root collection
 			TreeNodeCollection Root = Tree.Nodes;                       // root collection

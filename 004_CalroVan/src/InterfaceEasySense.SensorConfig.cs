@@ -51,8 +51,8 @@ namespace CalroVan
 				uint dwComStat = 0;
 				if (m_nPortType == InterfaceHandler.PortType.ComPort)
 				{
-					JalreNex.Win32.COMSTAT stat = new JalreNex.Win32.COMSTAT();
-					JalreNex.Win32.ClearCommError(m_ahSerial[0], ref dwErrors, ref stat);
+					Win32.COMSTAT stat = new Win32.COMSTAT();
+					Win32.ClearCommError(m_ahSerial[0], ref dwErrors, ref stat);
 					dwComStat = stat.cbInQue;
 				}
 				else if (m_nPortType == InterfaceHandler.PortType.USBPort)
@@ -89,8 +89,8 @@ namespace CalroVan
 						}
 						else
 						{
-							JalreNex.Win32.FTCOMSTAT stat = new JalreNex.Win32.FTCOMSTAT();
-							JalreNex.Win32.FT_W32_ClearCommError(m_ahSerial[0], ref dwErrors, ref stat);
+							Win32.FTCOMSTAT stat = new Win32.FTCOMSTAT();
+							Win32.FT_W32_ClearCommError(m_ahSerial[0], ref dwErrors, ref stat);
 							dwComStat = stat.cbInQue;
 
 						}
@@ -103,7 +103,7 @@ namespace CalroVan
 					{
 						fixed( byte* p = m_buf )
 						{
-							JalreNex.Win32.DeviceIoControl(m_ahSerial[0], 0x222010, null, 0, p, 10, &nReceivedBytes, null);
+							Win32.DeviceIoControl(m_ahSerial[0], 0x222010, null, 0, p, 10, &nReceivedBytes, null);
 						}
 					}
 					if (m_buf[0] > 0)
@@ -988,7 +988,7 @@ namespace CalroVan
 					return true;
 				}
 
-				char c2 = System.Convert.ToChar(m_buf[3]);
+				char c2 = Convert.ToChar(m_buf[3]);
 
 				if (!Serial(m_ahSerial[0], m_buf, 0, count2))
 					return false;
@@ -1000,7 +1000,7 @@ namespace CalroVan
 
 				for (int x = 0; x < count2 - 1; x++)
 				{
-					c2 = System.Convert.ToChar(m_buf[x]);
+					c2 = Convert.ToChar(m_buf[x]);
 					strb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "{0}", c2);
 				}
 

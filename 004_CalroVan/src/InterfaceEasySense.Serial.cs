@@ -70,7 +70,7 @@ namespace CalroVan
 						continue;
 					for (int j = 0; j < 4; j++)
 						bytesTemp [j] = m_buf [j];
-					if (GetInternalCapabilities (InterfaceEasySense.IntCapabilities.OverPICHID) == 0) {
+					if (GetInternalCapabilities (IntCapabilities.OverPICHID) == 0) {
 						if (Serial (m_ahSerial [nSerialAddress], m_buf, 0, bytesTemp [2] - 3) == false)
 							continue;
 						for (int i = bytesTemp [2]; i > 3; i--)
@@ -186,7 +186,7 @@ namespace CalroVan
 			if(m_nTransportType == Transports.USBHID2) {
 				return SerialUSBHID2(hSer, buf, nWriteLen, nReadLen);
 			}
-			if (nWriteLen != 0 || m_nModel == Model.VisionPCUSB || GetInternalCapabilities (InterfaceEasySense.IntCapabilities.OverPICHID) == 1)
+			if (nWriteLen != 0 || m_nModel == Model.VisionPCUSB || GetInternalCapabilities (IntCapabilities.OverPICHID) == 1)
 				if (m_nPortType == InterfaceHandler.PortType.ComPort || m_nPortType == InterfaceHandler.PortType.Flash)
 					fixed (byte* vp = &buf [0])
 						Win32.WriteFile (hSer, vp, (uint) nWriteLen, ref _dwResult, IntPtr.Zero); 
@@ -234,7 +234,7 @@ namespace CalroVan
 		}
 
 		public bool SerialUSBHID2(IntPtr hSer, byte[] buf, int nWriteLen, int nReadLen) {
-			if(!(((m_nModel == InterfaceEasySense.Model.VHub4USB || m_nModel == InterfaceEasySense.Model.VHub8USB) && nWriteLen == 0))) {
+			if(!(((m_nModel == Model.VHub4USB || m_nModel == Model.VHub8USB) && nWriteLen == 0))) {
 				if(!_VisionHid.WriteHIDPIC2OpReport(buf))
 					return false;
 			}
