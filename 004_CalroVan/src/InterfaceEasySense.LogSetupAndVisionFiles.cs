@@ -577,7 +577,7 @@ namespace CalroVan
 
 		private bool GetDirStructure()
 		{
-			//initialise local b
+			//initialise the read thread
 
 			_HidCommsError = false;
 			// A Thread cannot be restarted, so each request builds a new one; the IsAlive check is
@@ -616,7 +616,7 @@ namespace CalroVan
 
 		public bool GetDirListing(string Dir, out ArrayList DirListing)
 		{
-			//initialise local b
+			//initialise the read thread
 			_HidCommsError = false;
 			_HidRxThread = new Thread(new ThreadStart(this.ReadThreadProc));
 			DirListing = null;
@@ -790,7 +790,7 @@ namespace CalroVan
 			}
 		}
 
-		//the read b proc
+		//the read thread proc
 		private void ReadThreadProc()
 		{
 			int RetryCount = 0;
