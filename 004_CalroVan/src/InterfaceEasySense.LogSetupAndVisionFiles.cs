@@ -447,31 +447,31 @@ namespace CalroVan
 			m_buf[13] = 0x00;
 			m_buf[14] = 0x00;
 
-			// Ticks / 10 gives microseconds despite the name. Below 1000 us the raw count is sent
+			// Ticks / 10 gives microseconds. Below 1000 us the raw count is sent
 			// with no unit flag; 1000 us to under 1 s becomes milliseconds with bit 0x1000; 1 s
 			// and up becomes whole seconds with bit 0x2000, dropping any fraction. Example: 250 ms
 			// is 250000 us, then 250 | 0x1000 = 0x10FA, sent as 0x10, 0xFA.
-			long nMSecs = tsInterval.Ticks;
-			nMSecs /= 10;
-			if (nMSecs >= 1000)
+			long nTimeBase = tsInterval.Ticks;
+			nTimeBase /= 10;
+			if (nTimeBase >= 1000)
 			{
-				if (nMSecs < 1000000)
+				if (nTimeBase < 1000000)
 				{
 					//msecs
-					nMSecs /= 1000;
-					nMSecs |= 0x1000;
+					nTimeBase /= 1000;
+					nTimeBase |= 0x1000;
 				}
 				else
 				{
 					//seconds (up to 56 days)
-					nMSecs /= 1000000;
-					nMSecs |= 0x2000;	// no fraction
+					nTimeBase /= 1000000;
+					nTimeBase |= 0x2000;	// no fraction
 				}
 			}
 			// The coded interval is sent high byte first; values of 0x10000 or more lose their
 			// upper bits in the byte casts.
-			m_buf[15] = (byte)(nMSecs / 256);
-			m_buf[16] = (byte)(nMSecs % 256);
+			m_buf[15] = (byte)(nTimeBase / 256);
+			m_buf[16] = (byte)(nTimeBase % 256);
 			m_buf[17] = 0x00;
 			m_buf[18] = 0x00;
 			m_buf[19] = (byte)nChannelsToLog;

@@ -48,12 +48,12 @@ namespace CalroVan
 			else
 			{
 				uint dwErrors = 0;
-				uint dwComStat = 0;
+				uint dwBytesInQueue = 0;
 				if (m_nPortType == InterfaceHandler.PortType.ComPort)
 				{
 					Win32.COMSTAT stat = new Win32.COMSTAT();
 					Win32.ClearCommError(m_ahSerial[0], ref dwErrors, ref stat);
-					dwComStat = stat.cbInQue;
+					dwBytesInQueue = stat.cbInQue;
 				}
 				else if (m_nPortType == InterfaceHandler.PortType.USBPort)
 				{
@@ -85,13 +85,13 @@ namespace CalroVan
 						{
 							uint nBytesInBuffer;
 							_HidStream.GetTimingData(ref m_buf, out nBytesInBuffer);
-							dwComStat = nBytesInBuffer;
+							dwBytesInQueue = nBytesInBuffer;
 						}
 						else
 						{
 							Win32.FTCOMSTAT stat = new Win32.FTCOMSTAT();
 							Win32.FT_W32_ClearCommError(m_ahSerial[0], ref dwErrors, ref stat);
-							dwComStat = stat.cbInQue;
+							dwBytesInQueue = stat.cbInQue;
 
 						}
 					}
@@ -108,11 +108,11 @@ namespace CalroVan
 					}
 					if (m_buf[0] > 0)
 					{
-						dwComStat = 5;
+						dwBytesInQueue = 5;
 					}
 					else
 					{
-						dwComStat = 0;
+						dwBytesInQueue = 0;
 					}
 				}
 
@@ -120,7 +120,7 @@ namespace CalroVan
 				{
 					cData = 0;
 					fTime = 0;
-					if (dwComStat < 5)
+					if (dwBytesInQueue < 5)
 					{
 						bValue = false;
 						return true;
