@@ -565,12 +565,12 @@ namespace CalroVan
                     {
                         if (!FastAndScopeIsScanFinished(out bResult)) return false;
 
-                        // After the first SACK is seen, a second check after HID_COMMS_RETRY must
-                        // also pass, otherwise a message box is shown and the abort fails.
+                        // After the first SACK is seen, a second check 10 ms later must also pass,
+                        // otherwise a message box is shown and the abort fails.
                         if (bResult == true)
                         {
                             // Sack has been returned
-                            Thread.Sleep(HID_COMMS_RETRY);
+                            Thread.Sleep(10);
                             if(!FastAndScopeIsScanFinished(out bResult)) return false;
                             if(!bResult )
                             {
@@ -1003,7 +1003,7 @@ namespace CalroVan
 
                 if (!ReSync()) return false;
 
-                Thread.Sleep(HID_COMMS_RETRY);
+                Thread.Sleep(10);
 
                 // Else retry again, until limit reached
             }
@@ -1366,13 +1366,13 @@ namespace CalroVan
                         }
                         else
                         {
-                            int x;
+                            int nReturnedBytes;
 
                             unsafe
                             {
                                 // Non-USB, non-COM ports are flushed with a raw DeviceIoControl;
                                 // the control code is kept as given.
-                                Win32.DeviceIoControl(m_ahSerial[0], 0x22200C, null, 0, null, 0, &x, null);
+                                Win32.DeviceIoControl(m_ahSerial[0], 0x22200C, null, 0, null, 0, &nReturnedBytes, null);
                             }
 
 

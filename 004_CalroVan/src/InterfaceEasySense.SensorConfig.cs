@@ -48,12 +48,12 @@ namespace CalroVan
 			else
 			{
 				uint dwErrors = 0;
-				uint dwComStat = 0;
+				uint dwBytesInQueue = 0;
 				if (m_nPortType == InterfaceHandler.PortType.ComPort)
 				{
-					JalreNex.Win32.COMSTAT stat = new JalreNex.Win32.COMSTAT();
-					JalreNex.Win32.ClearCommError(m_ahSerial[0], ref dwErrors, ref stat);
-					dwComStat = stat.cbInQue;
+					Win32.COMSTAT stat = new Win32.COMSTAT();
+					Win32.ClearCommError(m_ahSerial[0], ref dwErrors, ref stat);
+					dwBytesInQueue = stat.cbInQue;
 				}
 				else if (m_nPortType == InterfaceHandler.PortType.USBPort)
 				{
@@ -85,13 +85,13 @@ namespace CalroVan
 						{
 							uint nBytesInBuffer;
 							_HidStream.GetTimingData(ref m_buf, out nBytesInBuffer);
-							dwComStat = nBytesInBuffer;
+							dwBytesInQueue = nBytesInBuffer;
 						}
 						else
 						{
-							JalreNex.Win32.FTCOMSTAT stat = new JalreNex.Win32.FTCOMSTAT();
-							JalreNex.Win32.FT_W32_ClearCommError(m_ahSerial[0], ref dwErrors, ref stat);
-							dwComStat = stat.cbInQue;
+							Win32.FTCOMSTAT stat = new Win32.FTCOMSTAT();
+							Win32.FT_W32_ClearCommError(m_ahSerial[0], ref dwErrors, ref stat);
+							dwBytesInQueue = stat.cbInQue;
 
 						}
 					}
@@ -103,16 +103,16 @@ namespace CalroVan
 					{
 						fixed( byte* p = m_buf )
 						{
-							JalreNex.Win32.DeviceIoControl(m_ahSerial[0], 0x222010, null, 0, p, HID_COMMS_RETRY, &nReceivedBytes, null);
+							Win32.DeviceIoControl(m_ahSerial[0], 0x222010, null, 0, p, 10, &nReceivedBytes, null);
 						}
 					}
 					if (m_buf[0] > 0)
 					{
-						dwComStat = 5;
+						dwBytesInQueue = 5;
 					}
 					else
 					{
-						dwComStat = 0;
+						dwBytesInQueue = 0;
 					}
 				}
 
@@ -120,7 +120,7 @@ namespace CalroVan
 				{
 					cData = 0;
 					fTime = 0;
-					if (dwComStat < 5)
+					if (dwBytesInQueue < 5)
 					{
 						bValue = false;
 						return true;
@@ -988,7 +988,7 @@ namespace CalroVan
 					return true;
 				}
 
-				char c2 = System.Convert.ToChar(m_buf[3]);
+				char c2 = Convert.ToChar(m_buf[3]);
 
 				if (!Serial(m_ahSerial[0], m_buf, 0, count2))
 					return false;
@@ -1000,7 +1000,7 @@ namespace CalroVan
 
 				for (int x = 0; x < count2 - 1; x++)
 				{
-					c2 = System.Convert.ToChar(m_buf[x]);
+					c2 = Convert.ToChar(m_buf[x]);
 					strb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "{0}", c2);
 				}
 

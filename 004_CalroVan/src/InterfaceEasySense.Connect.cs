@@ -13,27 +13,27 @@ namespace CalroVan
     {
         private bool OpenUSB(bool bShowEnhancedDialogue, InterfaceEasySense.OpenChoice nOpenChoice, InterfaceEasySense.OpenFinish nQuitType)
         {
-            bool flag = true;
-            DialogResult result2 = DialogResult.None;
+            bool bFirstTry = true;
+            DialogResult resultEnhanced = DialogResult.None;
             JalreNex.Win32.FTDCB lpDCB = new JalreNex.Win32.FTDCB();
             lpDCB.DCBlength = Marshal.SizeOf(typeof(JalreNex.Win32.FTDCB));
             while (true)
             {
                 if (this.m_ahSerial == null)
                 {
-                    ArrayList list;
+                    ArrayList alLocIDs;
                     string strName;
                     while (true)
                     {
                         // The FTDI serial lookup is tried first; the HID probe and the dialogs
                         // below only run when no matching USB serial unit is found.
-                        if (this.GetUSBProductName(out list, out strName, nOpenChoice))
+                        if (this.GetUSBProductName(out alLocIDs, out strName, nOpenChoice))
                         {
                             break;
                         }
                         // Retry counter for the HID probe; it is reset each time the outer loop
                         // comes round after a dialog.
-                        int num3 = 0;
+                        int nHidTries = 0;
                         while (this._VisionHid.DetectHid())
                         {
                             // These vendor and product ID pairs switch the transport to USBHID2;
@@ -59,13 +59,13 @@ namespace CalroVan
                             {
                                 return this.CheckOpenedModel(nQuitType);
                             }
-                            // A found HID device gets four tries in all (num3 = 0 to 3) before the
-                            // open gives up and returns false without showing a dialog.
-                            if (num3 >= 3)
+                            // A found HID device gets four tries in all (nHidTries = 0 to 3) before
+                            // the open gives up and returns false without showing a dialog.
+                            if (nHidTries >= 3)
                             {
                                 return false;
                             }
-                            num3++;
+                            nHidTries++;
                         }
                         if (!bShowEnhancedDialogue)
                         {
@@ -89,7 +89,7 @@ namespace CalroVan
                         string[] message = new string[] { JalreNex.MT.LU("IES_E5_B") + "\n\r\n\r" + JalreNex.MT.LU("IES_E5_B2") };
                         DialogInitialCommsError error = new DialogInitialCommsError(message);
                         DialogResult result = error.ShowDialog();
-                        System.Windows.Forms.Application.DoEvents();
+                        Application.DoEvents();
                         if (result == DialogResult.Cancel)
                         {
                             // Cancel from the enhanced dialog returns true even though nothing is
@@ -104,10 +104,10 @@ namespace CalroVan
                     }
                     // One handle per location ID; more than one only comes from the wizard lookup,
                     // and GetCapabilities treats more than one as several loggers.
-                    this.m_ahSerial = new IntPtr[list.Count];
+                    this.m_ahSerial = new IntPtr[alLocIDs.Count];
                     for (int i = 0; i < this.m_ahSerial.Length; i++)
                     {
-                        this.m_ahSerial[i] = JalreNex.Win32.FT_W32_CreateFile((uint) list[i], 3221225472, 0, 0, 3, 0x84, 0);
+                        this.m_ahSerial[i] = JalreNex.Win32.FT_W32_CreateFile((uint) alLocIDs[i], 3221225472, 0, 0, 3, 0x84, 0);
                         // If any handle fails, the ones already opened are released, in reverse
                         // order, before the error is shown. This open is not yet counted in
                         // m_nNumUSBOpen, so Close (which uncounts one) is not used.
@@ -116,8 +116,8 @@ namespace CalroVan
                             while (--i >= 0)
                                 JalreNex.Win32.FT_W32_CloseHandle(this.m_ahSerial[i]);
                             this.m_ahSerial = null;
-                            string text3 = JalreNex.MT.LU("IES_E5_B") + "\n\r\n\r" + JalreNex.MT.LU("IES_E5_B2");
-                            JalreNex.RTLHelp.RTLMessageBoxShow(text3, JalreNex.MT.LU("IES_E5_H"), MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                            string text = JalreNex.MT.LU("IES_E5_B") + "\n\r\n\r" + JalreNex.MT.LU("IES_E5_B2");
+                            JalreNex.RTLHelp.RTLMessageBoxShow(text, JalreNex.MT.LU("IES_E5_H"), MessageBoxButtons.OK, MessageBoxIcon.Hand);
                             return false;
                         }
                     }
@@ -160,8 +160,8 @@ namespace CalroVan
                 }
                 // Both the receive (8) and transmit (4) buffers are cleared so leftover bytes from
                 // an earlier session are not read as the reply to the query below.
-                JalreNex.Win32.FT_W32_PurgeComm(this.m_ahSerial[0], 8);
-                JalreNex.Win32.FT_W32_PurgeComm(this.m_ahSerial[0], 4);
+                JalreNex.Win32.FT_W32_PurgeComm(this.m_ahSerial[0], PURGE_RXCLEAR);
+                JalreNex.Win32.FT_W32_PurgeComm(this.m_ahSerial[0], PURGE_TXCLEAR);
                 // MinimalOpen stops once the port is set up and skips the model query, so m_nModel
                 // keeps whatever value it held before.
                 if (nQuitType == InterfaceEasySense.OpenFinish.MinimalOpen)
@@ -195,8 +195,8 @@ namespace CalroVan
                         {
                             break;
                         }
-                        uint num5 = (ftcs.cbInQue > 0x100) ? ((uint) 0x100) : ftcs.cbInQue;
-                        this.Serial(this.m_ahSerial[0], this.m_buf, 0, (int) num5);
+                        uint nChunk = (ftcs.cbInQue > 0x100) ? ((uint) 0x100) : ftcs.cbInQue;
+                        this.Serial(this.m_ahSerial[0], this.m_buf, 0, (int) nChunk);
                     }
                     // Sends single zero bytes, up to 10 at 20 ms apart, until the unit answers;
                     // this looks for where the unit's command framing restarts. The answer is read
@@ -231,9 +231,9 @@ namespace CalroVan
                 }
                 // The first failure is retried silently through the outer loop; only later
                 // failures show a dialog.
-                if (flag)
+                if (bFirstTry)
                 {
-                    flag = false;
+                    bFirstTry = false;
                 }
                 else
                 {
@@ -248,11 +248,11 @@ namespace CalroVan
                         // skipped and only the purge and query are repeated.
                         continue;
                     }
-                    string[] strArray2 = new string[] { JalreNex.MT.LU("IES_E7_B1B"), JalreNex.MT.LU("IES_E7_B2"), JalreNex.MT.LU("IES_E7_B3"), JalreNex.MT.LU("IES_E7_B4") };
-                    DialogInitialCommsError error2 = new DialogInitialCommsError(strArray2);
-                    result2 = error2.ShowDialog();
-                    System.Windows.Forms.Application.DoEvents();
-                    if (result2 != DialogResult.Retry)
+                    string[] troubleShootPoints = new string[] { JalreNex.MT.LU("IES_E7_B1B"), JalreNex.MT.LU("IES_E7_B2"), JalreNex.MT.LU("IES_E7_B3"), JalreNex.MT.LU("IES_E7_B4") };
+                    DialogInitialCommsError error = new DialogInitialCommsError(troubleShootPoints);
+                    resultEnhanced = error.ShowDialog();
+                    Application.DoEvents();
+                    if (resultEnhanced != DialogResult.Retry)
                     {
                         break;
                     }
@@ -260,7 +260,7 @@ namespace CalroVan
             }
             // The enhanced dialog's Cancel closes the port but still returns true, matching the
             // Cancel case before the port was opened.
-            if (result2 == DialogResult.Cancel)
+            if (resultEnhanced == DialogResult.Cancel)
             {
                 this.Close();
                 return true;
@@ -308,10 +308,10 @@ namespace CalroVan
         /// </summary>
         private bool GetUSBProductName(out ArrayList alUSBLocIDs, out string strUSBName, InterfaceEasySense.OpenChoice nOpenChoice)
         {
-            ArrayList list = new ArrayList();
-            ArrayList list2 = new ArrayList();
-            ArrayList list3 = new ArrayList();
-            ArrayList list4 = new ArrayList();
+            ArrayList alWizardLocIDs = new ArrayList();
+            ArrayList alOtherLocIDs = new ArrayList();
+            ArrayList alWizardIndices = new ArrayList();
+            ArrayList alOtherIndices = new ArrayList();
             alUSBLocIDs = null;
             strUSBName = "";
             // The device list is only rebuilt when no USB session is open; otherwise the count
@@ -339,10 +339,10 @@ namespace CalroVan
             IntPtr ftHandle = IntPtr.Zero;
             for (uint i = 0; i < m_nNumDevicesConnected; i++)
             {
-                uint num6 = JalreNex.Win32.FT_GetDeviceInfoDetail(i, ref lpdwFlags, ref lpdwType, ref lpdwID, ref lpdwLocID, sbSerialNumber, sbDescription, ref ftHandle);
+                uint status = JalreNex.Win32.FT_GetDeviceInfoDetail(i, ref lpdwFlags, ref lpdwType, ref lpdwID, ref lpdwLocID, sbSerialNumber, sbDescription, ref ftHandle);
                 // One failed detail call ends the whole search, even if earlier devices already
                 // matched.
-                if (num6 != 0)
+                if (status != 0)
                 {
                     return false;
                 }
@@ -354,63 +354,63 @@ namespace CalroVan
                         // opened together; otherwise only the first of the other IDs is used.
                         if (lpdwID == 0x403ba8a)
                         {
-                            list.Add(lpdwLocID);
-                            list3.Add(i);
+                            alWizardLocIDs.Add(lpdwLocID);
+                            alWizardIndices.Add(i);
                         }
                         else
                         {
-                            list2.Add(lpdwLocID);
-                            list4.Add(i);
+                            alOtherLocIDs.Add(lpdwLocID);
+                            alOtherIndices.Add(i);
                         }
                     }
                 }
                 else if ((nOpenChoice == InterfaceEasySense.OpenChoice.DHT338) && (lpdwID == 0x403fe5f))
                 {
-                    list2.Add(lpdwLocID);
-                    list4.Add(i);
+                    alOtherLocIDs.Add(lpdwLocID);
+                    alOtherIndices.Add(i);
                 }
             }
-            ArrayList list5 = new ArrayList();
+            ArrayList alOpenIndices = new ArrayList();
             // The DHT338 choice only ever opens the first matching device.
             if (nOpenChoice == InterfaceEasySense.OpenChoice.DHT338)
             {
-                if (list2.Count == 0)
+                if (alOtherLocIDs.Count == 0)
                 {
                     return false;
                 }
                 alUSBLocIDs = new ArrayList();
-                alUSBLocIDs.Add(list2[0]);
-                list5.Add(list4[0]);
+                alUSBLocIDs.Add(alOtherLocIDs[0]);
+                alOpenIndices.Add(alOtherIndices[0]);
             }
             if (nOpenChoice == InterfaceEasySense.OpenChoice.LoggingProducts)
             {
-                alUSBLocIDs = list;
-                // list5 and list3 are the same list here, so adding to list5 below also changes
-                // list3.
-                list5 = list3;
-                if (list.Count == 0)
+                alUSBLocIDs = alWizardLocIDs;
+                // alOpenIndices and alWizardIndices are the same list here, so adding to
+                // alOpenIndices below also changes alWizardIndices.
+                alOpenIndices = alWizardIndices;
+                if (alWizardLocIDs.Count == 0)
                 {
-                    if (list2.Count == 0)
+                    if (alOtherLocIDs.Count == 0)
                     {
                         return false;
                     }
                     alUSBLocIDs = new ArrayList();
-                    alUSBLocIDs.Add(list2[0]);
-                    list5.Add(list4[0]);
+                    alUSBLocIDs.Add(alOtherLocIDs[0]);
+                    alOpenIndices.Add(alOtherIndices[0]);
                 }
             }
             strUSBName = "";
             // Each device is briefly opened by index to set a 2 ms latency timer, then closed
             // again; the lasting handle is made later from the location ID.
-            foreach (uint num8 in list5)
+            foreach (uint nDeviceIndex in alOpenIndices)
             {
-                uint num7 = JalreNex.Win32.FT_Open((int) num8, ref ftHandle);
-                if (num7 != 0)
+                uint status = JalreNex.Win32.FT_Open((int) nDeviceIndex, ref ftHandle);
+                if (status != 0)
                 {
                     return false;
                 }
-                num7 = JalreNex.Win32.FT_SetLatencyTimer(ftHandle, 2);
-                if (num7 != 0)
+                status = JalreNex.Win32.FT_SetLatencyTimer(ftHandle, 2);
+                if (status != 0)
                 {
                     JalreNex.Win32.FT_Close(ftHandle);
                     return false;
@@ -422,9 +422,9 @@ namespace CalroVan
 
         private unsafe bool OpenFlash(bool bShowEnhancedDialogue)
         {
-            bool flag = true;
-            int num2;
-            DialogResult result2 = DialogResult.None;
+            bool bFirstTry = true;
+            int nReturnedBytes;
+            DialogResult resultEnhanced = DialogResult.None;
             while (true)
             {
                 if (this.m_ahSerial == null)
@@ -442,7 +442,7 @@ namespace CalroVan
                 }
                 // This control code is sent before every query and a second code after a good
                 // reply; their meaning comes from the flash driver.
-                JalreNex.Win32.DeviceIoControl(this.m_ahSerial[0], 0x222008, null, 0, null, 0, &num2, null);
+                JalreNex.Win32.DeviceIoControl(this.m_ahSerial[0], 0x222008, null, 0, null, 0, &nReturnedBytes, null);
                 this.m_buf[0] = 0x41;
                 this.m_buf[1] = 0x41;
                 this.m_buf[2] = 0;
@@ -461,7 +461,7 @@ namespace CalroVan
                         this.Close();
                         return false;
                     }
-                    JalreNex.Win32.DeviceIoControl(this.m_ahSerial[0], 0x22200c, null, 0, null, 0, &num2, null);
+                    JalreNex.Win32.DeviceIoControl(this.m_ahSerial[0], 0x22200c, null, 0, null, 0, &nReturnedBytes, null);
                     // Gives the device 50 ms after the second control code before the caller
                     // starts talking to it.
                     Thread.Sleep(50);
@@ -469,9 +469,9 @@ namespace CalroVan
                 }
                 // As with USB, the first failed query is retried silently and only later failures
                 // prompt the user.
-                if (flag)
+                if (bFirstTry)
                 {
-                    flag = false;
+                    bFirstTry = false;
                 }
                 else
                 {
@@ -485,18 +485,18 @@ namespace CalroVan
                         this.Close();
                         return false;
                     }
-                    string[] strArray = new string[] { JalreNex.MT.LU("IFLSH_E7_B1"), JalreNex.MT.LU("IFLSH_E7_B2"), JalreNex.MT.LU("IFLSH_E7_B3"), JalreNex.MT.LU("IFLSH_E7_B4") };
-                    DialogInitialCommsError error = new DialogInitialCommsError(strArray);
-                    result2 = error.ShowDialog();
-                    System.Windows.Forms.Application.DoEvents();
-                    if (result2 != DialogResult.Retry)
+                    string[] troubleShootPoints = new string[] { JalreNex.MT.LU("IFLSH_E7_B1"), JalreNex.MT.LU("IFLSH_E7_B2"), JalreNex.MT.LU("IFLSH_E7_B3"), JalreNex.MT.LU("IFLSH_E7_B4") };
+                    DialogInitialCommsError error = new DialogInitialCommsError(troubleShootPoints);
+                    resultEnhanced = error.ShowDialog();
+                    Application.DoEvents();
+                    if (resultEnhanced != DialogResult.Retry)
                     {
                         break;
                     }
                 }
             }
             // Cancel from the enhanced dialog returns true after closing, the same as OpenUSB.
-            if (result2 == DialogResult.Cancel)
+            if (resultEnhanced == DialogResult.Cancel)
             {
                 this.Close();
                 return true;
@@ -507,7 +507,7 @@ namespace CalroVan
 
         private IntPtr Flash_GetHandle()
         {
-            IntPtr ptr2;
+            IntPtr hFile;
             JalreNex.Win32.SP_DEVICE_INTERFACE_DATA device_interface_data = new JalreNex.Win32.SP_DEVICE_INTERFACE_DATA();
             // Returns -1 when no handle could be made, the same value CreateFile uses for failure,
             // so callers need only one check.
@@ -526,32 +526,32 @@ namespace CalroVan
                 JalreNex.Win32.SetupDiGetDeviceInterfaceDetail(device, ref device_interface_data, IntPtr.Zero, 0, ref requiredSize, IntPtr.Zero);
                 // Every path below frees this block before returning, whether the detail call or
                 // the CreateFile call fails or succeeds.
-                IntPtr ptr3 = Marshal.AllocHGlobal(requiredSize);
+                IntPtr pDetailData = Marshal.AllocHGlobal(requiredSize);
                 structure.cbSize = 6;
-                Marshal.StructureToPtr(structure, ptr3, false);
-                if (!JalreNex.Win32.SetupDiGetDeviceInterfaceDetail(device, ref device_interface_data, ptr3, requiredSize, ref requiredSize, IntPtr.Zero))
+                Marshal.StructureToPtr(structure, pDetailData, false);
+                if (!JalreNex.Win32.SetupDiGetDeviceInterfaceDetail(device, ref device_interface_data, pDetailData, requiredSize, ref requiredSize, IntPtr.Zero))
                 {
-                    Marshal.FreeHGlobal(ptr3);
+                    Marshal.FreeHGlobal(pDetailData);
                 }
                 else
                 {
                     // The device path starts 4 bytes into the detail block, just after its size
                     // field; the string is read from there up to its terminator.
-                    IntPtr ptr4 = (IntPtr) (((long) ptr3) + 4);
-                    string devicePath = Marshal.PtrToStringAuto(ptr4);
-                    ptr2 = JalreNex.Win32.CreateFile(devicePath, 0xC0000000, 0, 0, 3, 0, 0);
-                    if (ptr2 == ((IntPtr) (-1)))
+                    IntPtr pDevicePath = (IntPtr) (((long) pDetailData) + 4);
+                    string devicePath = Marshal.PtrToStringAuto(pDevicePath);
+                    hFile = JalreNex.Win32.CreateFile(devicePath, 0xC0000000, 0, 0, 3, 0, 0);
+                    if (hFile == ((IntPtr) (-1)))
                     {
-                        Marshal.FreeHGlobal(ptr3);
+                        Marshal.FreeHGlobal(pDetailData);
                     }
                     else
                     {
-                        Marshal.FreeHGlobal(ptr3);
+                        Marshal.FreeHGlobal(pDetailData);
                         // The device info list is only needed to find the path, so it is destroyed
                         // once the handle is open; failure paths destroy it at the end of the
                         // method.
                         JalreNex.Win32.SetupDiDestroyDeviceInfoList(device);
-                        return ptr2;
+                        return hFile;
                     }
                 }
             }
@@ -717,7 +717,7 @@ namespace CalroVan
             // the unit count, whatever model the reply gave.
             if ((this.m_ahSerial != null) && (this.m_ahSerial.Length > 1))
             {
-                return new InterfaceBase.Capabilities("EasySense_E1L", this.m_ahSerial.Length, false, false, false, true, true, false, false, true, 20, 0xfa1, 1, false);
+                return new InterfaceBase.Capabilities("EasySense_E1L", this.m_ahSerial.Length, false, false, false, true, true, false, false, true, 20, 0xfa1, DHO.ExternalTrigger, false);
             }
             switch (this.m_nModel)
             {
@@ -826,10 +826,9 @@ namespace CalroVan
 
         public override int GetSpecialCaseTest(InterfaceBase.SpecialCaseTests nTest)
         {
-            InterfaceBase.SpecialCaseTests tests = nTest;
             // Returns 1 only when the last open found this model with more than one unit; every
             // other test returns 0.
-            if (tests == InterfaceBase.SpecialCaseTests.Multiple1LinkAtLastOpen)
+            if (nTest == InterfaceBase.SpecialCaseTests.Multiple1LinkAtLastOpen)
             {
                 if ((this.m_nModel == InterfaceEasySense.Model.E1L) && (this.m_nNumLoggersConnectedAtLastOpen > 1))
                 {
