@@ -96,18 +96,18 @@ namespace TeldaLio
                 bool GoodPacket = false;
 
                 // A packet needs its full 4-byte header before the payload length can be read.
-                if (i + 4 <= RawBytes.Length) //Should have minimum of 4 bytes left in case of next Header
+                if (i + HEADER_SIZE <= RawBytes.Length) //Should have minimum of 4 bytes left in case of next Header
                 {
 
                     PayloadLength = RawBytes[i + 1];
 
                     //Does this packet fit fully in the bytes we got?
-                    if (i + 4 + PayloadLength <= RawBytes.Length)
+                    if (i + HEADER_SIZE + PayloadLength <= RawBytes.Length)
                     {
                         BGPacket ThisPacket = ParseBytesToPacket(RawBytes, i);
                         ResizePacketArray(ref ReturnPackets, ReturnPackets.Length + 1);
                         ReturnPackets[ReturnPackets.Length - 1] = ThisPacket;
-                        i += 4 + PayloadLength;
+                        i += HEADER_SIZE + PayloadLength;
                         GoodPacket = true;
                     }
                 }
@@ -139,7 +139,7 @@ namespace TeldaLio
             int TempCommandID = (int)RawBytes[StartByte + 3];
             byte[] TempPayload;
             TempPayload = new byte[PayloadLength];
-            Array.Copy(RawBytes, StartByte + 4, TempPayload, 0, PayloadLength);
+            Array.Copy(RawBytes, StartByte + HEADER_SIZE, TempPayload, 0, PayloadLength);
             BGPacket ThisPacket = new BGPacket(TempMsgType, TempClassID, TempCommandID, TempPayload);
             return ThisPacket;
         }
@@ -151,14 +151,14 @@ namespace TeldaLio
         /// </summary>
         public static byte[] EncodePacketIntoBytes(BGPacket ThisPacket)
         {
-            byte[] ReturnBytes = new byte[ThisPacket.ThePayload.Length + 4];
+            byte[] ReturnBytes = new byte[ThisPacket.ThePayload.Length + HEADER_SIZE];
 
             ReturnBytes[0] = (byte)ThisPacket.TheMessageType;
             ReturnBytes[1] = (byte)ThisPacket._Payload.Length;
             ReturnBytes[2] = (byte)ThisPacket.TheClassID;
             ReturnBytes[3] = (byte)ThisPacket.TheCommandID;
 
-            Array.Copy(ThisPacket._Payload, 0, ReturnBytes, 4, ThisPacket._Payload.Length);
+            Array.Copy(ThisPacket._Payload, 0, ReturnBytes, HEADER_SIZE, ThisPacket._Payload.Length);
 
             return ReturnBytes;
         }
