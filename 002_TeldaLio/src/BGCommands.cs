@@ -189,10 +189,9 @@ namespace TeldaLio
 
         #region AttributeDatabase
         /// <summary>
-        /// Uses class and command bytes written as literals (2 and 1). These equal
-        /// ClassID.AttributeDatabase and AttributeDatabaseID.Attributes_Read. The response payload
-        /// holds the handle and offset first, so the result is read from bytes 4 and 5. Byte 6 is
-        /// the value's length, and everything from byte 7 to the end is returned as the value.
+        /// The response payload holds the handle and offset first, so the result is read from
+        /// bytes 4 and 5. Byte 6 is the value's length, and everything from byte 7 to the end is
+        /// returned as the value.
         /// </summary>
         public static bool AttributeDatabase_Read(UInt16 Handle, UInt16 Offset, out byte[] Value)
         {
@@ -200,8 +199,8 @@ namespace TeldaLio
             byte[] Buffer = new byte[0x08];
             Buffer[0] = 0;
             Buffer[1] = 0x04;
-            Buffer[2] = 0x02;
-            Buffer[3] = 0x01;
+            Buffer[2] = (byte)ClassID.AttributeDatabase;
+            Buffer[3] = (byte)AttributeDatabaseID.Attributes_Read;
 
             //handle
             Buffer[4] = (byte)(Handle % 256);
@@ -285,16 +284,15 @@ namespace TeldaLio
 
 
         /// <summary>
-        /// Uses the literal bytes 3 and 0, which equal ClassID.Connection and
-        /// ConnectionID.Connection_Disconnect. The result is read after the echoed handle.
+        /// The result is read after the echoed handle.
         /// </summary>
         public static bool Connection_Disconnect(byte Handle)
         {
             byte[] Buffer = new byte[0x05];
             Buffer[0] = 0;
             Buffer[1] = 0x01;
-            Buffer[2] = 0x03;
-            Buffer[3] = 0x00;
+            Buffer[2] = (byte)ClassID.Connection;
+            Buffer[3] = (byte)ConnectionID.Connection_Disconnect;
             Buffer[4] = Handle;
 
 
@@ -499,7 +497,6 @@ namespace TeldaLio
         }
 
         /// <summary>
-        /// Uses the literal bytes 6 and 4, which equal GenericAccessProfile and Gap_End_Procedure.
         /// No payload follows.
         /// </summary>
         public static bool Gap_StopScanning()
@@ -508,8 +505,8 @@ namespace TeldaLio
 
             Buffer[0] = 0;
             Buffer[1] = 0x00;
-            Buffer[2] = 0x06;
-            Buffer[3] = 0x04;
+            Buffer[2] = (byte)ClassID.GenericAccessProfile;
+            Buffer[3] = (byte)GapID.Gap_End_Procedure;
 
 
             BGPacket ReturnPacket;
