@@ -103,7 +103,7 @@ namespace TeldaLio
         {
             byte[] Buffer = new byte[9];
             Buffer[0] = 0;
-            Buffer[1] = (byte)(5);
+            Buffer[1] = 5;
             Buffer[2] = (byte)(ClassID.AttributeClient);
             Buffer[3] = (byte)(AttributeClientID.Attclient_Find_Information);
             Buffer[4] = ConnectionHandle;
@@ -314,7 +314,7 @@ namespace TeldaLio
         {
             byte[] Buffer = new byte[13];
             Buffer[0] = 0;
-            Buffer[1] = (byte)9;
+            Buffer[1] = 9;
             Buffer[2] = (byte)ClassID.Connection;
             Buffer[3] = (byte)ConnectionID.Connection_update;
             Buffer[4] = Handle;
@@ -618,7 +618,7 @@ namespace TeldaLio
 
 
             //Check result code
-            if ((ClassID)ReturnPacket.TheClassID != ClassID.System
+            if (ReturnPacket.TheClassID != ClassID.System
                 || ReturnPacket.TheCommandID != (int)SystemMessageID.System_Hello)
             {
                 return false;

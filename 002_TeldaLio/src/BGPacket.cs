@@ -184,7 +184,7 @@ namespace TeldaLio
 
             // Lastly, set the old array reference to the new array.
 
-            Packets = (BGPacket[])(object)NewArray;
+            Packets = (BGPacket[])NewArray;
 
         }
 
