@@ -140,8 +140,7 @@ namespace TeldaLio
             byte[] TempPayload;
             TempPayload = new byte[PayloadLength];
             Array.Copy(RawBytes, StartByte + HEADER_SIZE, TempPayload, 0, PayloadLength);
-            BGPacket ThisPacket = new BGPacket(TempMsgType, TempClassID, TempCommandID, TempPayload);
-            return ThisPacket;
+            return new BGPacket(TempMsgType, TempClassID, TempCommandID, TempPayload);
         }
 
 

@@ -621,12 +621,10 @@ namespace TeldaLio
                 case DiscoveryState.DiscoverServices:
                     if (_CharacteristicFound && _ConfigFound)
                     {
-                        byte Handle = _PeripheralHandle;
-                        ushort ConfigurationHandle = _ConfigHandle;
                         byte[] Indicate = new byte[2];
                         Indicate[0] = 0x01;
                         Indicate[1] = 0x00;
-                        if (BGCommands.AttributeClient_AttributeWrite(Handle, ConfigurationHandle, Indicate) == false)
+                        if (BGCommands.AttributeClient_AttributeWrite(_PeripheralHandle, _ConfigHandle, Indicate) == false)
                         {
                             return;
                         }

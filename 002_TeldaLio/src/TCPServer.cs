@@ -199,8 +199,7 @@ namespace TeldaLio
         {
             if(ClientPacketReceived != null)
             {
-                TCPEventArgs Arguments = (TCPEventArgs)Args;
-                this.ClientPacketReceived(this, Arguments);
+                this.ClientPacketReceived(this, (TCPEventArgs)Args);
             }
         }
 
