@@ -193,7 +193,7 @@ namespace TeldaLio
         {
             // Each byte becomes one ASCII character, and bytes above 0x7F come out as '?'. The
             // result is not trimmed at a zero byte.
-            Parameter = System.Text.Encoding.ASCII.GetString(Data);
+            Parameter = Encoding.ASCII.GetString(Data);
         }
 
 

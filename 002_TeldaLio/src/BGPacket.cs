@@ -171,15 +171,15 @@ namespace TeldaLio
 
             // First create a new, larger, array with the new specified size.
 
-            System.Array NewArray = System.Array.CreateInstance(Packets.GetType().GetElementType(), newSize);
+            Array NewArray = Array.CreateInstance(Packets.GetType().GetElementType(), newSize);
 
             // Next, find the smaller number - the old size or the new size, and copy that many
             // elements from the old array to the new one.
 
-            int CopyCount = System.Math.Min(Packets.Length, newSize);
+            int CopyCount = Math.Min(Packets.Length, newSize);
 
             if (CopyCount > 0)
-                System.Array.Copy(Packets, NewArray, CopyCount);
+                Array.Copy(Packets, NewArray, CopyCount);
 
             // Lastly, set the old array reference to the new array.
 
