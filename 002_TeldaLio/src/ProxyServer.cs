@@ -283,7 +283,7 @@ namespace TeldaLio
             StopDiscovering();
             if(_AliveCountTimer != null)
             {
-                _AliveCountTimer.Change(-1, -1);
+                _AliveCountTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
             _Listener.StopListening();
             //Empty the scanned peripherals dictionary of any scanned peripherals
@@ -446,7 +446,7 @@ namespace TeldaLio
             BGCommands.Gap_StopScanning();
             if(_AliveCountTimer != null)
             {
-                _AliveCountTimer.Change(-1, -1);
+                _AliveCountTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
 
