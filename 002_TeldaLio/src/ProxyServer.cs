@@ -338,9 +338,9 @@ namespace TeldaLio
         private ArrayList ParsePacket(byte[] BytesReceived)
         {
             ArrayList Payloads = new ArrayList();
-            int StackCounter = 0;
-            int PayloadLength = 8;
-            byte[] ByteCounter = new byte[PayloadLength];
+            int FrameStart = 0;
+            int LengthFieldSize = 8;
+            byte[] LengthBytes = new byte[LengthFieldSize];
             long PacketLength = 0;
 
             //prepend any incomplete frame left over from the previous read
@@ -355,46 +355,46 @@ namespace TeldaLio
 
             try
             {
-                while (StackCounter < BytesReceived.Length)
+                while (FrameStart < BytesReceived.Length)
                 {
                     //do we have enough receieved bytes for the length byte?
-                    if (StackCounter + PayloadLength > BytesReceived.Length)
+                    if (FrameStart + LengthFieldSize > BytesReceived.Length)
                     {
-                        _BytesLeft = new byte[BytesReceived.Length - StackCounter];
-                        Array.Copy(BytesReceived, StackCounter, _BytesLeft, 0, (BytesReceived.Length - StackCounter));
+                        _BytesLeft = new byte[BytesReceived.Length - FrameStart];
+                        Array.Copy(BytesReceived, FrameStart, _BytesLeft, 0, (BytesReceived.Length - FrameStart));
                         break;
                     }
 
                     //set the number of bytes to store the packet length
-                    Array.Copy(BytesReceived, StackCounter, ByteCounter, 0, PayloadLength);
+                    Array.Copy(BytesReceived, FrameStart, LengthBytes, 0, LengthFieldSize);
                     //packet length is held in the first 8 bytes
-                    PacketLength = BitConverter.ToInt64(ByteCounter, 0);
+                    PacketLength = BitConverter.ToInt64(LengthBytes, 0);
 
                     //a length that no frame can have means the stream is out of step, so drop what is buffered
-                    if (PacketLength < 0 || PacketLength > int.MaxValue - PayloadLength)
+                    if (PacketLength < 0 || PacketLength > int.MaxValue - LengthFieldSize)
                     {
                         _BytesLeft = null;
                         break;
                     }
 
                     //check for the length of the frame received against the packet length value to see if we have a full payload to transmit.  if not, get out.
-                    if (StackCounter + PayloadLength + PacketLength > BytesReceived.Length)
+                    if (FrameStart + LengthFieldSize + PacketLength > BytesReceived.Length)
                     {
-                        _BytesLeft = new byte[BytesReceived.Length - StackCounter];
-                        Array.Copy(BytesReceived, StackCounter, _BytesLeft, 0, (BytesReceived.Length - StackCounter));
+                        _BytesLeft = new byte[BytesReceived.Length - FrameStart];
+                        Array.Copy(BytesReceived, FrameStart, _BytesLeft, 0, (BytesReceived.Length - FrameStart));
                         break;
                     }
 
-                    //Copy the peripheral payload from TCPClient stream.  PayloadLength represents the length of the 'length' bytes, not the payload
+                    //Copy the peripheral payload from TCPClient stream.
                     byte[] CurrentPayload = new byte[PacketLength];
                     // The frame must be complete here, so the cast is within range: the length
                     // check above capped PacketLength at int.MaxValue minus the 8-byte header.
-                    Array.Copy(BytesReceived, StackCounter + PayloadLength, CurrentPayload, 0, PacketLength);
+                    Array.Copy(BytesReceived, FrameStart + LengthFieldSize, CurrentPayload, 0, PacketLength);
 
                     Payloads.Add(CurrentPayload);
                     // The cast cannot overflow: the length check above capped PacketLength at
                     // int.MaxValue minus the header.
-                    StackCounter = StackCounter + PayloadLength + (int)PacketLength;
+                    FrameStart = FrameStart + LengthFieldSize + (int)PacketLength;
                 }
             }
             catch
