@@ -777,8 +777,8 @@ namespace TeldaLio
             ulong Length = (ulong)Frame.Length;
             // Starts the divisor at 0x1000000, the place value of byte 3, then shifts it down 8
             // bits per step.
-            ulong Temp = (ulong)Math.Pow(0x100, 3);
-            ulong Remainder = 0;
+            ulong Divisor = (ulong)Math.Pow(0x100, 3);
+            ulong ByteValue = 0;
             byte[] Data = new byte[Frame.Length + 8];
 
             Data[7] = 0x00;
@@ -787,10 +787,10 @@ namespace TeldaLio
             Data[4] = 0x00;
             for (int Counter = 3; Counter >= 0; Counter--)
             {
-                Remainder = Length / Temp;
-                Data[Counter] = (byte)Remainder;
-                Length -= Remainder * Temp;
-                Temp >>= 8;
+                ByteValue = Length / Divisor;
+                Data[Counter] = (byte)ByteValue;
+                Length -= ByteValue * Divisor;
+                Divisor >>= 8;
             }
             Array.Copy(Frame, 0, Data, 8, Frame.Length);
             _TCPServer.ClientSendData(Data);
