@@ -751,18 +751,18 @@ namespace TeldaLio
             {
                 FramesCount += 1;
             }
-            int NumberOfFrames = 0;
+            int FrameIndex = 0;
             byte[][] Frames = new byte[FramesCount][];
             for (int Counter = 0, Offset = 0; Counter + Offset < Data.Length; Counter += MAX_WIFI_FRAME_SIZE)
             {
                 if (Counter + MAX_WIFI_FRAME_SIZE >= Data.Length)
                 {
-                    Frames[NumberOfFrames] = new byte[Data.Length - Counter];
-                    Array.Copy(Data, Counter, Frames[NumberOfFrames], 0, Data.Length - Counter);
+                    Frames[FrameIndex] = new byte[Data.Length - Counter];
+                    Array.Copy(Data, Counter, Frames[FrameIndex], 0, Data.Length - Counter);
                     break;
                 }
-                Frames[NumberOfFrames] = new byte[MAX_WIFI_FRAME_SIZE];
-                Array.Copy(Data, Counter, Frames[NumberOfFrames++], 0, MAX_WIFI_FRAME_SIZE);
+                Frames[FrameIndex] = new byte[MAX_WIFI_FRAME_SIZE];
+                Array.Copy(Data, Counter, Frames[FrameIndex++], 0, MAX_WIFI_FRAME_SIZE);
             }
             return Frames;
         }
