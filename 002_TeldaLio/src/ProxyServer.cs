@@ -266,7 +266,7 @@ namespace TeldaLio
             byte[] NameBytes = new byte[e.Payload.Length - 5];
             Array.Copy(e.Payload, 5, NameBytes, 0, e.Payload.Length - 5);
             _BTLoggerName = Encoding.UTF8.GetString(NameBytes);
-            _SelectedPeripheral = IsPeripheralKnown(_BTLoggerName);
+            _SelectedPeripheral = FindPeripheral(_BTLoggerName);
             if(_SelectedPeripheral == null)
             {
                 return;
@@ -459,7 +459,7 @@ namespace TeldaLio
             BluetoothPeripheral NewPeripheral = e.Peripheral;
 
             //Dictionary is keyed by address...
-            BluetoothPeripheral KnownPeripheral = IsPeripheralKnown(NewPeripheral);
+            BluetoothPeripheral KnownPeripheral = FindPeripheral(NewPeripheral);
             if (KnownPeripheral == null)
             {
                 _Peripherals.TryAdd(NewPeripheral.Address, NewPeripheral);
@@ -476,7 +476,7 @@ namespace TeldaLio
         /*
          * Return the matching Bluetooth peripheral from the Scanned Peripherals Dictionary
         */
-        private BluetoothPeripheral IsPeripheralKnown(BluetoothPeripheral NewPeripheral)
+        private BluetoothPeripheral FindPeripheral(BluetoothPeripheral NewPeripheral)
         {
             ICollection<string> Peripherals = _Peripherals.Keys;
             foreach (string Address in Peripherals)
@@ -497,7 +497,7 @@ namespace TeldaLio
         /*
         * Return the matching Bluetooth peripheral from the Scanned Peripherals Dictionary
        */
-        private BluetoothPeripheral IsPeripheralKnown(string PeripheralName)
+        private BluetoothPeripheral FindPeripheral(string PeripheralName)
         {
             BluetoothPeripheral ThisPeripheral = null;
             ICollection<string> Peripherals = _Peripherals.Keys;
