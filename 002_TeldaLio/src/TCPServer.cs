@@ -179,7 +179,7 @@ namespace TeldaLio
                             Array.Copy(ReadBuffer, IncomingBytes, BytesRead);
                             TCPEventArgs Args = new TCPEventArgs((IPEndPoint)ConnectedClient.Client.RemoteEndPoint, IncomingBytes);
                             // Handled here, in order, so a frame split across reads is joined in order.
-                            PacketReceivedTheadProc(Args);
+                            RaisePacketReceived(Args);
                         }
                     }
                 }
@@ -195,7 +195,7 @@ namespace TeldaLio
             ConnectedClient.Close();
         }
 
-        private void PacketReceivedTheadProc(object Args)
+        private void RaisePacketReceived(object Args)
         {
             if(ClientPacketReceived != null)
             {
