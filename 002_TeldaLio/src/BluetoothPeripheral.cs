@@ -94,8 +94,8 @@ namespace TeldaLio
 			// Reads the byte as a negative two's-complement dBm value, giving raw-256: raw 0xC4
 			// (196) inverts to 59, plus 1 is 60, so RSSI is -60. Range is -256..-1; raw 0 yields
 			// -256.
-			byte SwappedRSSI = (byte)~RSSI;
-			_RSSI = (SwappedRSSI+1)*-1;
+			byte InvertedRSSI = (byte)~RSSI;
+			_RSSI = (InvertedRSSI+1)*-1;
 			_AddressBytes = AddressBytes;
 			_Address = Address;
 			_TypeOfAddress = TypeOfAddress;
