@@ -96,18 +96,18 @@ namespace TeldaLio
                 bool GoodPacket = false;
 
                 // A packet needs its full 4-byte header before the payload length can be read.
-                if (i + 4 <= RawBytes.Length) //Should have minimum of 4 bytes left in case of next Header
+                if (i + HEADER_SIZE <= RawBytes.Length) //Should have minimum of 4 bytes left in case of next Header
                 {
 
                     PayloadLength = RawBytes[i + 1];
 
                     //Does this packet fit fully in the bytes we got?
-                    if (i + 4 + PayloadLength <= RawBytes.Length)
+                    if (i + HEADER_SIZE + PayloadLength <= RawBytes.Length)
                     {
                         BGPacket ThisPacket = ParseBytesToPacket(RawBytes, i);
                         ResizePacketArray(ref ReturnPackets, ReturnPackets.Length + 1);
                         ReturnPackets[ReturnPackets.Length - 1] = ThisPacket;
-                        i += 4 + PayloadLength;
+                        i += HEADER_SIZE + PayloadLength;
                         GoodPacket = true;
                     }
                 }
@@ -139,9 +139,8 @@ namespace TeldaLio
             int TempCommandID = (int)RawBytes[StartByte + 3];
             byte[] TempPayload;
             TempPayload = new byte[PayloadLength];
-            Array.Copy(RawBytes, StartByte + 4, TempPayload, 0, PayloadLength);
-            BGPacket ThisPacket = new BGPacket(TempMsgType, TempClassID, TempCommandID, TempPayload);
-            return ThisPacket;
+            Array.Copy(RawBytes, StartByte + HEADER_SIZE, TempPayload, 0, PayloadLength);
+            return new BGPacket(TempMsgType, TempClassID, TempCommandID, TempPayload);
         }
 
 
@@ -151,14 +150,14 @@ namespace TeldaLio
         /// </summary>
         public static byte[] EncodePacketIntoBytes(BGPacket ThisPacket)
         {
-            byte[] ReturnBytes = new byte[ThisPacket.ThePayload.Length + 4];
+            byte[] ReturnBytes = new byte[ThisPacket.ThePayload.Length + HEADER_SIZE];
 
             ReturnBytes[0] = (byte)ThisPacket.TheMessageType;
             ReturnBytes[1] = (byte)ThisPacket._Payload.Length;
             ReturnBytes[2] = (byte)ThisPacket.TheClassID;
             ReturnBytes[3] = (byte)ThisPacket.TheCommandID;
 
-            Array.Copy(ThisPacket._Payload, 0, ReturnBytes, 4, ThisPacket._Payload.Length);
+            Array.Copy(ThisPacket._Payload, 0, ReturnBytes, HEADER_SIZE, ThisPacket._Payload.Length);
 
             return ReturnBytes;
         }
@@ -172,19 +171,19 @@ namespace TeldaLio
 
             // First create a new, larger, array with the new specified size.
 
-            System.Array NewArray = System.Array.CreateInstance(Packets.GetType().GetElementType(), newSize);
+            Array NewArray = Array.CreateInstance(Packets.GetType().GetElementType(), newSize);
 
             // Next, find the smaller number - the old size or the new size, and copy that many
             // elements from the old array to the new one.
 
-            int CopyCount = System.Math.Min(Packets.Length, newSize);
+            int CopyCount = Math.Min(Packets.Length, newSize);
 
             if (CopyCount > 0)
-                System.Array.Copy(Packets, NewArray, CopyCount);
+                Array.Copy(Packets, NewArray, CopyCount);
 
             // Lastly, set the old array reference to the new array.
 
-            Packets = (BGPacket[])(object)NewArray;
+            Packets = (BGPacket[])NewArray;
 
         }
 

@@ -266,7 +266,7 @@ namespace TeldaLio
             byte[] NameBytes = new byte[e.Payload.Length - 5];
             Array.Copy(e.Payload, 5, NameBytes, 0, e.Payload.Length - 5);
             _BTLoggerName = Encoding.UTF8.GetString(NameBytes);
-            _SelectedPeripheral = IsPeripheralKnown(_BTLoggerName);
+            _SelectedPeripheral = FindPeripheral(_BTLoggerName);
             if(_SelectedPeripheral == null)
             {
                 return;
@@ -283,7 +283,7 @@ namespace TeldaLio
             StopDiscovering();
             if(_AliveCountTimer != null)
             {
-                _AliveCountTimer.Change(-1, -1);
+                _AliveCountTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
             _Listener.StopListening();
             //Empty the scanned peripherals dictionary of any scanned peripherals
@@ -338,9 +338,9 @@ namespace TeldaLio
         private ArrayList ParsePacket(byte[] BytesReceived)
         {
             ArrayList Payloads = new ArrayList();
-            int StackCounter = 0;
-            int PayloadLength = 8;
-            byte[] ByteCounter = new byte[PayloadLength];
+            int FrameStart = 0;
+            int LengthFieldSize = 8;
+            byte[] LengthBytes = new byte[LengthFieldSize];
             long PacketLength = 0;
 
             //prepend any incomplete frame left over from the previous read
@@ -355,46 +355,46 @@ namespace TeldaLio
 
             try
             {
-                while (StackCounter < BytesReceived.Length)
+                while (FrameStart < BytesReceived.Length)
                 {
                     //do we have enough receieved bytes for the length byte?
-                    if (StackCounter + PayloadLength > BytesReceived.Length)
+                    if (FrameStart + LengthFieldSize > BytesReceived.Length)
                     {
-                        _BytesLeft = new byte[BytesReceived.Length - StackCounter];
-                        Array.Copy(BytesReceived, StackCounter, _BytesLeft, 0, (BytesReceived.Length - StackCounter));
+                        _BytesLeft = new byte[BytesReceived.Length - FrameStart];
+                        Array.Copy(BytesReceived, FrameStart, _BytesLeft, 0, (BytesReceived.Length - FrameStart));
                         break;
                     }
 
                     //set the number of bytes to store the packet length
-                    Array.Copy(BytesReceived, StackCounter, ByteCounter, 0, PayloadLength);
+                    Array.Copy(BytesReceived, FrameStart, LengthBytes, 0, LengthFieldSize);
                     //packet length is held in the first 8 bytes
-                    PacketLength = BitConverter.ToInt64(ByteCounter, 0);
+                    PacketLength = BitConverter.ToInt64(LengthBytes, 0);
 
                     //a length that no frame can have means the stream is out of step, so drop what is buffered
-                    if (PacketLength < 0 || PacketLength > int.MaxValue - PayloadLength)
+                    if (PacketLength < 0 || PacketLength > int.MaxValue - LengthFieldSize)
                     {
                         _BytesLeft = null;
                         break;
                     }
 
                     //check for the length of the frame received against the packet length value to see if we have a full payload to transmit.  if not, get out.
-                    if (StackCounter + PayloadLength + PacketLength > BytesReceived.Length)
+                    if (FrameStart + LengthFieldSize + PacketLength > BytesReceived.Length)
                     {
-                        _BytesLeft = new byte[BytesReceived.Length - StackCounter];
-                        Array.Copy(BytesReceived, StackCounter, _BytesLeft, 0, (BytesReceived.Length - StackCounter));
+                        _BytesLeft = new byte[BytesReceived.Length - FrameStart];
+                        Array.Copy(BytesReceived, FrameStart, _BytesLeft, 0, (BytesReceived.Length - FrameStart));
                         break;
                     }
 
-                    //Copy the peripheral payload from TCPClient stream.  PayloadLength represents the length of the 'length' bytes, not the payload
+                    //Copy the peripheral payload from TCPClient stream.
                     byte[] CurrentPayload = new byte[PacketLength];
                     // The frame must be complete here, so the cast is within range: the length
                     // check above capped PacketLength at int.MaxValue minus the 8-byte header.
-                    Array.Copy(BytesReceived, StackCounter + PayloadLength, CurrentPayload, 0, PacketLength);
+                    Array.Copy(BytesReceived, FrameStart + LengthFieldSize, CurrentPayload, 0, PacketLength);
 
                     Payloads.Add(CurrentPayload);
                     // The cast cannot overflow: the length check above capped PacketLength at
                     // int.MaxValue minus the header.
-                    StackCounter = StackCounter + PayloadLength + (int)PacketLength;
+                    FrameStart = FrameStart + LengthFieldSize + (int)PacketLength;
                 }
             }
             catch
@@ -446,7 +446,7 @@ namespace TeldaLio
             BGCommands.Gap_StopScanning();
             if(_AliveCountTimer != null)
             {
-                _AliveCountTimer.Change(-1, -1);
+                _AliveCountTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
 
@@ -459,7 +459,7 @@ namespace TeldaLio
             BluetoothPeripheral NewPeripheral = e.Peripheral;
 
             //Dictionary is keyed by address...
-            BluetoothPeripheral KnownPeripheral = IsPeripheralKnown(NewPeripheral);
+            BluetoothPeripheral KnownPeripheral = FindPeripheral(NewPeripheral);
             if (KnownPeripheral == null)
             {
                 _Peripherals.TryAdd(NewPeripheral.Address, NewPeripheral);
@@ -476,7 +476,7 @@ namespace TeldaLio
         /*
          * Return the matching Bluetooth peripheral from the Scanned Peripherals Dictionary
         */
-        private BluetoothPeripheral IsPeripheralKnown(BluetoothPeripheral NewPeripheral)
+        private BluetoothPeripheral FindPeripheral(BluetoothPeripheral NewPeripheral)
         {
             ICollection<string> Peripherals = _Peripherals.Keys;
             foreach (string Address in Peripherals)
@@ -497,7 +497,7 @@ namespace TeldaLio
         /*
         * Return the matching Bluetooth peripheral from the Scanned Peripherals Dictionary
        */
-        private BluetoothPeripheral IsPeripheralKnown(string PeripheralName)
+        private BluetoothPeripheral FindPeripheral(string PeripheralName)
         {
             BluetoothPeripheral ThisPeripheral = null;
             ICollection<string> Peripherals = _Peripherals.Keys;
@@ -621,12 +621,10 @@ namespace TeldaLio
                 case DiscoveryState.DiscoverServices:
                     if (_CharacteristicFound && _ConfigFound)
                     {
-                        byte Handle = _PeripheralHandle;
-                        ushort ConfigurationHandle = _ConfigHandle;
                         byte[] Indicate = new byte[2];
                         Indicate[0] = 0x01;
                         Indicate[1] = 0x00;
-                        if (BGCommands.AttributeClient_AttributeWrite(Handle, ConfigurationHandle, Indicate) == false)
+                        if (BGCommands.AttributeClient_AttributeWrite(_PeripheralHandle, _ConfigHandle, Indicate) == false)
                         {
                             return;
                         }
@@ -753,18 +751,18 @@ namespace TeldaLio
             {
                 FramesCount += 1;
             }
-            int NumberOfFrames = 0;
+            int FrameIndex = 0;
             byte[][] Frames = new byte[FramesCount][];
             for (int Counter = 0, Offset = 0; Counter + Offset < Data.Length; Counter += MAX_WIFI_FRAME_SIZE)
             {
                 if (Counter + MAX_WIFI_FRAME_SIZE >= Data.Length)
                 {
-                    Frames[NumberOfFrames] = new byte[Data.Length - Counter];
-                    Array.Copy(Data, Counter, Frames[NumberOfFrames], 0, Data.Length - Counter);
+                    Frames[FrameIndex] = new byte[Data.Length - Counter];
+                    Array.Copy(Data, Counter, Frames[FrameIndex], 0, Data.Length - Counter);
                     break;
                 }
-                Frames[NumberOfFrames] = new byte[MAX_WIFI_FRAME_SIZE];
-                Array.Copy(Data, Counter, Frames[NumberOfFrames++], 0, MAX_WIFI_FRAME_SIZE);
+                Frames[FrameIndex] = new byte[MAX_WIFI_FRAME_SIZE];
+                Array.Copy(Data, Counter, Frames[FrameIndex++], 0, MAX_WIFI_FRAME_SIZE);
             }
             return Frames;
         }
@@ -779,8 +777,8 @@ namespace TeldaLio
             ulong Length = (ulong)Frame.Length;
             // Starts the divisor at 0x1000000, the place value of byte 3, then shifts it down 8
             // bits per step.
-            ulong Temp = (ulong)Math.Pow(0x100, 3);
-            ulong Remainder = 0;
+            ulong Divisor = (ulong)Math.Pow(0x100, 3);
+            ulong ByteValue = 0;
             byte[] Data = new byte[Frame.Length + 8];
 
             Data[7] = 0x00;
@@ -789,10 +787,10 @@ namespace TeldaLio
             Data[4] = 0x00;
             for (int Counter = 3; Counter >= 0; Counter--)
             {
-                Remainder = Length / Temp;
-                Data[Counter] = (byte)Remainder;
-                Length -= Remainder * Temp;
-                Temp >>= 8;
+                ByteValue = Length / Divisor;
+                Data[Counter] = (byte)ByteValue;
+                Length -= ByteValue * Divisor;
+                Divisor >>= 8;
             }
             Array.Copy(Frame, 0, Data, 8, Frame.Length);
             _TCPServer.ClientSendData(Data);
